@@ -1,0 +1,8 @@
+namespace Unbroken.ValtaLor.Plugins;
+
+public abstract class PlaylistProviderPlugin
+{
+    public abstract ProvideResponse ProvidePrioritizedPlaylists();
+
+    public abstract ProvideResponse ProvideRandomPlaylists();
+}
