@@ -107,11 +107,11 @@ public sealed class EmulatorUpdateCheckResult
         // "1.2" against a target label "1.3" is an update, but "v1.3" against "V1.3" is not.
         var isUpdateAvailable = targetVersion is not null
             && (!installedVersion.IsKnown || !installedVersion.Value!.Equals(targetVersion.Label, StringComparison.InvariantCultureIgnoreCase));
-        // Equal is reported only when a target exists, the installed version is known, and the
+        // Equivalent is reported only when a target exists, the installed version is known, and the
         // labels matched; every other case is Unknown.
         var versionRelation = targetVersion is null || !installedVersion.IsKnown || isUpdateAvailable
             ? EmulatorVersionRelation.Unknown
-            : EmulatorVersionRelation.Equal;
+            : EmulatorVersionRelation.Equivalent;
         // This convenience method never returns Suppressed.
         var disposition = isUpdateAvailable
             ? EmulatorUpdateDisposition.UpdateAvailable

@@ -1,17 +1,5 @@
 namespace Unbroken.ValtaLor.Plugins.Models.Actions;
 
-public enum ActionPresentation
-{
-    DirectExecution,
-    RequireExternalGameplay
-}
-
-public enum ActionObservation
-{
-    EntryProcessStarted,
-    ExternalGameplay
-}
-
 /// <summary>
 /// Both enums are range-checked because callers can cast arbitrary integers. The entry plan is
 /// required.

@@ -2,13 +2,6 @@ namespace Unbroken.ValtaLor.Plugins.Models.Diagnostics;
 
 using Unbroken.ValtaLor.Plugins.Models.Localization;
 
-public enum DiagnosticSeverity
-{
-    Info,
-    Warning,
-    Error
-}
-
 /// <summary>
 /// A diagnostic needs a non-blank code and log message. An optional game ID may be null but never
 /// blank.

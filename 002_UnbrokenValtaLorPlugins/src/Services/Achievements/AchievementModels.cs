@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Unbroken.ValtaLor.Plugins.Capabilities.Status;
 using Unbroken.ValtaLor.Plugins.Components.Achievements;
 
 namespace Unbroken.ValtaLor.Plugins.Services.Achievements;
