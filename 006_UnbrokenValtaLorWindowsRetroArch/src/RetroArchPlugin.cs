@@ -539,7 +539,7 @@ namespace Unbroken.ValtaLor.Windows.RetroArch
                 if (string.IsNullOrWhiteSpace(version))
                     return null;
 
-                version = version.Remove(0, 9).Remove(version.IndexOf(' ') - 2);
+                version = version.Remove(0, 9).Split(' ')[0];
                 return version;
             }
         }
@@ -550,6 +550,13 @@ namespace Unbroken.ValtaLor.Windows.RetroArch
             {
                 new BooleanEmulatorImportAction("DownloadCores", Strings.LabelDownloadRetroArchCore, true)
             };
+        }
+
+        public override PluginResponse FireEmulatorImportAction(ImportActionArgs args)
+        {
+            if (args.Action is BooleanEmulatorImportAction { Id: "DownloadCores", Value: true })
+                DownloadMissingCores(GetApplicableEmulators(args.GamesImported.Select(g => PluginHelper.DataManager.GetEmulatorById(g.EmulatorId)).Distinct()), args.GamesImported.Select(g => g.Platform).Distinct(), p => args.ReportActionProgress(Strings.LabelDownloadRetroArchCore, p), args.ShouldCancelAction);
+            return new PluginResponse(true);
         }
 
         public override IEnumerable<EmulatorControllerVersion> GetInstallableVersions()
@@ -1309,6 +1316,8 @@ namespace Unbroken.ValtaLor.Windows.RetroArch
             foreach (var fileLine in File.ReadAllLines(filePath))
             {
                 var keyValue = fileLine.Split(new[] { '=' }, StringSplitOptions.TrimEntries);
+                if (keyValue.Length < 2)
+                    continue;
                 settings[keyValue[0]] = keyValue[1][1..^1];
             }
             return settings;
@@ -1496,7 +1505,7 @@ namespace Unbroken.ValtaLor.Windows.RetroArch
             try
             {
                 var configBuilder = new StringBuilder();
-                configBuilder.AppendLine("cheevos_enable = \"true\"");
+                configBuilder.AppendLine($"cheevos_enable = \"{(args.IsEnabled != false ? "true" : "false")}\"");
                 configBuilder.AppendLine($"cheevos_token = \"{args.Token}\"");
                 configBuilder.AppendLine($"cheevos_username = \"{args.Username}\"");
                 configBuilder.AppendLine($"cheevos_hardcore_mode_enable = \"{(args.HardcoreEnabled != false ? "true" : "false")}\"");

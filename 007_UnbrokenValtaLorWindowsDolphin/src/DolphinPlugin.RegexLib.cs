@@ -21,9 +21,10 @@ namespace Unbroken.ValtaLor.Windows.Dolphin
             public static partial Regex VersionTokenRegex();
 
             /// <summary>
-            /// Requires exactly two digits after ".s" at the end of the name, ignoring case.
+            /// Requires exactly two digits after ".s" at the end of the name, ignoring case; "-01"
+            /// is the "Auto" slot -1.
             /// </summary>
-            [GeneratedRegex(@"\.s(?<slot>\d{2})$", RegexOptions.IgnoreCase)]
+            [GeneratedRegex(@"\.s(?<slot>-?\d{2})$", RegexOptions.IgnoreCase)]
             public static partial Regex SaveStateSlotFileRegex();
 
             /// <summary>

@@ -2784,7 +2784,7 @@ namespace Unbroken.ValtaLor.Windows.Dolphin
                 {
                     System.IO.Directory.CreateDirectory(stateRoot);
                     // The D2 format pads slot 3 to "03". Slot -1 gives "-01", which the scan regex
-                    // does not match.
+                    // reads back as -1.
                     var destinationFile = System.IO.Path.Combine(stateRoot, $"{discId}.s{save.Slot.Value:D2}");
                     System.IO.File.Copy(save.FileLocation, destinationFile, true);
 
