@@ -167,8 +167,12 @@ public abstract class DataItem
         }
 
         string endElementName = reader.Name;
-        while (reader.Read())
+        // ReadElementContentAsString leaves the reader on the node after the element, which the
+        // next pass must look at before reading on.
+        bool atNextNode = false;
+        while (atNextNode || reader.Read())
         {
+            atNextNode = false;
             // Ends only at a closing tag with the same name as the record element.
             if (reader.NodeType == XmlNodeType.EndElement && reader.Name == endElementName)
             {
@@ -186,6 +190,7 @@ public abstract class DataItem
             // becomes Environment.NewLine. E.g. "a\rb" becomes "a\r\nb" on Windows and "a\nb" on
             // Linux.
             string content = (reader.ReadElementContentAsString()?.Trim().Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", Environment.NewLine)) ?? string.Empty;
+            atNextNode = true;
             // Blank elements leave the property as it was and are not counted as loaded.
             if (string.IsNullOrWhiteSpace(content))
             {

@@ -12,6 +12,10 @@ namespace Unbroken.ValtaLor.Search.EmuMovies
             AlternateTitle = alternateTitle;
         }
 
+        public EmuMoviesSearchValue(string title) : this(title, null, null)
+        {
+        }
+
         /// <summary>
         /// A null game leaves Title, Region and ApplicationPath null.
         /// </summary>

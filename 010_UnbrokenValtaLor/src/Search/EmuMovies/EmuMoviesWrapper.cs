@@ -709,7 +709,7 @@ namespace Unbroken.ValtaLor.Search.EmuMovies
                 results.Add(new EmuMoviesSearchResult
                 {
                     DownloadUrl = @"https://media.emumovies.com/" + theme.Platform + @"/Video_Platforms_MP4/" + fileName,
-                    MediaType = EmuMoviesMediaType.GetMediaType("Video_Platforms_MP4"),
+                    MediaType = EmuMoviesMediaType.GetMediaType("Video_Themes_MP4"),
                     SearchParameter = new EmuMoviesSearchValue(Path.GetFileNameWithoutExtension(theme.VideoFileName))
                 });
             }

@@ -1,0 +1,46 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+namespace Unbroken.ValtaLor
+{
+    /// <summary>
+    /// The program's start: sets up what the desktop app sets up, then runs the one job its
+    /// command line names.
+    /// </summary>
+    public static class Program
+    {
+        private const string Usage = "usage: ValtaLor <command> [arguments]";
+
+        public static int Main(string[] args)
+        {
+            Start();
+
+            switch (args.FirstOrDefault())
+            {
+                default:
+                    Console.Error.WriteLine(Usage);
+                    return 2;
+            }
+        }
+
+        /// <summary>
+        /// The root folder and current directory, the one log, this installation's id and version.
+        /// Runs again harmlessly.
+        /// </summary>
+        public static void Start()
+        {
+            var root = NamingHelper.RootFolder;
+            Directory.SetCurrentDirectory(root);
+
+            State.Logging = Logging.Instance;
+
+            State.Version = typeof(Program).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+            var idFile = Path.Combine(root, "Data", "Id.txt");
+            State.Id = File.Exists(idFile) && Guid.TryParse(File.ReadAllText(idFile), out var id) ? id : Guid.NewGuid();
+            Directory.CreateDirectory(Path.GetDirectoryName(idFile));
+            File.WriteAllText(idFile, State.Id.ToString());
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Unbroken.ValtaLor.Windows
+{
+    /// <summary>
+    /// The program's shared services, as the plug-ins reach them.
+    /// </summary>
+    public static class Root
+    {
+        public static Logging Logging => Logging.Instance;
+    }
+}

@@ -1,0 +1,81 @@
+using System.Data;
+using System.Xml;
+using Unbroken.ValtaLor.Data;
+
+namespace ValtaLor.Tests.Core;
+
+[Collection("Core")]
+public class DataItemTests
+{
+    public enum Kind { First, Second }
+
+    public class TypedRecord : DataItem
+    {
+        [DataTableExport] public int? Count { get; set; }
+        [DataTableExport] public bool Flag { get; set; }
+        [DataTableExport("When")] public DateTime? Date { get; set; }
+        [DataTableExport] public Kind Kind { get; set; }
+        [DataTableExport] public Guid Key { get; set; }
+        [DataTableExport] public string Text { get; set; }
+        public string NotStored { get; set; }
+    }
+
+    private static T Load<T>(string xml) where T : DataItem, new()
+    {
+        using var reader = XmlReader.Create(new StringReader(xml));
+        reader.MoveToContent();
+        var item = new T();
+        item.LoadFromReader(reader);
+        return item;
+    }
+
+    [Fact]
+    public void RecordCopiesThroughCloneDataRowAndXml()
+    {
+        var name = new AlternateName("game-1", "Alternate", "Europe");
+
+        var clone = (AlternateName)name.Clone();
+        Assert.Equal(("game-1", "Alternate", "Europe"), (clone.GameId, clone.Name, clone.Region));
+
+        var table = DataItem.CreateTable(typeof(AlternateName));
+        Assert.Equal(new[] { "GameID", "Name", "Region" }, table.Columns.Cast<DataColumn>().Select(c => c.ColumnName).OrderBy(c => c));
+        name.AddToTable(table);
+        var fromRow = new AlternateName();
+        fromRow.LoadFromDataRow(table.Rows[0]);
+        Assert.Equal(("game-1", "Alternate", "Europe"), (fromRow.GameId, fromRow.Name, fromRow.Region));
+
+        // Elements without whitespace between them, an unknown one and a blank one.
+        var fromXml = Load<AlternateName>("<AlternateName><GameID>7</GameID><Name>X</Name><Other>x</Other><Region></Region></AlternateName>");
+        Assert.Equal(("7", "X", ""), (fromXml.GameId, fromXml.Name, fromXml.Region));
+    }
+
+    [Fact]
+    public void TypedValuesParseFromXmlAndOnlyChangedOnesAreWritten()
+    {
+        var key = Guid.NewGuid();
+        var loaded = Load<TypedRecord>(
+            $"<TypedRecord>\n  <Count>12</Count>\n  <Flag>true</Flag>\n  <When>2024-05-06T07:08:09</When>\n  <Kind>Second</Kind>\n  <Key>{key}</Key>\n  <NotStored>n</NotStored>\n</TypedRecord>");
+        Assert.Equal(12, loaded.Count);
+        Assert.True(loaded.Flag);
+        Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 9), loaded.Date);
+        Assert.Equal(Kind.Second, loaded.Kind);
+        Assert.Equal(key, loaded.Key);
+        Assert.Equal(string.Empty, loaded.Text);
+        Assert.Null(loaded.NotStored);
+
+        var changed = (TypedRecord)loaded.Clone();
+        changed.Count = null;
+        changed.Text = "new";
+        var table = DataItem.CreateTable(typeof(TypedRecord));
+        changed.AddChangedToTable(table, loaded);
+        var row = table.Rows[0];
+        Assert.True(row.IsNull("Count"));
+        Assert.Equal("new", row["Text"]);
+        Assert.True(row.IsNull("When") && row.IsNull("Flag") && row.IsNull("Kind") && row.IsNull("Key"));
+
+        var fromRow = new TypedRecord();
+        loaded.AddToTable(table);
+        fromRow.LoadFromDataRow(table.Rows[1]);
+        Assert.Equal((12, true, loaded.Date, Kind.Second, key), (fromRow.Count, fromRow.Flag, fromRow.Date, fromRow.Kind, fromRow.Key));
+    }
+}
