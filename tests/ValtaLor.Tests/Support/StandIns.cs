@@ -1,7 +1,8 @@
 // The stand-ins for tests (README, "Stand-ins"). Every HTTPS request of the test process goes to the
 // web stand-in (stubs/WebStandIn), started once on 127.0.0.1 when the test assembly loads:
 // HttpClient.DefaultProxy and WebRequest.DefaultWebProxy point at it, and SSL_CERT_FILE names a
-// bundle of the system CAs plus the CA it made for this process. Between runs it answers 404.
+// bundle of the system CAs plus the CA it made for this process (requests to this machine itself
+// bypass it). Between runs it answers 404.
 //
 //   [Collection(StandIns.Web)]                          // tests that serve web files run one at a time
 //   public class SomeJobTests
@@ -48,7 +49,7 @@ public static class StandIns
         setenv("SSL_CERT_FILE", bundle, 1);
         AppDomain.CurrentDomain.ProcessExit += (_, _) => File.Delete(bundle);
         proxy = new StandInProxy(Path.Combine(Path.GetTempPath(), "valtalor-web-stand-in-idle"), authority);
-        HttpClient.DefaultProxy = WebRequest.DefaultWebProxy = new WebProxy(proxy.ProxyUri);
+        HttpClient.DefaultProxy = WebRequest.DefaultWebProxy = new WebProxy(proxy.ProxyUri, BypassOnLocal: true);
     }
 
     [DllImport("libc")]
