@@ -228,13 +228,13 @@ public static partial class GamesDb
         var dbGames = await context.Games.
             AsNoTracking().
             Where(g => ids.Contains(g.DatabaseID)).
-            Select(g => new { g.DatabaseID, g.CommunityStarRating, g.CommunityStarRatingTotalVotes }).
+            Select(g => new { g.DatabaseID, g.CommunityRating, g.CommunityRatingCount }).
             ToListAsync(cancelToken ?? CancellationToken.None);
 
         var dictionary = new Dictionary<int, (float?, int)>();
         foreach (var dbGame in dbGames)
         {
-            dictionary[dbGame.DatabaseID] = (dbGame.CommunityStarRating, dbGame.CommunityStarRatingTotalVotes);
+            dictionary[dbGame.DatabaseID] = (dbGame.CommunityRating, dbGame.CommunityRatingCount);
         }
 
         return dictionary;
@@ -446,7 +446,7 @@ public static partial class GamesDb
 
         var dbGames = await context.Games.
                       AsNoTracking().
-                      Select(g => new { g.Rating, g.DatabaseID }).
+                      Select(g => new { Rating = g.ESRB, g.DatabaseID }).
                       ToListAsync(cancelToken ?? CancellationToken.None);
         foreach (var dbGame in dbGames)
         {
@@ -797,26 +797,15 @@ public static partial class GamesDb
     {
         using var context = LocalDbContextFactory.CreateReadOnlyContext();
 
-        // A missing custom field gives an empty lookup rather than an error.
-        var steamAppIdFieldDatabaseId = (await context.CustomStorageFields.
+        // Keyed by Steam app id, valued by game id; games without an app id are skipped.
+        var steamAppIds = await context.Games.
             AsNoTracking().
-            FirstOrDefaultAsync(f => f.Name == Constants.MetadataSteamAppIdCustomFieldName,
-                cancelToken ?? CancellationToken.None))?.DatabaseId;
-
-        if (!steamAppIdFieldDatabaseId.HasValue)
-        {
-            return [];
-        }
-
-        var steamAppIds = await context.CustomStorageFieldValues.
-            AsNoTracking().
-            Where(cf => cf.CustomStorageFieldDatabaseId == steamAppIdFieldDatabaseId.Value).
-            Select(cf => EF.Property<int>(cf, "GameDatabaseId") != default ? EF.Property<int>(cf, "GameDatabaseId") : 0).
+            Where(g => g.SteamAppId != null).
+            Select(g => new { SteamAppId = g.SteamAppId!.Value, g.DatabaseID }).
             ToListAsync(cancelToken ?? System.Threading.CancellationToken.None);
 
-        // Each value is used as both key and value. ToDictionary throws if the same value appears
-        // twice.
+        // ToDictionary throws if the same app id appears twice.
         return steamAppIds.
-            ToDictionary(id => id);
+            ToDictionary(g => g.SteamAppId, g => g.DatabaseID);
     }
 }

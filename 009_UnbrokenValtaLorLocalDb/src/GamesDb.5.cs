@@ -163,10 +163,10 @@ public static partial class GamesDb
 
         try
         {
-            // Sorting on a 0/1 key puts the app whose NameShort is exactly "BIZHAWK" first; the
+            // Sorting on a 0/1 key puts the emulator whose Name is exactly "BIZHAWK" first; the
             // order among the rest is left to the database.
-            return await ctx.Apps.Where(a => a.Platforms.Any(p => p.Name == name))
-                .OrderByDescending(a => a.NameShort == "BIZHAWK" ? 1 : 0)
+            return await ctx.Emulators.Where(a => a.Platforms.Any(p => p.Platform == name))
+                .OrderByDescending(a => a.Name == "BIZHAWK" ? 1 : 0)
                 .ToListAsync(cancelToken ?? CancellationToken.None);
         }
         finally
@@ -183,8 +183,8 @@ public static partial class GamesDb
         {
             // Only the two spellings "steam" and "Steam" are excluded; any other casing passes the
             // filter.
-            return await ctx.Apps.Where(a => a.NameShort != "steam" && a.NameShort != "Steam" && a.Platforms.Any(p => p.Name == name))
-                .OrderByDescending(a => a.NameShort == "BIZHAWK" ? 1 : 0)
+            return await ctx.Emulators.Where(a => a.Name != "steam" && a.Name != "Steam" && a.Platforms.Any(p => p.Platform == name))
+                .OrderByDescending(a => a.Name == "BIZHAWK" ? 1 : 0)
                 .ToListAsync(cancelToken ?? CancellationToken.None);
         }
         finally

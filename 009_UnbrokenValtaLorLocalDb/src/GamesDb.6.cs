@@ -148,7 +148,7 @@ public static partial class GamesDb
 		try
 		{
 			ctx = LocalDbContextFactory.CreateReadOnlyContext();
-			qry = ctx.BuildQueryEx(includeAlternateNames);
+			qry = includeAlternateNames ? ctx.Games.Include(g => g.AlternateNames) : ctx.Games;
 			// Ids go to the database 100 at a time, so 250 ids make three queries of 100, 100 and
 			// 50; duplicate ids inside a batch return the game once.
 			foreach (var subIds in ids.Chunk(100))
@@ -161,7 +161,7 @@ public static partial class GamesDb
 				{
 					// TryAdd keeps the first entry when a repeated id across batches returns the
 					// same game again; ids with no match simply have no key.
-					result.TryAdd(game.DatabaseID, new DbSearchResult(game, null));
+					result.TryAdd(game.DatabaseID, new DbSearchResult(game, game.AlternateNames!));
 				}
 			}
 		}

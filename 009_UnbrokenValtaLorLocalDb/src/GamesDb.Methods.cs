@@ -266,7 +266,7 @@ public static partial class GamesDb
             .Where(g => !disregardSteam || g.SteamAppId == null)
             .OrderBy(g => g.CompareName).ThenBy(g=>g.Name).ThenBy(g=>g.DatabaseID).AsNoTracking()
             .ToListAsync(cancellationToken: ct);
-        DbSearchResults allGamesResult = MapSearchResultsWithRules(queryText, queryText.Split(' '), allGames, applicationPath);
+        DbSearchResults allGamesResult = MapSearchResultsWithRules(queryText, queryText.Split(' '), allGames, applicationPath, usedAllGamesSearch: true);
         return allGamesResult;
     }
 

@@ -178,11 +178,11 @@ public static partial class GamesDb
         // and whole-name matching.
         if (queryContains)
         {
-            games = games.Where(g => g.Name.Contains(query, StringComparison.InvariantCultureIgnoreCase));
+            games = games.Where(g => g.Name.ToLower().Contains(query.ToLower()));
         }
         else
         {
-            games = games.Where(g => g.Name.Equals(query, StringComparison.InvariantCultureIgnoreCase));
+            games = games.Where(g => g.Name.ToLower() == query.ToLower());
         }
 
         // Only the predicate differs between the two modes; building results is shared.

@@ -155,7 +155,7 @@ public static partial class GamesDb
         }
 
         // Contains match within the platform.
-        foreach (var game in dosGames.Where(g => g.StartupFile?.Equals(startupFileName, StringComparison.OrdinalIgnoreCase) != true))
+        foreach (var game in dosGames.Where(g => g.StartupFile?.Equals(startupFileName, StringComparison.OrdinalIgnoreCase) ?? false))
         {
             if (!string.IsNullOrEmpty(title1))
             {

@@ -131,6 +131,34 @@ namespace Unbroken.ValtaLor.LocalDb
         }
 
         /// <summary>
+        /// Creates the database from the embedded schema and seed (ValtaLor.Metadata.sql) when no
+        /// file is at the path; an existing file is left as it is. Call it after Initialize, which
+        /// restores a backup first.
+        /// </summary>
+        public static void CreateDatabaseIfMissing(string dbFilePath)
+        {
+            ArgumentException.ThrowIfNullOrWhiteSpace(dbFilePath);
+            if (File.Exists(dbFilePath))
+                return;
+
+            // Built beside the target and moved in whole, so a failed build never leaves a file
+            // that a later start would take as the database.
+            var buildPath = dbFilePath + ".new";
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(dbFilePath))!);
+            File.Delete(buildPath);
+            using (var reader = new StreamReader(typeof(LocalDbContext).Assembly.GetManifestResourceStream("ValtaLor.Metadata.sql")!))
+            using (var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = buildPath, Pooling = false }.ToString()))
+            {
+                connection.Open();
+                using var command = connection.CreateCommand();
+                command.CommandText = reader.ReadToEnd();
+                command.ExecuteNonQuery();
+            }
+
+            File.Move(buildPath, dbFilePath);
+        }
+
+        /// <summary>
         /// Replaces the live database with a staged download, keeping the previous copy as .bak.
         /// IOExceptions are retried up to 5 times with 200 ms between; the last failure propagates.
         /// </summary>

@@ -34,6 +34,15 @@ public class DbSearchResult
     }
 
     /// <summary>
+    /// hasMatchingGame tells whether the game passed the search's matching rules.
+    /// </summary>
+    internal DbSearchResult(DbGame game, bool hasMatchingGame)
+    {
+        Game = game;
+        HasMatchingGame = hasMatchingGame;
+    }
+
+    /// <summary>
     /// A null collection becomes an empty array, so AlternateNames never queries the database for
     /// this result.
     /// </summary>
@@ -83,6 +92,13 @@ public class DbSearchResult
     }
 
     public DbGame? Game { get; }
+
+    public bool HasMatchingGame { get; }
+
+    /// <summary>
+    /// A game is present and it passed the search's matching rules.
+    /// </summary>
+    public bool HasMatchingGameDetails => HasMatchingGame && Game is not null;
 
     /// <summary>
     /// Overwrites any cached list; null becomes an empty array rather than reopening lazy loading.
