@@ -63,7 +63,7 @@ public static partial class GamesDb
     /// </summary>
     private static bool ShouldRunCautiousBroadenPass(DbSearchResults results, string text, string queryCompareValue, int queryWordCount)
     {
-        return !results.HasGamesResults && queryWordCount > 0 && !string.IsNullOrWhiteSpace(text) && queryCompareValue.Length > 2;
+        return !results.HasGamesResults && queryWordCount > 0 && !string.IsNullOrWhiteSpace(queryCompareValue);
     }
 
     /// <summary>

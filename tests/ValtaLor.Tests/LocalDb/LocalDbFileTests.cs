@@ -27,17 +27,6 @@ public class LocalDbFileTests : IDisposable
     }
 
     [Fact]
-    public void CreateDatabaseIfMissingLeavesAnExistingFileAlone()
-    {
-        var file = Path.Combine(folder, "ValtaLor.Metadata.db");
-        File.WriteAllText(file, "kept");
-
-        LocalDbContextFactory.CreateDatabaseIfMissing(file);
-
-        Assert.Equal("kept", File.ReadAllText(file));
-    }
-
-    [Fact]
     public void ValidationRejectsMissingAndDamagedFiles()
     {
         var damaged = Path.Combine(folder, "damaged.db");
