@@ -21,7 +21,7 @@ public class ProviderPlugin : PlaylistProviderPlugin
     private string? FetchResponses()
     {
         // A non-null list is cached, so the request runs at most once per successful fetch. A null
-        // list from an empty body is not cached, so the next call retries.
+        // list from an empty body or a failed fetch is not cached, so the next call retries.
         if (responses != null)
             return null;
 
@@ -37,9 +37,7 @@ public class ProviderPlugin : PlaylistProviderPlugin
         }
         catch (Exception e)
         {
-            // Caching an empty list means a failed fetch is never retried. Its error message is
-            // returned only once; later calls report that no playlists were found.
-            responses = new List<Response>();
+            // Nothing is cached, so the next call retries the fetch.
             return $"Caught the following extension trying to fetch the list of plugins!\n{e.Message}";
         }
     }
@@ -85,17 +83,13 @@ public class ProviderPlugin : PlaylistProviderPlugin
         }
 
         /// <summary>
-        /// Each call discards the head and exposes the item behind it. With one item queued, the
-        /// dequeue succeeds, the peek fails, and the call returns false.
+        /// Each call takes the head of the queue and exposes it, so the first call yields the
+        /// first playlist and a one-item queue yields that item.
         /// </summary>
         public bool MoveNext()
         {
             // Lazily remove an item from the queue.
-            if (!remaining.TryDequeue(out _))
-                return false;
-
-            // Lazyily peek at the next item in the queue.
-            if (!remaining.TryPeek(out var next))
+            if (!remaining.TryDequeue(out var next))
                 return false;
 
             // This can be null when a response has neither criteria nor games.

@@ -389,7 +389,7 @@ namespace Unbroken.ValtaLor.Windows.Mame
                     emulator.Id,
                     dbPlatform.Platform,
                     dbPlatform.CommandLine,
-                    Root.DataManager.GetDefaultEmulatorExistsForPlatform($"MAME {versionToken}", args?.Platform) is false,
+                    Root.DataManager.GetDefaultEmulatorExistsForPlatform($"MAME {versionToken}", dbPlatform.Platform) is false,
                     false
                 ));
 
@@ -415,10 +415,10 @@ namespace Unbroken.ValtaLor.Windows.Mame
                 }
             }
 
-            // "Arcade" and empty platforms get no extra mapping, because they come from the
-            // database mappings above.
+            // "Arcade", empty platforms and platforms the database already maps get no extra
+            // mapping, because they come from the database mappings above.
             if (string.IsNullOrWhiteSpace(args?.Platform) ||
-                args.Platform == "Arcade")
+                args.Platform == "Arcade" || platformMaps.Any(p => p.Platform == args.Platform))
                 return new(emulator);
 
             // if there is a platform we are installing for which

@@ -15,3 +15,5 @@ public record Response(
     IEnumerable<ResponseCriteria>? Criteria);
 
 public record ResponseCriteria(string? Field, string? Comparison, string? Value);
+
+public record ResponseGame(int? Id, string? Title, string? Platform);
