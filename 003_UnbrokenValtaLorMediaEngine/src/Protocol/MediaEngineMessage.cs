@@ -5,7 +5,6 @@ using Google.Protobuf;
 
 namespace Unbroken.ValtaLor.MediaEngine.Protocol;
 
-[DebuggerDisplay("{ToString(),nq}")]
 internal sealed partial class MediaEngineMessage
 {
     /// <summary>

@@ -21,3 +21,12 @@ public enum MediaEnginePlaybackState
     Failed,
     Closed
 }
+
+internal static class MediaEngineHardwareAccelerationValidation
+{
+    /// <summary>
+    /// Only the declared members are valid; a cast number such as 5 is not.
+    /// </summary>
+    public static bool IsValid(MediaEngineHardwareAcceleration value) =>
+        value is MediaEngineHardwareAcceleration.Off or MediaEngineHardwareAcceleration.Automatic;
+}

@@ -1002,6 +1002,7 @@ public sealed class MediaEngineVideoControl : UserControl, IDisposable
 			IsPlaying = session.State == MediaEnginePlaybackState.Playing;
 			IsOpen = session.State is
 				MediaEnginePlaybackState.Opening or
+				MediaEnginePlaybackState.Open or
 				MediaEnginePlaybackState.Paused or
 				MediaEnginePlaybackState.Playing or
 				MediaEnginePlaybackState.Ended;
