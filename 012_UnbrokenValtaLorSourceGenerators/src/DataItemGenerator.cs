@@ -83,7 +83,7 @@ namespace Unbroken.ValtaLor.SourceGenerators
                     .OfType<IPropertySymbol>()
                     .Where(prop => prop.GetAttributes()
                         .Any(a => a.AttributeClass.ToDisplayString() ==
-                            "Unbroken.ValtaLor.Data.DataTableExportAttribute"))
+                            "Unbroken.ValtaLor.Data.DataTableExport"))
                     .Where(prop => existingProperties.All(ep => ep.Name != prop.Name)));
                 serializableType = serializableType.BaseType;
             } // for inheritance -- get all the attributes from base types
@@ -154,7 +154,7 @@ namespace Unbroken.ValtaLor.SourceGenerators
                     foreach (var prop in setProperties.Where(p => p.Type.ToString() is "string").ToArray())
                     {
                         var exportAttribute = prop.GetAttributes().Single(attr =>
-                            attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExportAttribute");
+                            attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExport");
                         var outputName = (exportAttribute.ConstructorArguments.Length > 0)
                             ? exportAttribute.ConstructorArguments[0].Value.ToString()
                             : prop.Name;
@@ -201,7 +201,7 @@ namespace Unbroken.ValtaLor.SourceGenerators
                 foreach (var prop in setProperties)
                 {
                     var exportAttribute = prop.GetAttributes().Single(attr =>
-                        attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExportAttribute");
+                        attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExport");
                     var outputName = (exportAttribute.ConstructorArguments.Length > 0)
                         ? exportAttribute.ConstructorArguments[0].Value.ToString()
                         : prop.Name;
@@ -270,7 +270,7 @@ namespace Unbroken.ValtaLor.SourceGenerators
                     foreach (var prop in stringProperties)
                     {
                         var exportAttribute = prop.GetAttributes().Single(attr =>
-                            attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExportAttribute");
+                            attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExport");
                         var outputName = (exportAttribute.ConstructorArguments.Length > 0)
                             ? exportAttribute.ConstructorArguments[0].Value.ToString()
                             : prop.Name;
@@ -332,7 +332,7 @@ namespace Unbroken.ValtaLor.SourceGenerators
                 foreach (var prop in setProperties)
                 {
                     var exportAttribute = prop.GetAttributes().Single(attr =>
-                        attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExportAttribute");
+                        attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExport");
                     var outputName = (exportAttribute.ConstructorArguments.Length > 0)
                         ? exportAttribute.ConstructorArguments[0].Value.ToString()
                         : prop.Name;
@@ -404,7 +404,7 @@ namespace Unbroken.ValtaLor.SourceGenerators
             foreach (var prop in properties)
             {
                 var exportAttribute = prop.GetAttributes().Single(attr =>
-                    attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExportAttribute");
+                    attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExport");
                 var outputName = (exportAttribute.ConstructorArguments.Length > 0)
                     ? exportAttribute.ConstructorArguments[0].Value.ToString()
                     : prop.Name;
@@ -473,7 +473,7 @@ namespace Unbroken.ValtaLor.SourceGenerators
             foreach (var prop in properties)
             {
                 var exportAttribute = prop.GetAttributes().Single(attr =>
-                    attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExportAttribute");
+                    attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExport");
                 var outputName = (exportAttribute.ConstructorArguments.Length > 0)
                     ? exportAttribute.ConstructorArguments[0].Value.ToString()
                     : prop.Name;
@@ -548,7 +548,7 @@ namespace Unbroken.ValtaLor.SourceGenerators
             foreach (var prop in properties)
             {
                 var exportAttribute = prop.GetAttributes().Single(attr =>
-                    attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExportAttribute");
+                    attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExport");
                 var outputName = (exportAttribute.ConstructorArguments.Length > 0)
                     ? exportAttribute.ConstructorArguments[0].Value.ToString()
                     : prop.Name;
