@@ -165,8 +165,12 @@ namespace Unbroken.ValtaLor.SourceGenerators
                 }
 
                 sb.AppendLine("            string startElement = reader.Name;");
-                sb.AppendLine("            while (reader.Read())");
+                // ReadElementContentAsString leaves the reader on the node after the element, which
+                // the next pass must look at before reading on.
+                sb.AppendLine("            bool atNextNode = false;");
+                sb.AppendLine("            while (atNextNode || reader.Read())");
                 sb.AppendLine("            {");
+                sb.AppendLine("                atNextNode = false;");
                 // Reading stops at the end tag that matches the element the reader started on. For
                 // a nested element with that same name, this stops at the inner end tag.
                 sb.AppendLine("                if (reader.NodeType == System.Xml.XmlNodeType.EndElement " +
@@ -187,6 +191,7 @@ namespace Unbroken.ValtaLor.SourceGenerators
                 // before the whitespace check so that an empty element is still consumed.
                 sb.AppendLine("                string contents = reader.ReadElementContentAsString()?" +
                     ".Trim().ReplaceLineEndings().XmlDecode() ?? string.Empty;");
+                sb.AppendLine("                atNextNode = true;");
                 sb.AppendLine();
                 // Empty or whitespace-only content skips the assignment and is not recorded as
                 // set. A string property with blank content is therefore reset to string.Empty by
