@@ -27,7 +27,7 @@ namespace Unbroken.ValtaLor
 
         /// <summary>
         /// The root folder and current directory, the one log, this installation's id and version.
-        /// Runs again harmlessly.
+        /// Runs again harmlessly. Then the library, loaded from &lt;root&gt;/Data.
         /// </summary>
         public static void Start()
         {
@@ -41,6 +41,8 @@ namespace Unbroken.ValtaLor
             State.Id = File.Exists(idFile) && Guid.TryParse(File.ReadAllText(idFile), out var id) ? id : Guid.NewGuid();
             Directory.CreateDirectory(Path.GetDirectoryName(idFile));
             File.WriteAllText(idFile, State.Id.ToString());
+
+            Windows.DataManager.Start(root);
         }
     }
 }

@@ -1,9 +1,11 @@
 using System.Data.Common;
 using Unbroken.ValtaLor.Plugins.Data;
+using Unbroken.ValtaLor.SourceGenerators;
 
 namespace Unbroken.ValtaLor.Data;
 
-public class AlternateName : DataItem, IAlternateName
+[DataItem]
+public partial class AlternateName : DataItem, IAlternateName
 {
     private string gameId;
 

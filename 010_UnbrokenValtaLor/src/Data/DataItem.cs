@@ -478,4 +478,16 @@ public abstract class DataItem
 
         return dataTable;
     }
+
+    /// <summary>
+    /// Hooks of the generated Clone: PreClone runs on the new copy before any property is copied,
+    /// PostClone after the last. A record overrides them to prepare or finish its copy.
+    /// </summary>
+    protected virtual void PreClone()
+    {
+    }
+
+    protected virtual void PostClone()
+    {
+    }
 }

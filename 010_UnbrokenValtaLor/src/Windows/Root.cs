@@ -6,5 +6,10 @@ namespace Unbroken.ValtaLor.Windows
     public static class Root
     {
         public static Logging Logging => Logging.Instance;
+
+        /// <summary>
+        /// The library, set by the start (DataManager.Start).
+        /// </summary>
+        public static DataManager DataManager { get; set; }
     }
 }
