@@ -1,6 +1,7 @@
 using System.Data;
 using System.Xml;
 using Unbroken.ValtaLor.Data;
+using Unbroken.ValtaLor.Plugins;
 using Unbroken.ValtaLor.Plugins.Data;
 using Unbroken.ValtaLor.Windows.Data;
 
@@ -45,7 +46,7 @@ public class DataManager : DataManagerBase, IDataManager
         manager.ForceReload();
         Root.DataManager = manager;
         Instance = manager;
-        Plugins.PluginHelper.DataManager = manager;
+        PluginHelper.DataManager = manager;
         return manager;
     }
 
