@@ -199,4 +199,17 @@ public class LibraryTests
         Assert.Equal((string.Empty, "NES"), (untitled.Title, untitled.Platform));
         Assert.All(manager.GetAllGames(), g => Assert.Empty(g.GetAllAdditionalApplications()));
     }
+
+    [Fact]
+    public void BackgroundReloadSaveDropsUnsavedChangesAndSavesItsOwn()
+    {
+        var manager = DataManager.Start(NewRoot());
+        manager.AddNewGame("Unsaved");
+        manager.BackgroundReloadSave(() => manager.AddNewEmulator().Title = "Saved");
+
+        Assert.True(SpinWait.SpinUntil(() => manager.GetAllEmulators().Length == 1, TimeSpan.FromSeconds(30)));
+        manager.ForceReload();
+        Assert.Empty(manager.GetAllGames());
+        Assert.Equal("Saved", Assert.Single(manager.GetAllEmulators()).Title);
+    }
 }
