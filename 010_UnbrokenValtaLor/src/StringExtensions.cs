@@ -6,8 +6,8 @@ namespace Unbroken;
 public static class StringExtensions
 {
     /// <summary>
-    /// Turns the five predefined XML entities back into their characters; "&amp;" goes last so
-    /// "&amp;lt;" gives "&lt;", not "&lt;" decoded twice.
+    /// Turns the five predefined XML entities back into their characters. "&amp;amp;" goes last,
+    /// so "&amp;amp;lt;" gives "&amp;lt;" rather than "&lt;".
     /// </summary>
     public static string XmlDecode(this string value)
     {
