@@ -49,23 +49,22 @@ public sealed class DependencyChecker
             new DotNetFramework48Check(),
             new DotNetCore31Check(),
             new VisualCppRedistCheck(),
-            new WebView2RuntimeCheck()
-        };
-        if (installKLite)
-            checks.Add(new KLiteCodecPackCheck());
-        if (installWindowsMediaPlayer)
-            checks.Add(new WindowsMediaPlayerLegacyCheck());
-        checks.AddRange([
+            new WebView2RuntimeCheck(),
             new MediaEngineCheck(),
             new VlcPluginCacheCheck(),
             new CrashHandlerCheck(),
             new ValtaLorReaderCheck(),
             new GamePulseCheck(),
             new OfficialPluginMigrationCheck()
-        ]);
+        };
         // One per bundled plug-in; the build embeds each archive as <assembly>.tar.br.
         foreach (var (name, assembly) in BundledPlugins)
             checks.Add(new SystemPluginCheck(name, assembly + ".tar.br", assembly + ".dll"));
+        // Last, so that a failed optional install stops nothing else.
+        if (installKLite)
+            checks.Add(new KLiteCodecPackCheck());
+        if (installWindowsMediaPlayer)
+            checks.Add(new WindowsMediaPlayerLegacyCheck());
         return checks;
     }
 
