@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using LocalDbLib::Unbroken.ValtaLor.LocalDb;
+using Unbroken.ValtaLor.Integrations.RetroAchievements;
+using Unbroken.ValtaLor.Windows.Plugins;
 
 namespace Unbroken.ValtaLor
 {
@@ -14,7 +16,7 @@ namespace Unbroken.ValtaLor
     /// </summary>
     public static class Program
     {
-        private const string Usage = "usage: ValtaLor <command> [arguments]";
+        private const string Usage = "usage: ValtaLor <command> [arguments]; commands: " + PluginCommands.Usage;
 
         public static int Main(string[] args)
         {
@@ -22,6 +24,8 @@ namespace Unbroken.ValtaLor
 
             switch (args.FirstOrDefault())
             {
+                case string command when PluginCommands.Handles(command):
+                    return PluginCommands.Run(args);
                 default:
                     Console.Error.WriteLine(Usage);
                     return 2;
@@ -31,7 +35,8 @@ namespace Unbroken.ValtaLor
         /// <summary>
         /// The root folder and current directory, the one log, this installation's id and version,
         /// and the local games database (made from 009's schema and seed when missing) with the
-        /// helpers it asks of its host. Runs again harmlessly.
+        /// helpers it asks of its host. Runs again harmlessly. Then the library, loaded from
+        /// &lt;root&gt;/Data, and the bundled plug-ins.
         /// </summary>
         public static void Start()
         {
@@ -53,6 +58,15 @@ namespace Unbroken.ValtaLor
             GamesDb.StripDashesFromSingleFunc = title => title.Replace("-", " ");
             LocalDbHelpers.GetTitleForComparingFunc = NamingHelper.GetTitleForComparing;
             LocalDbHelpers.GetTitleFromPathFunc = NamingHelper.GetTitleFromPath;
+
+            Windows.DataManager.Start(root);
+
+            RetroAchievements.ExtractionAction = archive =>
+            {
+                var folder = Paths.GetTempFilePath();
+                return SevenZip.Extract(archive, folder) ? folder : null;
+            };
+            BundledPlugins.Load(root);
         }
     }
 }

@@ -93,7 +93,7 @@ namespace Unbroken.ValtaLor.Windows.Plugins
                 ?? throw new CommandException($"{plugin.EmulatorName} has no version {args[2]}; see: versions {plugin.EmulatorName}");
             var response = plugin.InstallEmulator(new InstallEmulatorArgs(args.ElementAtOrDefault(3), PrintProgress, () => false, null, version.Identifier));
             Check(response);
-            LibraryEmulators.Add(response.InstalledEmulator);
+            Root.DataManager.Emulators[response.InstalledEmulator.Id] = (Data.Emulator)response.InstalledEmulator;
             Library.Save(true);
             Console.WriteLine($"Installed {response.InstalledEmulator.Title} {version.Label}: {response.InstalledEmulator.Id}\t{response.InstalledEmulator.ApplicationPath}");
             foreach (var emulatorPlatform in response.InstalledEmulator.GetAllEmulatorPlatforms())
