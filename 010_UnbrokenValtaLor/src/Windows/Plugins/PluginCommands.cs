@@ -116,8 +116,15 @@ namespace Unbroken.ValtaLor.Windows.Plugins
             var (emulator, plugin) = GetEmulator(args[1]);
             var commandLine = emulator.GetAllEmulatorPlatforms().FirstOrDefault(p => string.Equals(p.Platform, args[2], StringComparison.OrdinalIgnoreCase))?.CommandLine ?? emulator.CommandLine;
             foreach (var file in plugin.GetBiosFilesForPlatform(emulator.ApplicationPath, args[2], commandLine))
-                Console.WriteLine($"{file.Location}/{file.FileName}\t{(file.Required ? "required" : "optional")}\t{file.Md5}\t{file.Description}\t{file.ApplicableGroup?.Description}");
+                Console.WriteLine($"{file.Location}/{file.FileName}\t{(file.Required ? "required" : "optional")}\t{file.Md5}\t{file.Description}\t{GetGroupText(file.ApplicableGroup)}");
             return 0;
+        }
+
+        private static string GetGroupText(EmulatorBiosGroup group)
+        {
+            if (group == null)
+                return string.Empty;
+            return group.Description + (group.IsGroupRequired ? (group.AllItemsRequired ? " (all required)" : " (one required)") : string.Empty);
         }
 
         private static int Cores(string[] args)
