@@ -8,12 +8,12 @@ public class PluginCatalogTests
 {
     private const string Windows = "28FF97D0-4FB6-4C1C-8F5F-138081CEE04F";
 
-    private static string PluginRow(Guid id, string name, string supportUrl, string sourceCodeUrl) =>
+    internal static string PluginRow(Guid id, string name, string supportUrl, string sourceCodeUrl) =>
         $"<Plugin><PluginId>{id}</PluginId><UserId>1</UserId><Name>{name}</Name><Developer>Dev</Developer><Brief>B</Brief>" +
         $"<Description>D</Description><RequiredOsFamily>{Windows}</RequiredOsFamily><Credits>C</Credits><DateAdded>2024-01-01</DateAdded>" +
         $"<SupportUrl>{supportUrl}</SupportUrl><SourceCodeUrl>{sourceCodeUrl}</SourceCodeUrl><Popularity>5</Popularity></Plugin>";
 
-    private static string VersionRow(Guid pluginId, string version, string added, string approved = "", string rejected = "", string required = "") =>
+    internal static string VersionRow(Guid pluginId, string version, string added, string approved = "", string rejected = "", string required = "") =>
         $"<PluginVersion><PluginVersionId>{Guid.NewGuid()}</PluginVersionId><PluginId>{pluginId}</PluginId><Version>{version}</Version>" +
         $"<Changes>changes {version}</Changes><DownloadFileName>{version}.zip</DownloadFileName><DateAdded>{added}</DateAdded>" +
         $"<DateApproved>{approved}</DateApproved><DateRejected>{rejected}</DateRejected><AppVersionRequired>{required}</AppVersionRequired></PluginVersion>";
