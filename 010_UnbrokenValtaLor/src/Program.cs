@@ -1,7 +1,10 @@
+extern alias LocalDbLib;
+
 using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using LocalDbLib::Unbroken.ValtaLor.LocalDb;
 
 namespace Unbroken.ValtaLor
 {
@@ -26,8 +29,10 @@ namespace Unbroken.ValtaLor
         }
 
         /// <summary>
-        /// The root folder and current directory, the one log, this installation's id and version.
-        /// Runs again harmlessly. Then the library, loaded from &lt;root&gt;/Data.
+        /// The root folder and current directory, the one log, this installation's id and version,
+        /// and the local games database (made from 009's schema and seed when missing) with the
+        /// helpers it asks of its host. Runs again harmlessly. Then the library, loaded from
+        /// &lt;root&gt;/Data.
         /// </summary>
         public static void Start()
         {
@@ -41,6 +46,14 @@ namespace Unbroken.ValtaLor
             State.Id = File.Exists(idFile) && Guid.TryParse(File.ReadAllText(idFile), out var id) ? id : Guid.NewGuid();
             Directory.CreateDirectory(Path.GetDirectoryName(idFile));
             File.WriteAllText(idFile, State.Id.ToString());
+
+            var database = Path.Combine(root, "Metadata", "ValtaLor.Metadata.db");
+            LocalDbContextFactory.Initialize(database);
+            LocalDbContextFactory.CreateDatabaseIfMissing(database);
+            GamesDb.GetPlatformScrapeValueFunc = platform => Windows.Root.DataManager?.GetPlatform(platform)?.ScrapeAs is { Length: > 0 } scrapeAs ? scrapeAs : platform;
+            GamesDb.StripDashesFromSingleFunc = title => title.Replace("-", " ");
+            LocalDbHelpers.GetTitleForComparingFunc = NamingHelper.GetTitleForComparing;
+            LocalDbHelpers.GetTitleFromPathFunc = NamingHelper.GetTitleFromPath;
 
             Windows.DataManager.Start(root);
         }

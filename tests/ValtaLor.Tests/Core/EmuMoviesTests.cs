@@ -18,10 +18,10 @@ public class EmuMoviesTests
         var folder = Directory.CreateTempSubdirectory("valtalor-emumovies-").FullName;
         foreach (var file in new[]
         {
-            "Nintendo_NES/Box/Super Mario Bros. (USA).png",
-            "Nintendo_NES/Box/Super Mario Bros. (Japan).png",
-            "Nintendo_NES/Snap/Super Mario Bros. (USA).png",
-            "Nintendo_NES/Video_Platforms_MP4/Nintendo NES.mp4",
+            "NES/Box/Super Mario Bros. (USA).png",
+            "NES/Box/Super Mario Bros. (Japan).png",
+            "NES/Snap/Super Mario Bros. (USA).png",
+            "NES/Video_Platforms_MP4/Nintendo NES.mp4",
             "Sega_Genesis/Box/Sonic The Hedgehog (USA, Europe).png",
             "Sega_Genesis/Snap/Sonic The Hedgehog (USA, Europe).png",
         })
@@ -48,16 +48,16 @@ public class EmuMoviesTests
         Assert.Equal(new[] { "Box", "Snap", "Video_Platforms_MP4" }, GetAllMediaTypes("user", "password", out var error));
         Assert.Equal(EmuMoviesError.NoError, error);
 
-        var results = Search("user", "password", "Nintendo NES", "Super Mario Bros.", "/games/smb.nes", "Japan", out error);
+        var results = Search("user", "password", "Nintendo Entertainment System", "Super Mario Bros.", "/games/smb.nes", "Japan", out error);
 
         Assert.Equal(EmuMoviesError.NoError, error);
         Assert.Equal(new[] { "Box", "Snap" }, results.Select(r => r.MediaType.Name).OrderBy(n => n));
-        Assert.Equal("https://media.emumovies.com/Nintendo_NES/Box/Super%20Mario%20Bros.%20%28Japan%29.png", results.Single(r => r.MediaType.Name == "Box").DownloadUrl);
+        Assert.Equal("https://media.emumovies.com/NES/Box/Super%20Mario%20Bros.%20%28Japan%29.png", results.Single(r => r.MediaType.Name == "Box").DownloadUrl);
         Assert.Contains("%28USA%29", results.Single(r => r.MediaType.Name == "Snap").DownloadUrl);
         Assert.Equal("Super Mario Bros.", results[0].SearchParameter.Title);
 
         // The game's own file name wins over its title and region.
-        var byFile = Search("user", "password", "Nintendo NES", "Other Title", "/games/Super Mario Bros. (USA).nes", "Japan", out _);
+        var byFile = Search("user", "password", "Nintendo Entertainment System", "Other Title", "/games/Super Mario Bros. (USA).nes", "Japan", out _);
         Assert.Contains("%28USA%29", byFile.Single(r => r.MediaType.Name == "Box").DownloadUrl);
     }
 
@@ -67,16 +67,16 @@ public class EmuMoviesTests
         var previous = DataManagerBase.Instance;
         DataManagerBase.Instance = new Library(
             new GameBase { Id = "1", Title = "Sonic The Hedgehog", Region = "Europe", Platform = "Sega Mega Drive", ApplicationPath = "sonic.md" },
-            new GameBase { Id = "2", Title = "Super Mario Bros.", Region = "USA", Platform = "Nintendo NES", ApplicationPath = "smb.nes" });
+            new GameBase { Id = "2", Title = "Super Mario Bros.", Region = "USA", Platform = "Nintendo Entertainment System", ApplicationPath = "smb.nes" });
         try
         {
             var parameters = new SearchParameters(null, DataManagerBase.Instance.Games.Values, new[] { "Box" });
             var messages = new List<string>();
             var results = parameters.GetResults("user", "password", () => false, (message, _) => messages.Add(message), _ => { });
 
-            Assert.Equal(new[] { "Nintendo NES", "Sega Mega Drive" }, results.Keys.OrderBy(k => k));
+            Assert.Equal(new[] { "Nintendo Entertainment System", "Sega Mega Drive" }, results.Keys.OrderBy(k => k));
             Assert.Contains("Sonic%20The%20Hedgehog%20%28USA%2C%20Europe%29.png", results["Sega Mega Drive"].Single().DownloadUrl);
-            Assert.Equal("Box", results["Nintendo NES"].Single().MediaType.Name);
+            Assert.Equal("Box", results["Nintendo Entertainment System"].Single().MediaType.Name);
             Assert.Contains("Searching EmuMovies for Sega Mega Drive...", messages);
 
             parameters.RemoveGame("2");
@@ -92,12 +92,12 @@ public class EmuMoviesTests
     [Fact]
     public void PlatformVideosCarryTheThemeMediaTypeAndErrorsAreReported()
     {
-        var videos = GetPlatformVideos("user", "password", "Nintendo NES", out var error, out _);
+        var videos = GetPlatformVideos("user", "password", "Nintendo Entertainment System", out var error, out _);
         Assert.Equal(EmuMoviesError.NoError, error);
         var video = Assert.Single(videos);
         Assert.Equal("Video_Themes_MP4", video.MediaType.Name);
         Assert.Equal("Nintendo NES", video.SearchParameter.Title);
-        Assert.Equal("https://media.emumovies.com/Nintendo_NES/Video_Platforms_MP4/Nintendo%20NES.mp4", video.DownloadUrl);
+        Assert.Equal("https://media.emumovies.com/NES/Video_Platforms_MP4/Nintendo%20NES.mp4", video.DownloadUrl);
 
         Assert.Null(Search("user", "password", "No Such Platform", "Title", null, null, out error));
         Assert.Equal(EmuMoviesError.SystemNotFound, error);

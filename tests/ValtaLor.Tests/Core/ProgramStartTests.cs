@@ -1,22 +1,30 @@
+using System.Runtime.CompilerServices;
 using Unbroken.ValtaLor;
 using Unbroken.ValtaLor.Windows;
+using ValtaLor.Tests.LocalDb;
 
 namespace ValtaLor.Tests.Core;
 
 /// <summary>
-/// Runs the program's start once for every test of the core; they share its static state, so
-/// they run one at a time.
+/// The test process starts the program once, before any test runs, with its root folder around
+/// the run's one metadata database (TestDb), so every test sees the start's state and the
+/// database helpers it sets.
 /// </summary>
-public sealed class ProgramStartFixture
+internal static class ProgramStart
 {
-    public ProgramStartFixture()
+    [ModuleInitializer]
+    internal static void Run()
     {
+        NamingHelper.RootFolder = Path.GetDirectoryName(Path.GetDirectoryName(TestDb.Open()))!;
         Program.Start();
     }
 }
 
+/// <summary>
+/// The core's tests share the program's static state, so they run one at a time.
+/// </summary>
 [CollectionDefinition("Core")]
-public sealed class CoreCollection : ICollectionFixture<ProgramStartFixture>
+public sealed class CoreCollection
 {
 }
 
@@ -24,7 +32,7 @@ public sealed class CoreCollection : ICollectionFixture<ProgramStartFixture>
 public class ProgramStartTests
 {
     [Fact]
-    public void StartSetsUpAndAMissingOrUnknownCommandPrintsTheUsage()
+    public void StartSetsUpAndOpensTheDatabaseAndAMissingOrUnknownCommandPrintsTheUsage()
     {
         var error = Console.Error;
         var captured = new StringWriter();
@@ -44,6 +52,12 @@ public class ProgramStartTests
         Assert.Same(Logging.Instance, State.Logging);
         Assert.Same(Logging.Instance, Root.Logging);
         Assert.Equal("1.0.0", State.Version);
+
+        // The local games database is open, its platforms known by their alternate names.
+        Assert.True(File.Exists(Path.Combine(NamingHelper.RootFolder, "Metadata", "ValtaLor.Metadata.db")));
+        Assert.Equal("Sega Genesis", Unbroken.ValtaLor.Search.LocalDb.GetValidPlatformName("Sega Mega Drive"));
+        Assert.Contains("NES", Unbroken.ValtaLor.Search.LocalDb.GetPlatformAlternateNames("Nintendo Entertainment System"));
+        Assert.Equal(string.Empty, Unbroken.ValtaLor.Search.LocalDb.GetValidPlatformName("No Such Platform"));
 
         // The installation's id survives a new start.
         var id = State.Id;

@@ -37,16 +37,18 @@ public class LibraryTests
     [Fact]
     public void LibraryIsWrittenAndReadBackWithItsChildRecords()
     {
-        var previousRoot = NamingHelper.RootFolder;
-        NamingHelper.RootFolder = NewRoot();
+        // The process keeps the one root its games database was opened in, so the library starts
+        // from an empty Data folder there.
+        var data = Path.Combine(NamingHelper.RootFolder, "Data");
         try
         {
+            Directory.Delete(data, true);
             Program.Start();
             WriteAndReadBack(Root.DataManager);
         }
         finally
         {
-            NamingHelper.RootFolder = previousRoot;
+            Directory.Delete(data, true);
             Program.Start();
         }
     }
