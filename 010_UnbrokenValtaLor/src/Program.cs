@@ -54,7 +54,7 @@ namespace Unbroken.ValtaLor
             var database = Path.Combine(root, "Metadata", "ValtaLor.Metadata.db");
             LocalDbContextFactory.Initialize(database);
             LocalDbContextFactory.CreateDatabaseIfMissing(database);
-            GamesDb.GetPlatformScrapeValueFunc = platform => platform;
+            GamesDb.GetPlatformScrapeValueFunc = platform => Windows.Root.DataManager?.GetPlatform(platform)?.ScrapeAs is { Length: > 0 } scrapeAs ? scrapeAs : platform;
             GamesDb.StripDashesFromSingleFunc = title => title.Replace("-", " ");
             LocalDbHelpers.GetTitleForComparingFunc = NamingHelper.GetTitleForComparing;
             LocalDbHelpers.GetTitleFromPathFunc = NamingHelper.GetTitleFromPath;
