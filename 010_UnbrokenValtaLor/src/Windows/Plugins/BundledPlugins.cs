@@ -29,7 +29,7 @@ namespace Unbroken.ValtaLor.Windows.Plugins
                 .Where(Directory.Exists)
                 .SelectMany(Directory.GetDirectories)
                 .Where(folder => Path.GetFileName(folder) != installerStagingFolderName);
-            foreach (var file in pluginFolders.SelectMany(folder => Directory.GetFiles(folder, "*.dll", SearchOption.AllDirectories)))
+            foreach (var file in pluginFolders.SelectMany(folder => Directory.GetFiles(folder, "*.dll")))
             {
                 try
                 {
