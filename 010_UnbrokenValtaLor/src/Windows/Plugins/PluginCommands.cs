@@ -145,7 +145,7 @@ namespace Unbroken.ValtaLor.Windows.Plugins
                 ?? throw new CommandException($"{plugin.EmulatorName} has no import action {args[2]}.");
             var games = args.Skip(3).Select(GetGame).ToList();
             if (games.Count == 0)
-                throw new IndexOutOfRangeException();
+                throw new CommandException("Name the games being imported: import <emulatorId> <actionId> <gameId>...");
             Check(plugin.FireEmulatorImportAction(new ImportActionArgs(action, games, (label, progress) => PrintProgress(label, null, progress), () => false)));
             Library.Save(true);
             Console.WriteLine($"{action.Label}: done for {games.Count} game(s).");
