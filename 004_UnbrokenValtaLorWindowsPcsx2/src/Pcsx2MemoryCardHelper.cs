@@ -342,19 +342,8 @@ public static class Pcsx2MemoryCardHelper
 
         try
         {
-            if (deleteExisting)
-            {
-                try
-                {
-                    _ = DeleteSave(cardPath, directoryName, out _);
-                }
-                catch
-                {
-                }
-            }
-
             using var stream =
-                new FileStream(cardPath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
+                new FileStream(cardPath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, bufferSize: 0);
             if (!TryReadHeader(stream, out var header))
             {
                 error = "Invalid memory card.";
@@ -366,17 +355,6 @@ public static class Pcsx2MemoryCardHelper
                 error = "Memory card is missing spare/ECC data and cannot be restored in physical PS2 format.";
                 return false;
             }
-
-            var (rootEntries, fat, useRawSize, _) =
-                ReadRootDirectory(stream, header, header.SpareSize > 0);
-            int firstCluster = AllocateCluster(fat);
-            if (firstCluster < 0)
-            {
-                error = "No free space on memory card.";
-                return false;
-            }
-
-            var dirEntries = new List<Dirent>();
 
             var files = Directory.GetFiles(sourceFolder);
             if (files.Length == 0)
@@ -392,6 +370,28 @@ public static class Pcsx2MemoryCardHelper
                 error = "Source folder is missing icon.sys.";
                 return false;
             }
+
+            if (deleteExisting)
+            {
+                try
+                {
+                    _ = DeleteSave(cardPath, directoryName, out _);
+                }
+                catch
+                {
+                }
+            }
+
+            var (rootEntries, fat, useRawSize, _) =
+                ReadRootDirectory(stream, header, header.SpareSize > 0);
+            int firstCluster = AllocateCluster(fat);
+            if (firstCluster < 0)
+            {
+                error = "No free space on memory card.";
+                return false;
+            }
+
+            var dirEntries = new List<Dirent>();
 
             var now = DateTime.UtcNow;
             dirEntries.Add(new Dirent
@@ -1452,8 +1452,8 @@ public static class Pcsx2MemoryCardHelper
     }
     private static string? TryParseIconTitle(byte[] data)
     {
-        // icon.sys starts with "PS2D"; the title split index is at 0x06,
-        // the title text is read as 68 bytes starting at 0x50.
+        // icon.sys starts with "PS2D"; the title's line-break byte offset is at 0x06,
+        // the title text is read as 68 bytes starting at 0xC0.
         if (data == null || data.Length < 8 || data[0] != 'P' || data[1] != 'S' || data[2] != '2' || data[3] != 'D')
         {
             return null;
@@ -1465,8 +1465,8 @@ public static class Pcsx2MemoryCardHelper
         ushort splitIndex = BitConverter.ToUInt16(data, 0x06);
 
         byte[] titleBytes = new byte[68];
-        if (data.Length < 0x50 + titleBytes.Length) return null;
-        Array.Copy(data, 0x50, titleBytes, 0, titleBytes.Length);
+        if (data.Length < 0xC0 + titleBytes.Length) return null;
+        Array.Copy(data, 0xC0, titleBytes, 0, titleBytes.Length);
 
         int zero = Array.IndexOf(titleBytes, (byte)0);
         if (zero < 0) zero = titleBytes.Length;
@@ -1477,10 +1477,10 @@ public static class Pcsx2MemoryCardHelper
         {
             string text = ShiftJis.GetString(rawTitle);
 
-            if (splitIndex > 0 && splitIndex < text.Length)
+            if (splitIndex > 0 && splitIndex < rawTitle.Length)
             {
-                string line1 = text.Substring(0, splitIndex);
-                string line2 = text.Substring((int)splitIndex);
+                string line1 = ShiftJis.GetString(rawTitle, 0, splitIndex);
+                string line2 = ShiftJis.GetString(rawTitle, splitIndex, rawTitle.Length - splitIndex);
                 text = (line1 + " " + line2).Trim();
             }
 
