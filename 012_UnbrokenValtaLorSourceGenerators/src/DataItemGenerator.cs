@@ -83,7 +83,7 @@ namespace Unbroken.ValtaLor.SourceGenerators
                     .OfType<IPropertySymbol>()
                     .Where(prop => prop.GetAttributes()
                         .Any(a => a.AttributeClass.ToDisplayString() ==
-                            "Unbroken.ValtaLor.Data.DataTableExportAttribute"))
+                            "Unbroken.ValtaLor.Data.DataTableExport"))
                     .Where(prop => existingProperties.All(ep => ep.Name != prop.Name)));
                 serializableType = serializableType.BaseType;
             } // for inheritance -- get all the attributes from base types
@@ -154,7 +154,7 @@ namespace Unbroken.ValtaLor.SourceGenerators
                     foreach (var prop in setProperties.Where(p => p.Type.ToString() is "string").ToArray())
                     {
                         var exportAttribute = prop.GetAttributes().Single(attr =>
-                            attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExportAttribute");
+                            attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExport");
                         var outputName = (exportAttribute.ConstructorArguments.Length > 0)
                             ? exportAttribute.ConstructorArguments[0].Value.ToString()
                             : prop.Name;
@@ -165,8 +165,12 @@ namespace Unbroken.ValtaLor.SourceGenerators
                 }
 
                 sb.AppendLine("            string startElement = reader.Name;");
-                sb.AppendLine("            while (reader.Read())");
+                // ReadElementContentAsString leaves the reader on the node after the element, which
+                // the next pass must look at before reading on.
+                sb.AppendLine("            bool atNextNode = false;");
+                sb.AppendLine("            while (atNextNode || reader.Read())");
                 sb.AppendLine("            {");
+                sb.AppendLine("                atNextNode = false;");
                 // Reading stops at the end tag that matches the element the reader started on. For
                 // a nested element with that same name, this stops at the inner end tag.
                 sb.AppendLine("                if (reader.NodeType == System.Xml.XmlNodeType.EndElement " +
@@ -187,6 +191,7 @@ namespace Unbroken.ValtaLor.SourceGenerators
                 // before the whitespace check so that an empty element is still consumed.
                 sb.AppendLine("                string contents = reader.ReadElementContentAsString()?" +
                     ".Trim().ReplaceLineEndings().XmlDecode() ?? string.Empty;");
+                sb.AppendLine("                atNextNode = true;");
                 sb.AppendLine();
                 // Empty or whitespace-only content skips the assignment and is not recorded as
                 // set. A string property with blank content is therefore reset to string.Empty by
@@ -201,7 +206,7 @@ namespace Unbroken.ValtaLor.SourceGenerators
                 foreach (var prop in setProperties)
                 {
                     var exportAttribute = prop.GetAttributes().Single(attr =>
-                        attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExportAttribute");
+                        attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExport");
                     var outputName = (exportAttribute.ConstructorArguments.Length > 0)
                         ? exportAttribute.ConstructorArguments[0].Value.ToString()
                         : prop.Name;
@@ -270,7 +275,7 @@ namespace Unbroken.ValtaLor.SourceGenerators
                     foreach (var prop in stringProperties)
                     {
                         var exportAttribute = prop.GetAttributes().Single(attr =>
-                            attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExportAttribute");
+                            attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExport");
                         var outputName = (exportAttribute.ConstructorArguments.Length > 0)
                             ? exportAttribute.ConstructorArguments[0].Value.ToString()
                             : prop.Name;
@@ -332,7 +337,7 @@ namespace Unbroken.ValtaLor.SourceGenerators
                 foreach (var prop in setProperties)
                 {
                     var exportAttribute = prop.GetAttributes().Single(attr =>
-                        attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExportAttribute");
+                        attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExport");
                     var outputName = (exportAttribute.ConstructorArguments.Length > 0)
                         ? exportAttribute.ConstructorArguments[0].Value.ToString()
                         : prop.Name;
@@ -404,7 +409,7 @@ namespace Unbroken.ValtaLor.SourceGenerators
             foreach (var prop in properties)
             {
                 var exportAttribute = prop.GetAttributes().Single(attr =>
-                    attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExportAttribute");
+                    attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExport");
                 var outputName = (exportAttribute.ConstructorArguments.Length > 0)
                     ? exportAttribute.ConstructorArguments[0].Value.ToString()
                     : prop.Name;
@@ -473,7 +478,7 @@ namespace Unbroken.ValtaLor.SourceGenerators
             foreach (var prop in properties)
             {
                 var exportAttribute = prop.GetAttributes().Single(attr =>
-                    attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExportAttribute");
+                    attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExport");
                 var outputName = (exportAttribute.ConstructorArguments.Length > 0)
                     ? exportAttribute.ConstructorArguments[0].Value.ToString()
                     : prop.Name;
@@ -548,7 +553,7 @@ namespace Unbroken.ValtaLor.SourceGenerators
             foreach (var prop in properties)
             {
                 var exportAttribute = prop.GetAttributes().Single(attr =>
-                    attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExportAttribute");
+                    attr.AttributeClass.ToDisplayString() == "Unbroken.ValtaLor.Data.DataTableExport");
                 var outputName = (exportAttribute.ConstructorArguments.Length > 0)
                     ? exportAttribute.ConstructorArguments[0].Value.ToString()
                     : prop.Name;
