@@ -16,7 +16,7 @@ namespace Unbroken.ValtaLor
     /// </summary>
     public static class Program
     {
-        private const string Usage = "usage: ValtaLor <command> [arguments]; commands: " + PluginCommands.Usage;
+        private const string Usage = "usage: ValtaLor <command> [arguments]; commands: " + PluginCommands.Usage + " | playlists";
 
         public static int Main(string[] args)
         {
@@ -26,6 +26,8 @@ namespace Unbroken.ValtaLor
             {
                 case string command when PluginCommands.Handles(command):
                     return PluginCommands.Run(args);
+                case "playlists":
+                    return PlaylistCommand.Run();
                 default:
                     Console.Error.WriteLine(Usage);
                     return 2;
