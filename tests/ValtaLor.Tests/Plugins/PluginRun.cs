@@ -2,7 +2,10 @@ using Unbroken.ValtaLor;
 using Unbroken.ValtaLor.Windows;
 using Unbroken.ValtaLor.Windows.Data;
 using Unbroken.ValtaLor.Windows.Dolphin;
+using Unbroken.ValtaLor.Windows.Mame;
+using Unbroken.ValtaLor.Windows.PlaylistProvider;
 using Unbroken.ValtaLor.Windows.RetroArch;
+using Unbroken.ValtaLor.Windows.Xemu;
 using ValtaLor.Tests.Support;
 
 namespace ValtaLor.Tests.Plugins;
@@ -24,7 +27,8 @@ internal static class PluginRun
             File.Delete(file);
         foreach (var folder in new[] { "Emulators", "Plugins" }.Select(f => Path.Combine(Root, f)).Where(Directory.Exists))
             Directory.Delete(folder, true);
-        foreach (var (name, assembly) in new[] { ("RetroArch", typeof(RetroArchPlugin).Assembly), ("Dolphin", typeof(DolphinPlugin).Assembly) })
+        foreach (var (name, assembly) in new[] { ("RetroArch", typeof(RetroArchPlugin).Assembly), ("Dolphin", typeof(DolphinPlugin).Assembly),
+            ("Xemu", typeof(XemuPlugin).Assembly), ("MAME", typeof(MamePlugin).Assembly), ("PlaylistProvider", typeof(ProviderPlugin).Assembly) })
         {
             var folder = Directory.CreateDirectory(Path.Combine(Root, "System", "Plugins", name)).FullName;
             File.Copy(assembly.Location, Path.Combine(folder, Path.GetFileName(assembly.Location)), true);

@@ -1,5 +1,6 @@
 using Unbroken.ValtaLor.Plugins;
 using Unbroken.ValtaLor.Windows.PlaylistProvider;
+using ValtaLor.Tests.Plugins;
 using ValtaLor.Tests.Support;
 
 namespace ValtaLor.Tests.PluginsXemuMamePlaylists;
@@ -19,33 +20,29 @@ public class PlaylistProviderTests
     }
 
     [Fact]
-    public void ProvidesTheRankedListsInRankOrderThenTheRandomOnes_FirstListIncluded()
+    public void PlaylistsPrintsTheRankedListsInRankOrderThenTheRandomOnes_FirstListIncluded()
     {
+        PluginRun.Reset();
         using var web = StandIns.StartWeb();
         web.Put(DiscoveryLists, """
             {"data": [
               {"id": 3, "title": "Third", "priorityRank": 3, "criteria": [{"field": "Genre", "comparison": "Equals", "value": "Racing"}]},
-              {"id": 1, "title": "First", "priorityRank": 1, "sortBy": "Title", "sortAsc": false,
-               "games": [{"id": 42, "title": "Halo", "platform": "Microsoft Xbox"}]},
+              {"id": 1, "title": "First", "subtitle": "Picked", "listType": "Carousel", "priorityRank": 1,
+               "games": [{"id": 42, "title": "Halo", "platform": "Microsoft Xbox"}, {"title": "Pac-Man", "platform": "Arcade"}]},
               {"id": 2, "title": "Second", "priorityRank": 2, "criteria": [], "games": []},
-              {"id": 9, "title": "Anything", "games": [{"id": 7, "title": "Pac-Man", "platform": "Arcade"}]}
+              {"id": 9, "title": "Anything", "games": []}
             ]}
             """);
-        var provider = new ProviderPlugin();
 
-        var ranked = ReadAll(provider.ProvidePrioritizedPlaylists());
-        var random = ReadAll(provider.ProvideRandomPlaylists());
+        var (code, output, _) = PluginRun.Run("playlists");
 
-        Assert.Equal(["First", "Second", "Third"], ranked.Select(l => l.Title));
-        var first = Assert.IsType<ManualPlaylist>(ranked[0]);
-        Assert.True(first.ArrangeByDesc);
-        var game = Assert.Single(first.Items);
-        Assert.Equal(((int?)42, "Halo", "Microsoft Xbox"), (game.ValtaLorGamesDatabaseId, game.GameTitle, game.Platform));
+        Assert.Equal(0, code);
         // Empty criteria fall through to the (empty) manual list.
-        Assert.Empty(Assert.IsType<ManualPlaylist>(ranked[1]).Items);
-        var criterion = Assert.Single(Assert.IsType<AutomaticPlaylist>(ranked[2]).Criteria);
-        Assert.Equal(("Genre", "Equals", "Racing"), (criterion.Field, criterion.Comparison, criterion.Value));
-        Assert.Equal("9", Assert.Single(random).Id);
+        Assert.Equal(
+            "ranked\t1\tFirst\tPicked\tCarousel\n\tgame\t42\tHalo\tMicrosoft Xbox\n\tgame\t\tPac-Man\tArcade\n" +
+            "ranked\t2\tSecond\t\t\n" +
+            "ranked\t3\tThird\t\t\n\twhere\tGenre Equals Racing\n" +
+            "random\t9\tAnything\t\t\n", output);
     }
 
     [Fact]
