@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 using Unbroken.ValtaLor.LocalDb;
 
@@ -7,8 +6,8 @@ namespace ValtaLor.Tests.LocalDb;
 /// <summary>
 /// The one metadata database of a test run (LocalDbContextFactory takes one path per process):
 /// made from the shipped schema and seed like the program's start makes it, plus the test games
-/// below, with the host delegates set the way the start sets them. Other tests that need the
-/// database call <see cref="Open"/> too.
+/// below. The program's start (ProgramStart, before any test) then sets the host delegates on it.
+/// Other tests that need the database call <see cref="Open"/> too.
 /// </summary>
 internal static class TestDb
 {
@@ -56,12 +55,6 @@ internal static class TestDb
         Exec(file, insertImage, "smw-box-na.png", 1, 1, "North America", "Box - Front");
         Exec(file, insertImage, "smw-box-jp.png", 2, 1, "Japan", "Box - Front");
 
-        // As the start sets them: the host's own title and platform helpers.
-        GamesDb.GetPlatformScrapeValueFunc = platform => platform;
-        GamesDb.StripDashesFromSingleFunc = title => title.Replace("-", " ");
-        LocalDbHelpers.GetTitleForComparingFunc = title => Regex.Replace(title.ToLowerInvariant(), @"[^\p{L}\p{N}]", "");
-        LocalDbHelpers.GetTitleFromPathFunc = (name, isFolder) =>
-            Regex.Replace(isFolder ? name : Path.GetFileNameWithoutExtension(name), @"\s*[\(\[][^\)\]]*[\)\]]", "").Trim();
         return file;
     }
 }
