@@ -5,7 +5,7 @@ namespace Unbroken.ValtaLor.Data;
 
 /// <summary>
 /// The library's data manager as the core sees it: its games by id, and the ids of games whose
-/// records changed since the manager last took them.
+/// records changed.
 /// </summary>
 public abstract class DataManagerBase
 {
