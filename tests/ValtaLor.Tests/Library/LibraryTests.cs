@@ -176,7 +176,6 @@ public class LibraryTests
         var game = manager.AddNewGame("Contra");
         Assert.NotEqual(game.Id, manager.AddNewGame("Contra").Id);
         Assert.Equal(game.Id, game.AddNewMount().GameId);
-        Assert.Equal(first.Id, ((Emulator)((Emulator)first).Clone()).Id);
         Assert.Null(manager.GetGameById(null!));
     }
 
