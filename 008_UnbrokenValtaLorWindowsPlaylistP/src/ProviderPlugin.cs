@@ -37,7 +37,6 @@ public class ProviderPlugin : PlaylistProviderPlugin
         }
         catch (Exception e)
         {
-            // Nothing is cached, so the next call retries the fetch.
             return $"Caught the following extension trying to fetch the list of plugins!\n{e.Message}";
         }
     }

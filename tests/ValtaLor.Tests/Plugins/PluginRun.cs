@@ -12,7 +12,7 @@ namespace ValtaLor.Tests.Plugins;
 
 /// <summary>
 /// The program as a user runs it, on the test run's root folder (the one metadata database of the
-/// run): the built RetroArch and Dolphin plug-ins laid out under System/Plugins as the README's
+/// run): the built plug-ins laid out under System/Plugins as the README's
 /// build does, a library the test makes through the data manager, and one command at a time
 /// through Main. Tests that use it share that root, so they run in the web stand-in's collection.
 /// </summary>
