@@ -104,7 +104,6 @@ public class RetroArchTests
     [Theory]
     [InlineData("1.9.0 (Git 8a2b3c4)", "1.9.0")]
     [InlineData("1.19.10", "1.19.10")]
-    [InlineData("1.9.0", "1.9.0")]
     public void CurrentVersionIsTheVersionLinesFirstWord(string versionLine, string expected)
     {
         AddRetroArch(versionLine);
