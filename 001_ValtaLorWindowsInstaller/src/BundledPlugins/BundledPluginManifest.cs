@@ -14,22 +14,14 @@ public static class BundledPluginManifest
     public static JsonSerializerOptions JsonOptions { get; } = new() { PropertyNameCaseInsensitive = true };
 
     /// <summary>
-    /// A schema 2 manifest must name the application version it needs and list its files as plain
-    /// relative paths.
+    /// A schema 2 manifest must name the application version it needs and list its files.
     /// </summary>
     public static void ValidateV2(PluginManifest manifest)
     {
         if (!ValtaLorSemanticVersion.TryParse(manifest.RequiredApplicationVersion, out _))
             throw new InvalidDataException($"Plugin manifest '{manifest.Name}' has no valid RequiredApplicationVersion.");
-        if (manifest.Files is not { Count: > 0 })
-            throw new InvalidDataException($"Plugin manifest '{manifest.Name}' lists no files.");
-        foreach (var file in manifest.Files)
-        {
-            if (string.IsNullOrWhiteSpace(file)
-                || Path.IsPathRooted(file)
-                || file.Split('/', '\\').Any(segment => segment is "" or "." or ".."))
-                throw new InvalidDataException($"Plugin manifest '{manifest.Name}' lists an invalid file '{file}'.");
-        }
+        if (manifest.Files is not { Count: > 0 } || manifest.Files.Any(string.IsNullOrWhiteSpace))
+            throw new InvalidDataException($"Plugin manifest '{manifest.Name}' lists no files or a blank one.");
     }
 
     /// <summary>

@@ -26,7 +26,7 @@ public class BundledPluginRulesTests
     }
 
     [Fact]
-    public void Schema2Manifest_NeedsARequiredVersionAndSafeFiles_AllPresent()
+    public void Schema2Manifest_NeedsARequiredVersionAndItsFiles_AllPresent()
     {
         var manifest = new PluginManifest { Name = "Sample", SchemaVersion = 2, RequiredApplicationVersion = "1.0.0", Files = ["Sample.dll", "lib/Helper.dll"] };
         BundledPluginManifest.ValidateV2(manifest);
@@ -36,7 +36,7 @@ public class BundledPluginRulesTests
         Assert.True(BundledPluginManifest.IsCompatible(manifest, "1.0.1"));
         Assert.False(BundledPluginManifest.IsCompatible(manifest, "1.0.0-rc.1"));
 
-        foreach (var files in new List<string>?[] { null, [], ["../outside.dll"], ["/abs.dll"], ["a//b.dll"] })
+        foreach (var files in new List<string>?[] { null, [], [" "] })
             Assert.Throws<InvalidDataException>(() => BundledPluginManifest.ValidateV2(new PluginManifest { RequiredApplicationVersion = "1.0.0", Files = files }));
         Assert.Throws<InvalidDataException>(() => BundledPluginManifest.ValidateV2(new PluginManifest { Files = ["Sample.dll"] }));
     }

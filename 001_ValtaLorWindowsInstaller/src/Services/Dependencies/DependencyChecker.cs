@@ -60,11 +60,12 @@ public sealed class DependencyChecker
         // One per bundled plug-in; the build embeds each archive as <assembly>.tar.br.
         foreach (var (name, assembly) in BundledPlugins)
             checks.Add(new SystemPluginCheck(name, assembly + ".tar.br", assembly + ".dll"));
-        // Last, so that a failed optional install stops nothing else.
-        if (installKLite)
-            checks.Add(new KLiteCodecPackCheck());
+        // Last, so that a failed optional install, which is fatal, stops no required one; K-Lite,
+        // whose installer this build doesn't carry, last of all.
         if (installWindowsMediaPlayer)
             checks.Add(new WindowsMediaPlayerLegacyCheck());
+        if (installKLite)
+            checks.Add(new KLiteCodecPackCheck());
         return checks;
     }
 
