@@ -11,6 +11,7 @@ namespace WebStandIn;
 public sealed class StandInProxy : IDisposable
 {
     private const int MaxHeadBytes = 64 * 1024;
+    private const int MaxBodyBytes = 64 * 1024 * 1024;
     private const int MaxRequestsPerConnection = 1000;
     private static readonly TimeSpan IdleTimeout = TimeSpan.FromSeconds(30);
 
@@ -147,7 +148,7 @@ public sealed class StandInProxy : IDisposable
         if (request.Header("Transfer-Encoding")?.Contains("chunked", StringComparison.OrdinalIgnoreCase) == true)
         {
             var body = new MemoryStream();
-            while (true)
+            while (body.Length <= MaxBodyBytes)
             {
                 var sizeLine = await ReadLineAsync(stream);
                 var size = Convert.ToInt32(sizeLine.Split(';')[0].Trim(), 16);
@@ -160,6 +161,8 @@ public sealed class StandInProxy : IDisposable
                 body.Write(await ReadExactlyAsync(stream, size));
                 await ReadLineAsync(stream);
             }
+
+            throw new InvalidDataException("The request body is too large.");
         }
 
         return int.TryParse(request.Header("Content-Length"), out var length) && length > 0
