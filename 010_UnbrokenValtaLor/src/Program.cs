@@ -53,7 +53,7 @@ namespace Unbroken.ValtaLor
             Directory.CreateDirectory(Path.GetDirectoryName(idFile));
             File.WriteAllText(idFile, State.Id.ToString());
 
-            var database = Path.Combine(root, "Metadata", "ValtaLor.Metadata.db");
+            var database = Search.LocalDb.DatabaseFile;
             LocalDbContextFactory.Initialize(database);
             LocalDbContextFactory.CreateDatabaseIfMissing(database);
             GamesDb.GetPlatformScrapeValueFunc = platform => Windows.Root.DataManager?.GetPlatform(platform)?.ScrapeAs is { Length: > 0 } scrapeAs ? scrapeAs : platform;

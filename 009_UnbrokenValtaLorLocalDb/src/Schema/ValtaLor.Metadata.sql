@@ -1,6 +1,7 @@
 -- The ValtaLor metadata database in its plainest form: the tables the LocalDb model maps
 -- (see Configurations/ and CompiledModels/) and the emulator definitions the bundled
--- RetroArch, Dolphin and MAME plug-ins read, with the platforms those rows name.
+-- RetroArch, Dolphin and MAME plug-ins read, with the platforms those rows name and their default
+-- AutoHotkey scripts (which the LocalDb model doesn't map), and a few rows of MAME's game list.
 -- A downloaded metadata file replaces it through LocalDbContextFactory.PromoteStagedDatabase.
 BEGIN;
 
@@ -31,7 +32,7 @@ CREATE INDEX "IX_PlatformAlternateNames_Alternate" ON "PlatformAlternateNames" (
 CREATE INDEX "IX_PlatformAlternateNames_Name" ON "PlatformAlternateNames" ("Name");
 
 CREATE TABLE "Emulators" (
-    "Name" TEXT NOT NULL PRIMARY KEY,
+    "Name" TEXT NOT NULL PRIMARY KEY COLLATE NOCASE,
     "ApplicableFileExtensions" TEXT NULL,
     "AutoExtract" INTEGER NOT NULL DEFAULT 0,
     "BinaryFileName" TEXT NULL,
@@ -40,7 +41,15 @@ CREATE TABLE "Emulators" (
     "HideConsole" INTEGER NOT NULL DEFAULT 0,
     "NoQuotes" INTEGER NOT NULL DEFAULT 0,
     "NoSpace" INTEGER NOT NULL DEFAULT 0,
-    "URL" TEXT NULL
+    "URL" TEXT NULL,
+    "AutoHotkeyScript" TEXT NULL,
+    "PauseAutoHotkeyScript" TEXT NULL,
+    "ResumeAutoHotkeyScript" TEXT NULL,
+    "ResetAutoHotkeyScript" TEXT NULL,
+    "SaveStateAutoHotkeyScript" TEXT NULL,
+    "LoadStateAutoHotkeyScript" TEXT NULL,
+    "SwapDiscsAutoHotkeyScript" TEXT NULL,
+    "ExitAutoHotkeyScript" TEXT NULL
 );
 
 CREATE TABLE "EmulatorPlatforms" (
@@ -105,6 +114,14 @@ CREATE TABLE "GameImages" (
 );
 CREATE INDEX "IX_GameImages_DatabaseID_Type" ON "GameImages" ("DatabaseID", "Type");
 
+-- MAME's game list, by ROM file name without extension; CloneOf is the parent's ROM, empty for a parent.
+CREATE TABLE "MameFiles" (
+    "FileName" TEXT NOT NULL PRIMARY KEY COLLATE NOCASE,
+    "Title" TEXT NOT NULL,
+    "Version" TEXT NULL,
+    "CloneOf" TEXT NOT NULL DEFAULT '' COLLATE NOCASE
+);
+
 INSERT INTO "Platforms" ("Name", "Category", "Developer", "Manufacturer", "Emulated", "ReleaseDate", "UseMameFiles") VALUES
     ('Arcade', 'Arcade', NULL, NULL, 1, NULL, 1),
     ('Nintendo Entertainment System', 'Console', 'Nintendo', 'Nintendo', 1, '1983-07-15 00:00:00', 0),
@@ -126,10 +143,19 @@ INSERT INTO "PlatformAlternateNames" ("Name", "Alternate") VALUES
     ('Sega Genesis', 'Sega Mega Drive'),
     ('Sony Playstation', 'PlayStation');
 
-INSERT INTO "Emulators" ("Name", "ApplicableFileExtensions", "BinaryFileName", "CommandLine", "URL") VALUES
-    ('RetroArch', 'zip,7z', 'retroarch.exe', NULL, 'https://www.retroarch.com/'),
-    ('Dolphin', 'iso,gcm,gcz,ciso,rvz,wbfs,wad,dol,elf', 'Dolphin.exe', '-b -e', 'https://dolphin-emu.org/'),
-    ('MAME', 'zip,7z,chd', 'mame.exe', '-skip_gameinfo', 'https://www.mamedev.org/');
+INSERT INTO "Emulators" ("Name", "ApplicableFileExtensions", "BinaryFileName", "CommandLine", "URL", "AutoHotkeyScript",
+    "PauseAutoHotkeyScript", "ResumeAutoHotkeyScript", "ResetAutoHotkeyScript", "SaveStateAutoHotkeyScript",
+    "LoadStateAutoHotkeyScript", "SwapDiscsAutoHotkeyScript", "ExitAutoHotkeyScript") VALUES
+    ('RetroArch', 'zip,7z', 'retroarch.exe', NULL, 'https://www.retroarch.com/',
+        '$Esc::' || char(10) || '    WinClose, ahk_exe retroarch.exe' || char(10) || 'return',
+        'Send p', 'Send p', 'Send h', 'Send {F2}', 'Send {F4}', NULL, 'Send {Esc}' || char(10) || 'Sleep 200' || char(10) || 'Send {Esc}'),
+    ('Dolphin', 'iso,gcm,gcz,ciso,rvz,wbfs,wad,dol,elf', 'Dolphin.exe', '-b -e', 'https://dolphin-emu.org/',
+        '$Esc::' || char(10) || '    WinClose, ahk_exe Dolphin.exe' || char(10) || 'return',
+        'Send {F10}', 'Send {F10}', NULL, 'Send +{F1}', 'Send {F1}', NULL, 'Send {Esc}'),
+    ('MAME', 'zip,7z,chd', 'mame.exe', '-skip_gameinfo', 'https://www.mamedev.org/',
+        '$Esc::' || char(10) || '    WinClose, ahk_exe mame.exe' || char(10) || 'return',
+        'Send p', 'Send p', 'Send {F3}', 'Send +{F7}' || char(10) || 'Sleep 100' || char(10) || 'Send 1',
+        'Send {F7}' || char(10) || 'Sleep 100' || char(10) || 'Send 1', NULL, 'Send {Esc}');
 
 INSERT INTO "EmulatorPlatforms" ("Emulator", "Platform", "ApplicableFileExtensions", "CommandLine", "Recommended", "RequiredBiosFile") VALUES
     ('RetroArch', 'Nintendo Entertainment System', 'nes,fds,unf,zip', '-L "cores\mesen_libretro.dll"', 1, NULL),
@@ -142,5 +168,15 @@ INSERT INTO "EmulatorPlatforms" ("Emulator", "Platform", "ApplicableFileExtensio
     ('MAME', 'Arcade', 'zip,7z,chd', '-skip_gameinfo', 1, NULL),
     ('MAME', 'Nintendo Entertainment System', 'nes,zip', 'nes -cart', 0, NULL),
     ('MAME', 'Sega Genesis', 'md,bin,zip', 'genesis -cart', 0, NULL);
+
+INSERT INTO "MameFiles" ("FileName", "Title", "Version", "CloneOf") VALUES
+    ('puckman', 'Puck Man', 'Japan set 1', ''),
+    ('pacman', 'Pac-Man', 'Midway', 'puckman'),
+    ('dkong', 'Donkey Kong', 'US set 1', ''),
+    ('dkongj', 'Donkey Kong', 'Japan', 'dkong'),
+    ('galaga', 'Galaga', 'Namco rev. B', ''),
+    ('galagamw', 'Galaga', 'Midway set 1', 'galaga'),
+    ('sf2', 'Street Fighter II: The World Warrior', 'World 910522', ''),
+    ('sf2ua', 'Street Fighter II: The World Warrior', 'USA 910206', 'sf2');
 
 COMMIT;

@@ -57,18 +57,19 @@ public class CloudAccountTests
 
         web.Put("gamesdb.example/valtalor/getmametopplayers", """[{"GamerTag":"ACE","Score":9000}]""");
         web.Put("gamesdb.example/valtalor/getmamegamehighscoresforgamertag/gamerTag=ACE", """[{"RomFile":"pacman","Score":123456,"Placement":1500}]""");
-        web.Put("gamesdb.example/valtalor/getmamemostpopulargames", """[{"RomFile":"galaga"},{"RomFile":"dkong"}]""");
+        web.Put("gamesdb.example/valtalor/getmamemostpopulargames", """[{"RomFile":"galagamw"},{"RomFile":"nosuchrom"}]""");
         web.Put("gamesdb.example/valtalor/getmamegameleaderboard/romFile=pacman", """[{"GamerTag":"ACE","Score":123456}]""");
 
         Assert.Equal("ACE", ((JArray)GamesDatabase.DownloadMameTopPlayers())[0]["GamerTag"]!.ToString());
 
-        // MAME's game list isn't held here, so the ROM name stands in for the title.
+        // Titles and versions come from MAME's game list in the local database.
         var score = Assert.Single((IEnumerable<object>)GamesDatabase.DownloadMameHighScoresForGamerTag("ACE"));
-        Assert.Equal(("pacman", "pacman", 123456L), (Read(score, "Name"), Read(score, "Version"), Read(score, "Score")));
+        Assert.Equal(("Pac-Man", "Midway", 123456L), (Read(score, "Name"), Read(score, "Version"), Read(score, "Score")));
         Assert.Equal($"#{1500:N0}", Read(score, "Placement"));
 
         var popular = ((IEnumerable<object>)GamesDatabase.DownloadMameMostPopularGames()).ToList();
-        Assert.Equal(new object?[] { "1.  galaga", "2.  dkong" }, popular.Select(p => Read(p, "Name")));
+        // A ROM the list doesn't have keeps its name, as title and version.
+        Assert.Equal(new[] { "1.  Galaga Midway set 1", "2.  nosuchrom nosuchrom" }, popular.Select(p => $"{Read(p, "Name")} {Read(p, "Version")}"));
 
         Assert.Equal("123456", ((JArray)GamesDatabase.DownloadMameGameLeaderboard("pacman"))[0]["Score"]!.ToString());
         Assert.Null(GamesDatabase.DownloadMameGameLeaderboardWeekly("pacman"));

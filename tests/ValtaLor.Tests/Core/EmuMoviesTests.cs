@@ -104,4 +104,11 @@ public class EmuMoviesTests
         Assert.Null(Search("", "password", "Nintendo NES", "Title", null, null, out error));
         Assert.Equal(EmuMoviesError.CouldNotLogin, error);
     }
+
+    [Fact]
+    public void SearchValueOfAMameCloneTakesItsParentsTitleAsTheAlternateTitle()
+    {
+        Assert.Equal("Puck Man", new EmuMoviesSearchValue(new GameBase { Title = "Pac-Man", ApplicationPath = "/roms/pacman.zip" }).AlternateTitle);
+        Assert.Null(new EmuMoviesSearchValue(new GameBase { Title = "Puck Man", ApplicationPath = "/roms/puckman.zip" }).AlternateTitle);
+    }
 }

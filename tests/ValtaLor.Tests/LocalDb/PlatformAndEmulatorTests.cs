@@ -52,10 +52,10 @@ public class PlatformAndEmulatorTests
     }
 
     [Fact]
-    public async Task EmulatorNameMatchingIsCaseSensitive()
+    public async Task EmulatorNameMatchingIgnoresCase()
     {
-        Assert.Empty(await GamesDb.GetEmulatorsByNameWithPlatformsAsync("retroarch"));
-        Assert.Empty(await GamesDb.GetEmulatorsByNameAsync("DOLPHIN"));
+        Assert.Equal("RetroArch", Assert.Single(await GamesDb.GetEmulatorsByNameWithPlatformsAsync("retroarch")).Name);
+        Assert.Equal("Dolphin", Assert.Single(await GamesDb.GetEmulatorsByNameAsync("DOLPHIN")).Name);
     }
 
     [Fact]

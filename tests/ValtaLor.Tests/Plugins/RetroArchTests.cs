@@ -70,6 +70,9 @@ public class RetroArchTests
         var emulator = Assert.Single(Unbroken.ValtaLor.Windows.Root.DataManager.Emulators.Values);
         Assert.Equal(Path.Combine("Emulators", "RetroArch", "retroarch.exe"), emulator.ApplicationPath);
         Assert.Equal(PsxCommandLine, emulator.Platforms.Single(p => p.Platform == "Sony Playstation").CommandLine);
+        // The database's default scripts for RetroArch, kept through the saved library.
+        Assert.Equal(("Send p", "Send {F2}", "Send {Esc}\nSleep 200\nSend {Esc}", ""),
+            (emulator.PauseAutoHotkeyScript, emulator.SaveStateAutoHotkeyScript, emulator.ExitAutoHotkeyScript, emulator.SwapDiscsAutoHotkeyScript));
     }
 
     [Fact]
