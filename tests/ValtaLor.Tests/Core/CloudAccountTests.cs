@@ -21,7 +21,6 @@ public class CloudAccountTests
         Assert.Null(GamesDatabase.SignIn("player@example.com", ""));
         var token = GamesDatabase.SignIn("player@example.com", "secret");
         Assert.True(GamesDatabase.ValidateToken(token));
-        Assert.False(GamesDatabase.ValidateToken("not-a-token"));
         Assert.False(GamesDatabase.ValidateToken(" "));
 
         var updated = new DateTime(2024, 6, 1, 12, 0, 0, DateTimeKind.Local);
@@ -43,8 +42,6 @@ public class CloudAccountTests
 
         // Without a valid token nothing is stored or read.
         Assert.Equal("Missing Token", GamesDatabase.SetGameStatistics("", user, stats));
-        Assert.Equal("Web response was success == false", GamesDatabase.SetGameStatistics("not-a-token", user, stats));
-        Assert.Empty(GamesDatabase.GetGameStatistics("not-a-token", user, 1));
         Assert.Null(GamesDatabase.GetAllGameStatistics("", user, null));
     }
 

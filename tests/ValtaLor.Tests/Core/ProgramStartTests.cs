@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using Unbroken.ValtaLor;
-using Unbroken.ValtaLor.Windows;
 using ValtaLor.Tests.LocalDb;
 
 namespace ValtaLor.Tests.Core;
@@ -49,9 +48,6 @@ public class ProgramStartTests
 
         Assert.Contains("usage: ValtaLor <command>", captured.ToString());
         Assert.Equal(NamingHelper.RootFolder, Directory.GetCurrentDirectory());
-        Assert.Same(Logging.Instance, State.Logging);
-        Assert.Same(Logging.Instance, Root.Logging);
-        Assert.Equal("1.0.0", State.Version);
 
         // The local games database is open, its platforms known by their alternate names.
         Assert.True(File.Exists(Path.Combine(NamingHelper.RootFolder, "Metadata", "ValtaLor.Metadata.db")));

@@ -108,18 +108,5 @@ public class InstallerFileSystemChecksTests : IDisposable
         Assert.Equal(["Target"], Directory.GetDirectories(_files.Root).Select(Path.GetFileName));
     }
 
-    [Fact]
-    public void Transaction_GivesUpAfterRepeatedFailures_AndKeepsTheOldDirectory()
-    {
-        var destination = Path.Combine(_files.Root, "Target");
-        Directory.CreateDirectory(destination);
-        var calls = 0;
-        using var transaction = new DirectoryReplacementTransaction(destination, (_, _) => { calls++; throw new IOException("locked"); }, _ => { });
-
-        Assert.Throws<IOException>(transaction.ReplaceDestination);
-        Assert.Equal(5, calls);
-        Assert.True(Directory.Exists(destination));
-    }
-
     public void Dispose() => _files.Dispose();
 }

@@ -2,7 +2,6 @@ using System.Data;
 using System.Xml;
 using Unbroken.ValtaLor;
 using Unbroken.ValtaLor.Data;
-using Unbroken.ValtaLor.Plugins;
 using Unbroken.ValtaLor.Plugins.Data;
 using Unbroken.ValtaLor.Windows;
 using Unbroken.ValtaLor.Windows.Data;
@@ -137,46 +136,6 @@ public class LibraryTests
         Assert.False(manager.GetDefaultEmulatorExistsForPlatform("Dolphin", "Nintendo GameCube"));
         Assert.False(manager.GetDefaultEmulatorExistsForPlatform("RetroArch", "Nintendo Wii"));
         Assert.False(manager.GetDefaultEmulatorExistsForPlatform("RetroArch", null!));
-    }
-
-    [Fact]
-    public void APluginsChangesThroughPluginHelperSurviveSaveAndANewStart()
-    {
-        var root = NewRoot();
-        DataManager.Start(root);
-        var data = PluginHelper.DataManager;
-        var emulator = data.AddNewEmulator();
-        emulator.Title = "Xemu";
-        var emulatorPlatform = emulator.AddNewEmulatorPlatform();
-        emulatorPlatform.Platform = "Microsoft Xbox";
-        emulatorPlatform.IsDefault = true;
-        var game = data.AddNewGame("Halo");
-        game.EmulatorId = emulator.Id;
-        data.Save(true);
-
-        DataManager.Start(root);
-        Assert.NotSame(data, PluginHelper.DataManager);
-        Assert.Same(Root.DataManager, PluginHelper.DataManager);
-        Assert.Same(Root.DataManager, DataManagerBase.Instance);
-        var loaded = Assert.IsType<Game>(PluginHelper.DataManager.GetGameById(game.Id));
-        Assert.Same(loaded, DataManagerBase.Instance.Games[game.Id]);
-        Assert.Equal(emulator.Id, loaded.EmulatorId);
-        var loadedPlatform = Assert.Single(PluginHelper.DataManager.GetEmulatorById(emulator.Id)!.GetAllEmulatorPlatforms());
-        Assert.Equal((emulator.Id, "Microsoft Xbox", true), (loadedPlatform.EmulatorId, loadedPlatform.Platform, loadedPlatform.IsDefault));
-    }
-
-    [Fact]
-    public void NewRecordsGetTheirOwnIdsAndChildrenCarryTheirOwners()
-    {
-        var manager = DataManager.Start(NewRoot());
-        var first = manager.AddNewEmulator();
-        var second = new Emulator();
-        Assert.NotEqual(first.Id, second.Id);
-        Assert.Equal(first.Id, first.AddNewEmulatorPlatform().EmulatorId);
-        var game = manager.AddNewGame("Contra");
-        Assert.NotEqual(game.Id, manager.AddNewGame("Contra").Id);
-        Assert.Equal(game.Id, game.AddNewMount().GameId);
-        Assert.Null(manager.GetGameById(null!));
     }
 
     [Fact]

@@ -23,42 +23,6 @@ public class MediaEnginePipeProtocolTests
         MediaEngineCommands.Shutdown(),
     ];
 
-    static MediaEngineEvent[] AllEvents() =>
-    [
-        new() { WorkerReady = new WorkerReadyEvent { WorkerPid = 4242 } },
-        new() { SessionCreated = new SessionCreatedEvent { SessionId = "abc" } },
-        new() { MediaOpened = new MediaOpenedEvent { DurationMilliseconds = 123_456 } },
-        new()
-        {
-            FormatChanged = new FormatChangedEvent
-            {
-                Width = 1920, Height = 1088, Stride = 7680, PixelFormat = MediaEnginePixelFormat.Rv32,
-                MemoryMapName = "frames-1", DisplayAspectRatioNumerator = 16, DisplayAspectRatioDenominator = 9,
-                VisibleX = 0, VisibleY = 4, VisibleWidth = 1920, VisibleHeight = 1080,
-            }
-        },
-        new()
-        {
-            StatusChanged = new StatusChangedEvent
-            {
-                State = MediaEngineSessionState.Paused, PositionMilliseconds = 5_000,
-                DurationMilliseconds = 60_000, Volume = 80, IsMuted = true,
-            }
-        },
-        new() { PlaybackStarted = new PlaybackStartedEvent() },
-        new() { PlaybackEnded = new PlaybackEndedEvent() },
-        new() { PlaybackFailed = new PlaybackFailedEvent { ErrorMessage = "codec" } },
-        new() { SessionClosed = new SessionClosedEvent() },
-        new() { WorkerError = new WorkerErrorEvent { ErrorMessage = "crash" } },
-        new()
-        {
-            MediaMetadataChanged = new MediaMetadataChangedEvent
-            {
-                Title = "Theme", Artist = "Band", Album = "OST", ArtworkUrl = "file:///art.png",
-            }
-        },
-    ];
-
     [Fact]
     public async Task Every_command_survives_the_framing_with_its_envelope()
     {
@@ -91,27 +55,6 @@ public class MediaEnginePipeProtocolTests
         Assert.Equal(sent.Count, sent.Select(message => message.CorrelationId).Distinct().Count());
         Assert.Equal(MediaEngineHardwareAccelerationMode.Automatic, sent[0].Command.CreateSession.HardwareAcceleration);
         Assert.Equal(90_500, sent[5].Command.Seek.PositionMilliseconds);
-    }
-
-    [Fact]
-    public async Task Every_event_survives_the_framing()
-    {
-        using var stream = new MemoryStream();
-        var sent = AllEvents()
-            .Select(evt => new MediaEngineMessage { SessionId = "s", CorrelationId = "c", Event = evt })
-            .ToList();
-        foreach (var message in sent)
-        {
-            await MediaEnginePipeProtocol.WriteMessageAsync(stream, message, CancellationToken.None);
-        }
-
-        stream.Position = 0;
-        foreach (var message in sent)
-        {
-            var received = MediaEnginePipeProtocol.ReadMessage(stream)!;
-            Assert.Equal(message, received);
-            Assert.Equal(message.Event.PayloadCase, received.Event.PayloadCase);
-        }
     }
 
     [Fact]

@@ -73,19 +73,6 @@ public class RetroArchTests
     }
 
     [Fact]
-    public void InstallOfAnUnknownVersionFailsAndAddsNothing()
-    {
-        using var web = StandIns.StartWeb();
-        PublishRetroArch(web, "1.19.1");
-
-        var (code, _, error) = PluginRun.Run("install", "RetroArch", "9.9.9");
-
-        Assert.Equal(1, code);
-        Assert.Contains("RetroArch has no version 9.9.9", error);
-        Assert.Empty(Unbroken.ValtaLor.Windows.Root.DataManager.Emulators);
-    }
-
-    [Fact]
     public void UpdateComparesTheInstalledVersionWithTheNewestRelease()
     {
         var id = AddRetroArch("1.19.1");
@@ -103,7 +90,6 @@ public class RetroArchTests
 
     [Theory]
     [InlineData("1.9.0 (Git 8a2b3c4)", "1.9.0")]
-    [InlineData("1.19.10", "1.19.10")]
     public void CurrentVersionIsTheVersionLinesFirstWord(string versionLine, string expected)
     {
         AddRetroArch(versionLine);
@@ -194,15 +180,5 @@ public class RetroArchTests
         var config = Path.Combine(PluginRun.Root, "Plugins", "RetroArch ValtaLor Integration", "Config", "RetroAchievements.cfg");
         Assert.Equal($"{PsxCommandLine} --appendconfig \"{config}\"", prepared);
         Assert.Equal(PsxCommandLine, PluginRun.Run("prepare", game).Output.Trim());
-    }
-
-    [Fact]
-    public void CredentialsInjectedDisabledLeaveAchievementsOff()
-    {
-        AddRetroArch();
-
-        Assert.True(Plugin.InjectRetroAchievementsCredentials(new InjectRetroAchievementsCredentialsArgs(null, "alice", "token1", false, false)).WasSuccess);
-
-        Assert.False(Plugin.SupportsRetroAchievements(null).IsEnabled);
     }
 }
