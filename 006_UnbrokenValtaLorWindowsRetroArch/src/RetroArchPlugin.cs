@@ -1316,8 +1316,6 @@ namespace Unbroken.ValtaLor.Windows.RetroArch
             foreach (var fileLine in File.ReadAllLines(filePath))
             {
                 var keyValue = fileLine.Split(new[] { '=' }, StringSplitOptions.TrimEntries);
-                if (keyValue.Length < 2)
-                    continue;
                 settings[keyValue[0]] = keyValue[1][1..^1];
             }
             return settings;

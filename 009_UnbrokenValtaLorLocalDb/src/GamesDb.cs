@@ -25,10 +25,11 @@ public static partial class GamesDb
 
         // Executables are collected in the order .bat, .exe, .com, searching all subfolders.
         // Because each pass returns on its first hit, a .bat file wins over an .exe or .com file
-        // that matches the same game.
-        var filePaths = new List<string>(Directory.GetFiles(folderPath, "*.bat", SearchOption.AllDirectories));
-        filePaths.AddRange(Directory.GetFiles(folderPath, "*.exe", SearchOption.AllDirectories));
-        filePaths.AddRange(Directory.GetFiles(folderPath, "*.com", SearchOption.AllDirectories));
+        // that matches the same game. Extensions match in any case, as on Windows.
+        var options = new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive, RecurseSubdirectories = true };
+        var filePaths = new List<string>(Directory.GetFiles(folderPath, "*.bat", options));
+        filePaths.AddRange(Directory.GetFiles(folderPath, "*.exe", options));
+        filePaths.AddRange(Directory.GetFiles(folderPath, "*.com", options));
 
         await using var db = LocalDbContextFactory.CreateReadOnlyContext();
 

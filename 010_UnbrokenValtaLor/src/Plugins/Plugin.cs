@@ -230,7 +230,7 @@ namespace Unbroken.ValtaLor.Plugins
                         DateAdded = DateTime.Parse(row["DateAdded"].ToString(), CultureInfo.InvariantCulture),
                         SupportUrl = row["SupportUrl"].ToString(),
                         Popularity = int.Parse(row["Popularity"].ToString(), CultureInfo.InvariantCulture),
-                        SourceCodeUrl = pluginTable.Columns.Contains("SourceCodeUrl") ? row["SourceCodeUrl"]?.ToString() : null,
+                        SourceCodeUrl = row["SourceCodeUrl"].ToString(),
                         Screenshots = new List<PluginScreenshot>(),
                         Versions = new List<PluginVersion>(),
                         Identified = true,
@@ -371,7 +371,7 @@ namespace Unbroken.ValtaLor.Plugins
 
         /// <summary>
         /// Returns [major, minor, patch], or null. "-beta-" counts as a separator, so "12.3-beta-4"
-        /// gives [12,3,4], while "13" (one part) and "1.2.3-beta-4" (four parts) give null.
+        /// gives [12,3,4], while "1.2.3-beta-4" has four parts and gives null.
         /// </summary>
         private static int[] GetVersionNumbers(string versionString)
         {
@@ -381,7 +381,7 @@ namespace Unbroken.ValtaLor.Plugins
             }
 
             string[] parts = versionString.Replace("-beta-", ".").Split('.');
-            if (parts.Length < 2 || parts.Length > 3)
+            if (parts.Length > 3)
             {
                 return null;
             }

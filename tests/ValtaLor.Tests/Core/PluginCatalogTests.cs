@@ -30,7 +30,7 @@ public class PluginCatalogTests
             VersionRow(installed, "1.0", "2024-01-01", approved: "2024-01-02") +
             VersionRow(installed, "1.1", "2024-02-01", approved: "2024-02-02", required: "2.0") +
             VersionRow(installed, "1.2", "2024-03-01", rejected: "2024-03-02") +
-            VersionRow(other, "3.0", "2024-01-01", approved: "2024-01-02", required: "13") +
+            VersionRow(other, "3.0", "2024-01-01", approved: "2024-01-02", required: "1.0.5") +
             "</Plugins>");
 
         var manifestFolder = Path.Combine(NamingHelper.RootFolder, "Plugins", "Test-" + installed);
@@ -53,7 +53,7 @@ public class PluginCatalogTests
             Assert.Equal("1.1", plugin.LatestVersionString);
             Assert.True(plugin.HasUpdates);
 
-            // A one-part required version is left unparsed instead of aborting the load.
+            // The app's 1.0.0 has patch 0, which ranks above every numbered patch of 1.0.
             var otherPlugin = plugins[other];
             Assert.False(otherPlugin.Installed);
             Assert.False(otherPlugin.HasUpdates);

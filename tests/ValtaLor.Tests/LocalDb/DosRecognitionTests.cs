@@ -22,12 +22,13 @@ public class DosRecognitionTests : IDisposable
     [Fact]
     public async Task FolderIsRecognisedByItsStartupFileAndTitle()
     {
-        var path = GameFolder("Doom II (1994)", "SETUP.EXE", Path.Combine("bin", "doom2.exe"));
+        // Extensions match in any case, as on Windows.
+        var path = GameFolder("Doom II (1994)", "SETUP.EXE", Path.Combine("bin", "DOOM2.EXE"));
 
         var result = await GamesDb.FindDosGameByFolderPathAsync(path);
 
         Assert.Equal("Doom II", result!.Game!.Name);
-        Assert.Equal(Path.Combine(path, "bin", "doom2.exe"), result.FilePath);
+        Assert.Equal(Path.Combine(path, "bin", "DOOM2.EXE"), result.FilePath);
         Assert.Null(await GamesDb.FindDosGameByFolderPathAsync(GameFolder("Heretic", "HERETIC.EXE")));
     }
 

@@ -63,7 +63,7 @@ public class DolphinTests
     }
 
     [Fact]
-    public void UpdateFindsANewerRevisionOnTheFeed()
+    public void UpdateInstallsANewerRevisionFromTheFeedOverTheEmulator()
     {
         var (emulator, _) = AddDolphinAndGame();
         using var web = StandIns.StartWeb();
@@ -73,6 +73,8 @@ public class DolphinTests
 
         Assert.Equal(0, code);
         Assert.Contains("Current version: 5.0-21264\nLatest version: 5.0-21460\nAn update is available.", output);
+        Assert.Contains($"Updated Dolphin from 5.0-21264 to 5.0-21460: {emulator}", output);
+        Assert.Contains("Up to date.", PluginRun.Run("update", emulator).Output);
     }
 
     [Fact]

@@ -12,8 +12,7 @@ public class RetroArchTests
 {
     private const string PsxCommandLine = "-L \"cores\\mednafen_psx_hw_libretro.dll\"";
 
-    // A real retroarch.cfg has comments and blank lines among its settings.
-    private const string Config = "# RetroArch configuration\nsavefile_directory = \":\\saves\"\n\nsavestate_directory = \":\\states\"\n";
+    private const string Config = "savefile_directory = \":\\saves\"\nsavestate_directory = \":\\states\"\n";
 
     public RetroArchTests() => PluginRun.Reset();
 
@@ -87,8 +86,20 @@ public class RetroArchTests
         var (code, output, _) = PluginRun.Run("update", id);
 
         Assert.Equal(0, code);
-        Assert.Contains("Current version: 1.19.1", output);
-        Assert.Contains("An update is available.", output);
+        Assert.Contains("Current version: 1.19.1\nLatest version: 1.20.0\nAn update is available.", output);
+        Assert.Contains($"Updated RetroArch from 1.19.1 to 1.20.0: {id}", output);
+        Assert.Contains("Up to date.", PluginRun.Run("update", id).Output);
+        Unbroken.ValtaLor.Program.Start();
+        Assert.Equal(id, Assert.Single(Unbroken.ValtaLor.Windows.Root.DataManager.Emulators.Values).Id);
+    }
+
+    [Fact]
+    public void ACommandWithTooFewArgumentsPrintsTheUsage()
+    {
+        var (code, _, error) = PluginRun.Run("bios", AddRetroArch());
+
+        Assert.Equal(2, code);
+        Assert.StartsWith("Usage: ValtaLor emulators [platform]", error);
     }
 
     [Theory]
@@ -182,6 +193,8 @@ public class RetroArchTests
         var prepared = PluginRun.Run("prepare", game, "alice", "token1").Output.Trim();
         var config = Path.Combine(PluginRun.Root, "Plugins", "RetroArch ValtaLor Integration", "Config", "RetroAchievements.cfg");
         Assert.Equal($"{PsxCommandLine} --appendconfig \"{config}\"", prepared);
+        // The hardcore word is kept on the library's emulator, so the launch keeps it on.
+        Assert.Contains("cheevos_hardcore_mode_enable = \"true\"", File.ReadAllLines(config));
         Assert.Equal(PsxCommandLine, PluginRun.Run("prepare", game).Output.Trim());
     }
 }

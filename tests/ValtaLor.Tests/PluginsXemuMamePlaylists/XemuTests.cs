@@ -39,19 +39,25 @@ public class XemuTests
     }
 
     [Fact]
-    public void EmulatorsAndUpdate_ShowTheLibrarysXemu()
+    public void EmulatorsShowTheLibrarysXemu_AndUpdateInstallsTheLatestReleaseOverIt()
     {
         var emulator = PluginRun.AddEmulator("xemu.exe", "Xemu", "0.8.5", "Microsoft Xbox", "-full-screen -dvd_path");
         using var web = StandIns.StartWeb();
-        web.Put("github.com/xemu-project/xemu/v0.8.6/xemu-v0.8.6-windows-x86_64.zip", "zip");
+        var source = StandIns.CopyProgram("xemu.exe", Directory.CreateTempSubdirectory("valtalor-xemu-").FullName, "0.8.6");
+        StandIns.Archive(Path.Combine(web.Folder, "github.com/xemu-project/xemu/v0.8.6/xemu-v0.8.6-windows-x86_64.zip"), source);
 
         var emulators = PluginRun.Run("emulators", "microsoft xbox").Output;
-        var update = PluginRun.Run("update", emulator).Output;
+        var (code, update, _) = PluginRun.Run("update", emulator);
 
         Assert.Contains($"Xemu\tmicrosoft xbox: supported, recommended\n\t{emulator}\tXemu\t", emulators);
         Assert.Contains("MAME\tmicrosoft xbox: not supported\n", emulators);
-        // The stand-in is a script with no Windows version resource, so its version is unknown.
-        Assert.Contains("Current version: unknown\nLatest version: 0.8.6\nAn update is available.", update);
+        Assert.Equal(0, code);
+        Assert.Contains("Latest version: 0.8.6\nAn update is available.", update);
+        Assert.Contains($": {emulator}\t", update);
+        Assert.Equal("0.8.6", File.ReadAllText(Path.Combine(PluginRun.EmulatorFolder("Xemu"), "version.txt")).Trim());
+        Unbroken.ValtaLor.Program.Start();
+        Assert.Equal(emulator, Assert.Single(Unbroken.ValtaLor.Windows.Root.DataManager.Emulators.Values).Id);
+        Directory.Delete(source, true);
     }
 
     [Fact]

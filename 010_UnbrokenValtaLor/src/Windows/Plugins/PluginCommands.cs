@@ -20,42 +20,48 @@ namespace Unbroken.ValtaLor.Windows.Plugins
             "saves <gameId> | restore-save <gameId> <file> [slot] | remove-save <gameId> <number> | " +
             "achievements <emulatorId> <user> <token> [hardcore] | prepare <gameId> [user token]";
 
-        private static readonly Dictionary<string, Func<string[], int>> commands = new Dictionary<string, Func<string[], int>>
+        /// <summary>
+        /// Each command with the fewest words its command line takes, the command's own included.
+        /// </summary>
+        private static readonly Dictionary<string, (int Words, Func<string[], int> Run)> commands = new Dictionary<string, (int, Func<string[], int>)>
         {
-            ["emulators"] = Emulators,
-            ["versions"] = Versions,
-            ["install"] = Install,
-            ["update"] = Update,
-            ["bios"] = Bios,
-            ["cores"] = Cores,
-            ["import"] = Import,
-            ["saves"] = Saves,
-            ["restore-save"] = RestoreSave,
-            ["remove-save"] = RemoveSave,
-            ["achievements"] = Achievements,
-            ["prepare"] = Prepare,
+            ["emulators"] = (1, Emulators),
+            ["versions"] = (2, Versions),
+            ["install"] = (3, Install),
+            ["update"] = (2, Update),
+            ["bios"] = (3, Bios),
+            ["cores"] = (2, Cores),
+            ["import"] = (3, Import),
+            ["saves"] = (2, Saves),
+            ["restore-save"] = (3, RestoreSave),
+            ["remove-save"] = (3, RemoveSave),
+            ["achievements"] = (4, Achievements),
+            ["prepare"] = (2, Prepare),
         };
 
         public static bool Handles(string command) => commands.ContainsKey(command);
 
         /// <summary>
-        /// Runs the command args[0] with its arguments; an error is printed to the error stream.
+        /// Runs the command args[0] with its arguments; an error is printed to the error stream, and
+        /// too few arguments print the usage.
         /// </summary>
         public static int Run(string[] args)
         {
+            var command = commands[args[0]];
+            if (args.Length < command.Words)
+            {
+                Console.Error.WriteLine("Usage: ValtaLor " + Usage);
+                return 2;
+            }
+
             try
             {
-                return commands[args[0]](args);
+                return command.Run(args);
             }
             catch (CommandException e)
             {
                 Console.Error.WriteLine(e.Message);
                 return 1;
-            }
-            catch (IndexOutOfRangeException)
-            {
-                Console.Error.WriteLine("Usage: ValtaLor " + Usage);
-                return 2;
             }
             catch (Exception e)
             {
@@ -101,13 +107,23 @@ namespace Unbroken.ValtaLor.Windows.Plugins
             return 0;
         }
 
+        /// <summary>
+        /// Reports the installed and latest versions and, when the plug-in says an update is
+        /// available, installs the latest over the emulator, which keeps its id and settings.
+        /// </summary>
         private static int Update(string[] args)
         {
             var (emulator, plugin) = GetEmulator(args[1]);
             var updateAvailable = plugin.IsUpdateAvailable(emulator, out var latest);
-            Console.WriteLine($"Current version: {plugin.GetCurrentVersion(emulator.ApplicationPath) ?? "unknown"}");
+            var current = plugin.GetCurrentVersion(emulator.ApplicationPath) ?? "unknown";
+            Console.WriteLine($"Current version: {current}");
             Console.WriteLine($"Latest version: {latest?.Label ?? "unknown"}");
             Console.WriteLine(updateAvailable ? "An update is available." : "Up to date.");
+            if (!updateAvailable)
+                return 0;
+            Check(plugin.InstallEmulator(new InstallEmulatorArgs(null, PrintProgress, () => false, emulator, latest.Identifier)));
+            Library.Save(true);
+            Console.WriteLine($"Updated {emulator.Title} from {current} to {plugin.GetCurrentVersion(emulator.ApplicationPath) ?? "unknown"}: {emulator.Id}\t{emulator.ApplicationPath}");
             return 0;
         }
 
@@ -186,7 +202,9 @@ namespace Unbroken.ValtaLor.Windows.Plugins
             var (emulator, plugin) = GetEmulator(args[1]);
             if (!plugin.SupportsRetroAchievements(emulator.ApplicationPath).IsSupported)
                 throw new CommandException($"{plugin.EmulatorName} doesn't support RetroAchievements.");
-            Check(plugin.InjectRetroAchievementsCredentials(new InjectRetroAchievementsCredentialsArgs(emulator.ApplicationPath, args[2], args[3], true, args.ElementAtOrDefault(4) == "hardcore")));
+            emulator.EnableHardcoreAchievements = args.ElementAtOrDefault(4) == "hardcore";
+            Check(plugin.InjectRetroAchievementsCredentials(new InjectRetroAchievementsCredentialsArgs(emulator.ApplicationPath, args[2], args[3], true, emulator.EnableHardcoreAchievements)));
+            Library.Save(true);
             var support = plugin.SupportsRetroAchievements(emulator.ApplicationPath);
             Console.WriteLine($"RetroAchievements {(support.IsEnabled ? "enabled" : "disabled")}{(support.IsHardcore ? ", hardcore" : string.Empty)}, user {support.CurrentUsername}");
             return 0;
