@@ -40,7 +40,7 @@ internal sealed partial class DirectoryReplacementTransaction : IDisposable
             Path.DirectorySeparatorChar,
             Path.AltDirectorySeparatorChar);
         var destinationLeafName = Path.GetFileName(normalizedDirectory);
-        var parentDirectory = Path.GetDirectoryName(destinationDirectory)
+        var parentDirectory = Path.GetDirectoryName(normalizedDirectory)
             ?? throw new InvalidOperationException($"Replacement destination '{destinationDirectory}' did not have a parent directory.");
 
         // Layout is parent/.valtalor-tmp/leaf/guid, with new/leaf and old inside. A fresh GUID
