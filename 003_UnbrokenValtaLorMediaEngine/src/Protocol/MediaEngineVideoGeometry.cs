@@ -36,7 +36,7 @@ internal static class MediaEngineVideoGeometry
         ArgumentNullException.ThrowIfNull(format);
 
         // A reported display aspect wins; it is used only when both parts are positive, otherwise
-        // the buffer shape is used.
+        // the visible picture shape is used.
         if (format.DisplayAspectRatioNumerator > 0 && format.DisplayAspectRatioDenominator > 0)
         {
             return MediaEngineAspectRatio.Create(
@@ -49,7 +49,8 @@ internal static class MediaEngineVideoGeometry
             throw new ArgumentOutOfRangeException(nameof(format), "Video format dimensions must be positive.");
         }
 
-        return checked(MediaEngineAspectRatio.Create((ulong)format.Width, (ulong)format.Height));
+        MediaEngineVisibleRect visible_rect = GetVisibleRect(format);
+        return checked(MediaEngineAspectRatio.Create((ulong)visible_rect.Width, (ulong)visible_rect.Height));
     }
 
     public static MediaEngineDisplaySize GetDisplaySize(FormatChangedEvent format)

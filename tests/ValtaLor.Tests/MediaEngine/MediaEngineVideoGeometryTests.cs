@@ -51,5 +51,8 @@ public class MediaEngineVideoGeometryTests
         var size = MediaEngineVideoGeometry.GetDisplaySize(
             Format(720, 576, 16, 9, visibleX: 8, visibleWidth: 704, visibleHeight: 576));
         Assert.Equal(new MediaEngineDisplaySize(1024, 576), size);
+        // Without a reported aspect, the visible crop's shape is shown, not the padded buffer's.
+        Assert.Equal(new MediaEngineDisplaySize(1920, 1080),
+            MediaEngineVideoGeometry.GetDisplaySize(Format(1920, 1088, visibleY: 4, visibleWidth: 1920, visibleHeight: 1080)));
     }
 }
