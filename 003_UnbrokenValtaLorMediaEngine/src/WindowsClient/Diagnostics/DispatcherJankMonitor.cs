@@ -170,8 +170,8 @@ internal sealed class DispatcherJankMonitor : IDisposable
             return;
         }
 
-        // Slot 1 is never assigned here; caller properties start at slot 9.
-        var properties = new KeyValuePair<string, string>[_properties.Length + 9];
+        // Slot 1 holds the average delay; caller properties start at slot 8.
+        var properties = new KeyValuePair<string, string>[_properties.Length + 8];
         properties[0] = KeyValuePair.Create("monitor", _monitorName);
         properties[2] = KeyValuePair.Create(
             "summaryIntervalMs",
@@ -187,10 +187,10 @@ internal sealed class DispatcherJankMonitor : IDisposable
         properties[7] = KeyValuePair.Create(
             "maxDelayMs",
             StopwatchTicksToMilliseconds(maxDelayTicks).ToString("0.###", CultureInfo.InvariantCulture));
-        properties[8] = KeyValuePair.Create(
+        properties[1] = KeyValuePair.Create(
             "avgDelayMs",
             StopwatchTicksToMilliseconds(totalDelayTicks / Math.Max(1L, sampleCount)).ToString("0.###", CultureInfo.InvariantCulture));
-        Array.Copy(_properties, 0, properties, 9, _properties.Length);
+        Array.Copy(_properties, 0, properties, 8, _properties.Length);
 
         _logger.Log(
             LogLevel.Information,
