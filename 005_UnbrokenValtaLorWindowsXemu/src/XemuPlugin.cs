@@ -297,13 +297,12 @@ namespace Unbroken.ValtaLor.Windows.Xemu
                     }
 
 
-                        // Games are reassigned when they belong to a matching platform, or when
-                        // their EmulatorId is the empty Guid. The check matches a platform by
-                        // ScrapeAs or Name.
+                        // Games are reassigned when they belong to a matching platform. The check
+                        // matches a platform by ScrapeAs or Name.
                         foreach (var game in PluginHelper.DataManager.GetAllPlatforms()
                     .Where(platform => supportedPlatformNames.Any(supportedPlatform => platform.ScrapeAs?.Equals(supportedPlatform) == true || platform.Name?.Equals(supportedPlatform) == true))
                     .SelectMany(platform => PluginHelper.DataManager.GetAllGames(), (platform, game) => new { platform, game })
-                    .Where(r => r.game.Platform?.Equals(r.platform.Name) == true || r.game.EmulatorId?.Equals(Guid.Empty.ToString()) == true)
+                    .Where(r => r.game.Platform?.Equals(r.platform.Name) == true)
                     .Select(r => r.game))
                     {
                         game.EmulatorId = newEmulator.Id;

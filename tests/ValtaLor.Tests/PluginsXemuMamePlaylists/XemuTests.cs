@@ -23,6 +23,10 @@ public class XemuTests
         web.Put("github.com/xemu-project/xemu/v0.8.4/xemu-v0.8.4-windows-x86_64.zip", "older release");
         web.Put("github.com/xemu-project/xemu-dashboard/v1.0/xbox_hdd.qcow2", "qcow2");
 
+        Unbroken.ValtaLor.Windows.Root.DataManager.AddNewPlatform("Microsoft Xbox");
+        var xboxGame = PluginRun.AddGame("Halo.iso", "Microsoft Xbox", Guid.Empty.ToString());
+        var snesGame = PluginRun.AddGame("Mario.sfc", "Super Nintendo Entertainment System", Guid.Empty.ToString());
+
         var versions = PluginRun.Run("versions", "Xemu").Output;
         var (code, output, _) = PluginRun.Run("install", "Xemu", "0.8.5");
 
@@ -35,6 +39,8 @@ public class XemuTests
         var emulator = Assert.Single(Unbroken.ValtaLor.Windows.Root.DataManager.Emulators.Values);
         Assert.Equal((Path.Combine("Emulators", "Xemu", "xemu.exe"), "-full-screen -dvd_path"), (emulator.ApplicationPath, emulator.CommandLine));
         Assert.Equal("Microsoft Xbox", Assert.Single(emulator.Platforms, p => p.IsDefault).Platform);
+        Assert.Equal(emulator.Id, Unbroken.ValtaLor.Windows.Root.DataManager.Games[xboxGame].EmulatorId);
+        Assert.Equal(Guid.Empty.ToString(), Unbroken.ValtaLor.Windows.Root.DataManager.Games[snesGame].EmulatorId);
         Directory.Delete(source, true);
     }
 
