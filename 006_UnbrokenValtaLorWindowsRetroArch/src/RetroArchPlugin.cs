@@ -666,7 +666,7 @@ namespace Unbroken.ValtaLor.Windows.RetroArch
                     var gameSaveDir = GetGameSaveDirectory(args.Emulator, game, app);
                     if (gameSaveDir != null)
                     {
-                        var gameSaveFiles = Directory.GetFiles(gameSaveDir, fileName + "*.*");
+                        var gameSaveFiles = Directory.GetFiles(gameSaveDir, fileName + ".*");
                         var processedSaturnFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                         if (IsSaturnSaveContext(core, game))
                         {
@@ -781,7 +781,7 @@ namespace Unbroken.ValtaLor.Windows.RetroArch
                     var gameSaveDir = GetGameSaveDirectory(args.Emulator, game, null);
                     if (gameSaveDir != null)
                     {
-                        var gameSaveFiles = Directory.GetFiles(gameSaveDir, fileName + "*.*");
+                        var gameSaveFiles = Directory.GetFiles(gameSaveDir, fileName + ".*");
                         var processedSaturnFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                         if (IsSaturnSaveContext(core, game))
                         {

@@ -158,7 +158,9 @@ public class RetroArchTests
 
         Assert.Equal(0, PluginRun.Run("restore-save", game, save).Code);
         Assert.Equal(0, PluginRun.Run("restore-save", game, save, "-1").Code);
+        File.WriteAllText(Path.Combine(PluginRun.EmulatorFolder("RetroArch"), "saves", "Crash (USA) (Beta).mcr"), "another game's save");
         var listed = PluginRun.Run("saves", game).Output;
+        Assert.DoesNotContain("(Beta)", listed);
         Assert.Contains($"1\tsave\tMy Save File\t{Path.Combine(PluginRun.EmulatorFolder("RetroArch"), "saves", "Crash (USA).srm")}", listed);
         Assert.Contains($"2\tstate, slot -1\tMy Save State\t{Path.Combine(PluginRun.EmulatorFolder("RetroArch"), "states", "Crash (USA).state.auto")}", listed);
 
