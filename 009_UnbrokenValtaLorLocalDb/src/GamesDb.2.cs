@@ -522,7 +522,15 @@ public static partial class GamesDb
 
         var images = await query.ToListAsync(cancellationToken ?? CancellationToken.None);
 
-        return images;
+        // Regions earlier in the priority list come first; unlisted regions keep their order at the end.
+        var priorities = regionPriorities?.ToList() ?? new List<string>();
+        return images
+            .OrderBy(img =>
+            {
+                int index = priorities.IndexOf(img.Region);
+                return index < 0 ? int.MaxValue : index;
+            })
+            .ToList();
     }
 
     /// <summary>

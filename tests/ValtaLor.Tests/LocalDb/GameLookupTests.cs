@@ -76,6 +76,7 @@ public class GameLookupTests
     public async Task ImagesAreReadPerGameAndRegion()
     {
         Assert.Equal(["smw-box-jp.png", "smw-box-na.png"], (await GamesDb.GetImagesAsync(1, null!, [])).Select(i => i.FileName).Order());
+        Assert.Equal(["smw-box-jp.png", "smw-box-na.png"], (await GamesDb.GetImagesAsync(1, null!, ["Japan"])).Select(i => i.FileName));
         var japan = Assert.Single(await GamesDb.GetImagesAsync(1, "Japan", []));
         Assert.Equal(2u, japan.CRC32);
         Assert.Empty(await GamesDb.GetImagesAsync(2, null!, []));
