@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using Unbroken.ValtaLor.LocalDb.DbModels;
@@ -233,11 +234,22 @@ namespace Unbroken.ValtaLor.LocalDb
 			bool queryContains,
 			CancellationToken cancellationToken,
 			int? candidateLimit = null) {
+			var allowedIdsQuery = gamesQuery
+				.Where(g => queryCompareValue.Contains(g.Title.ToLower()) || g.Title.ToLower().StartsWith(queryCompareValue))
+				.Select(g => g.DatabaseID);
+			if (candidateLimit.HasValue)
+				allowedIdsQuery = allowedIdsQuery.Take(candidateLimit.Value * 2);
+			var allowedIds = await allowedIdsQuery.ToListAsync(cancellationToken);
+			if (allowedIds.Count == 0)
+				return [];
+
 			var gamesCommandText = """
 				SELECT g."Platform", g."Title", g.DatabaseID, g.Abbreviation, g.Notes, g.GenreString, g.Developer, g.Publisher, g.MaxPlayers, g.CommunityRating, g.StarRatingFloat, g.ReleaseYear, g.ReleaseDateString, g.DateModified, g.Status, g.WikipediaId, g.VideoUrl, g.StarRating, g.Portable, g.ManualPath, g.MusicPath, g.MusicVolume, g.RootFolder, g.Configuration, g.WikipediaUrl, g.SteamAppId, g.BreakpointerId, g.EmulatorId
 				FROM "Games" AS g
-				WHERE instr(@queryCompareValue, lower(g.Title)) > 0 OR lower(g.Title) LIKE @queryCompareValuePrefix ESCAPE '\'
+				WHERE (instr(@queryCompareValue, lower(g.Title)) > 0 OR lower(g.Title) LIKE @queryCompareValuePrefix ESCAPE '\')
 				""";
+
+			gamesCommandText = $"{gamesCommandText}\nAND g.DatabaseID IN (SELECT value FROM json_each(@allowedIds))";
 
 			// Twice the candidate limit is read, because the in-memory check may drop rows. A
 			// limit of 200 reads up to 400 rows.
@@ -248,6 +260,7 @@ namespace Unbroken.ValtaLor.LocalDb
 			var gamesCommand = LocalDbContextFactory.GetReadOnlyCommand(gamesCommandText);
 			gamesCommand.Parameters.AddWithValue("@queryCompareValue", queryCompareValue);
 			gamesCommand.Parameters.AddWithValue("@queryCompareValuePrefix", $"{queryCompareValue}%");
+			gamesCommand.Parameters.AddWithValue("@allowedIds", $"[{string.Join(",", allowedIds.Select(id => id.ToString(CultureInfo.InvariantCulture)))}]");
 
 			var candidates = new List<SearchCandidate>();
 			await using (gamesCommand)
@@ -276,12 +289,25 @@ namespace Unbroken.ValtaLor.LocalDb
 			bool queryContains,
 			CancellationToken cancellationToken,
 			int? candidateLimit = null) {
+			var allowedIdsQuery = alternateNamesQuery
+				.Where(a => queryCompareValue.Contains(a.Name.ToLower()) || a.Name.ToLower().StartsWith(queryCompareValue))
+				.Select(a => a.DatabaseID)
+				.Where(id => gamesQuery.Any(g => g.DatabaseID == id))
+				.Distinct();
+			if (candidateLimit.HasValue)
+				allowedIdsQuery = allowedIdsQuery.Take(candidateLimit.Value * 2);
+			var allowedIds = await allowedIdsQuery.ToListAsync(cancellationToken);
+			if (allowedIds.Count == 0)
+				return [];
+
 			var alternateCommandText = """
 				SELECT g."Platform", g."Title", g.DatabaseID, g.Abbreviation, g.Notes, g.GenreString, g.Developer, g.Publisher, g.MaxPlayers, g.CommunityRating, g.StarRatingFloat, g.ReleaseYear, g.ReleaseDateString, g.DateModified, g.Status, g.WikipediaId, g.VideoUrl, g.StarRating, g.Portable, g.ManualPath, g.MusicPath, g.MusicVolume, g.RootFolder, g.Configuration, g.WikipediaUrl, g.SteamAppId, g.BreakpointerId, g.EmulatorId, a."Name"
 				FROM "AlternateNames" AS a
 				INNER JOIN "Games" AS g ON g.DatabaseID = a.DatabaseID
-				WHERE instr(@queryCompareValue, lower(a."Name")) > 0 OR lower(a."Name") LIKE @queryCompareValuePrefix ESCAPE '\'
+				WHERE (instr(@queryCompareValue, lower(a."Name")) > 0 OR lower(a."Name") LIKE @queryCompareValuePrefix ESCAPE '\')
 				""";
+
+			alternateCommandText = $"{alternateCommandText}\nAND g.DatabaseID IN (SELECT value FROM json_each(@allowedIds))";
 
 			alternateCommandText = candidateLimit.HasValue
 				? $"{alternateCommandText}\nLIMIT {candidateLimit.Value * 2}"
@@ -290,6 +316,7 @@ namespace Unbroken.ValtaLor.LocalDb
 			var alternateCommand = LocalDbContextFactory.GetReadOnlyCommand(alternateCommandText);
 			alternateCommand.Parameters.AddWithValue("@queryCompareValue", queryCompareValue);
 			alternateCommand.Parameters.AddWithValue("@queryCompareValuePrefix", $"{queryCompareValue}%");
+			alternateCommand.Parameters.AddWithValue("@allowedIds", $"[{string.Join(",", allowedIds.Select(id => id.ToString(CultureInfo.InvariantCulture)))}]");
 
 			var candidates = new List<SearchCandidate>();
 			await using (alternateCommand)
