@@ -292,7 +292,7 @@ public static partial class GamesDb
                             Rank = DetermineScoreAlternateName(x.Game!, query),
                             AlternateNameResults = new Dictionary<string, DbGame>(StringComparer.OrdinalIgnoreCase)
                             {
-                                [platform!] = x.Game!
+                                [platform ?? string.Empty] = x.Game!
                             },
                             ValidRegion = x.ApplicableLevel.RegionLevel
                         }
