@@ -55,9 +55,11 @@ namespace Unbroken.ValtaLor.LocalDb
                 var filteredGamesQuery = db.Games
                     .AsNoTracking()
                     .Where(g => !disregardSteam || g.SteamAppId == null);
-                // Alternate names here are unfiltered, so an alternate-name match can still point
-                // at a Steam-linked game when disregardSteam is true.
-                var filteredAlternateNameQuery = db.GameAlternateNames.AsNoTracking();
+                // Alternate names are filtered through the same games query, so the Steam rule
+                // applies to them too.
+                var filteredAlternateNameQuery = db.GameAlternateNames
+                    .AsNoTracking()
+                    .Where(a => filteredGamesQuery.Any(g => g.DatabaseID == a.DatabaseID));
 
                 return await SearchPartialInternal(filteredGamesQuery, filteredAlternateNameQuery, query, applicationPath, cancellationToken,
                     idsToIgnore, resultLimit, candidateLimit).ConfigureAwait(false);
