@@ -157,14 +157,13 @@ public static partial class GamesDb
                 return results0;
             }
 
-            // Platform hits, or fallback disabled, keep the platform-only result without a broad
-            // pass.
-            if (results0.HasGamesResults || !includeOtherPlatforms)
+            // Fallback disabled keeps the platform-only result without a broad pass.
+            if (!includeOtherPlatforms)
             {
                 return results0;
             }
 
-            // Pass 01: No platform matched; search with broad rules within the local platform already selected, even if disregardSteam would exclude them
+            // Pass 01: No strong platform match; search with broad rules within the local platform already selected, even if disregardSteam would exclude them
             matchedGames = await SearchCautiousPass(db.Games.Where(g => g.Platform == platform),
                 queryCompareValue, queryWords, applicationPath, CandidateLimit, ct);
 
@@ -176,7 +175,7 @@ public static partial class GamesDb
 
             // The broad pass is dropped if it is judged clearly worse than what pass 0 already
             // had.
-            if (DbSearchResults.SuggestedResultsAreClearlyWorse(results0, broadPass))
+            if (results0.HasGamesResults && DbSearchResults.SuggestedResultsAreClearlyWorse(results0, broadPass))
             {
                 return results0;
             }
@@ -186,7 +185,10 @@ public static partial class GamesDb
             List<SearchCandidate> merged = AppendCautiousCandidatesWithoutDuplicates(matchedGames, results0.CandidateGames);
             IReadOnlyList<DbSearchResult> mappedMerged = MapSearchResultsWithRules(queryCompareValue, queryWords, merged,
                 strongCompareOnly: false, applicationPath);
-            return new DbSearchResults(mappedMerged, false);
+            if (mappedMerged.Count > 0)
+            {
+                return new DbSearchResults(mappedMerged, false);
+            }
         }
 
         // The platform didn't resolve and fallback is off.

@@ -57,6 +57,10 @@ public class TitleSearchTests
         // Steam games are left out of the platform pass, then taken by the broadening pass.
         Assert.Empty(await GamesDb.CautiousSearchForSimilarGameWithOptionalPlatformAsync("Windows", true, "half life", false, null));
         Assert.Equal(["Half-Life 2"], Names(await GamesDb.CautiousSearchForSimilarGameWithOptionalPlatformAsync("Windows", true, "half life", true, null)));
+        // Nothing on the platform, even broadly: all games are searched.
+        var otherPlatform = await GamesDb.CautiousSearchForSimilarGameWithOptionalPlatformAsync("Windows", false, "Doom II", true, null);
+        Assert.True(otherPlatform.UsedAllGamesSearch);
+        Assert.Equal(["Doom II"], Names(otherPlatform));
 
         Assert.Same(GamesDb.DbSearchResults.Empty, await GamesDb.CautiousSearchForSimilarGameWithOptionalPlatformAsync("Atari Jaguar", false, "doom", false, null));
         var all = await GamesDb.CautiousSearchForSimilarGameWithOptionalPlatformAsync(null, false, "Doom II", false, null);
