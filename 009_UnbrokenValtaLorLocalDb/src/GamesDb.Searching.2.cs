@@ -72,9 +72,10 @@ namespace Unbroken.ValtaLor.LocalDb
                 .AsNoTracking()
                 .Where(g => !disregardSteam || g.SteamAppId.HasValue == false);
 
-            // Alternate names are left unfiltered here.
+            // Alternate names are limited to games that pass the Steam filter.
             var fallbackAlternateNamesQuery = fallbackContext.GameAlternateNames
-                .AsNoTracking();
+                .AsNoTracking()
+                .Where(a => fallbackGamesQuery.Any(g => g.DatabaseID == a.DatabaseID));
 
             return await SearchGroupedInternal(
                 fallbackGamesQuery,
