@@ -147,6 +147,8 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements {
 
     private static CdTrack OpenBinFile(string cueFilePath, CdTrack track) {
       var readTrack = DetermineSectorSize(cueFilePath, track);
+      if (readTrack == null)
+        return null;
 
       if (readTrack.SectorSize == 0) {
         if (readTrack?.Mode == "MODE2/2352") {
@@ -227,6 +229,9 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements {
         if (content[i] == (byte)' ')
           continue;
 
+        if (length - i < 6)
+          break;
+
         if (System.Text.Encoding.UTF8.GetString(content, i, 5) == "FILE ") {
           // A record is stored only once it has a track number. A FILE line that comes before its
           // TRACK fills the fresh record instead of pushing it.
@@ -250,9 +255,10 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements {
           currentTrack.FileName = filename.ToString();
         }
         else if (System.Text.Encoding.UTF8.GetString(content, i, 6) == "TRACK ") {
+          // A track without a FILE line of its own lies in the file named before it.
           if (currentTrack.TrackNumber != 0) {
             tracks.Add(currentTrack);
-            currentTrack = new CdTrack();
+            currentTrack = new CdTrack { FileName = currentTrack.FileName };
           }
 
           i += 6;
@@ -307,7 +313,7 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements {
           i += 3; // ss:
           if (!int.TryParse(System.Text.Encoding.UTF8.GetString(content, i, 2), out var f))
             return null;
-          i += 3; // ff.
+          i += 2; // ff.
 
           // Cue times count 75 frames per second: 00:02:00 gives 150.
           var position = ((m * 60) + s) * 75 + f;
@@ -325,7 +331,7 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements {
                 // byte offset on by 35,280,000.
                 prevTrack.SectorCount = !prevTrack.FirstSector.HasValue ? 0 : currentTrack.FirstSector.Value - prevTrack.FirstSector.Value;
 
-                currentTrack.FileTrackOffset += prevTrack.SectorCount * prevTrack.SectorSize;
+                currentTrack.FileTrackOffset = prevTrack.FileTrackOffset + prevTrack.SectorCount * prevTrack.SectorSize;
               }
             }
           }
@@ -490,9 +496,10 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements {
               }
             }
 
-            // A zero record length ends the search as not found.
+            // A zero record length means the rest of the sector is padding.
             if (buffer[offset] == 0) {
-              return -1;
+              offset = buffer.Length;
+              continue;
             }
 
             offset += buffer[offset];
