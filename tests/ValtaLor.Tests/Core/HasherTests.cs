@@ -34,6 +34,19 @@ public sealed class HasherTests : IDisposable
         Assert.True(Hasher.HashFile("4", zip, out var zipHash));
         Assert.Equal(Md5(body), zipHash);
 
+        // An entry larger than one decompressed chunk is read whole.
+        var large = new byte[1 << 20];
+        new Random(7).NextBytes(large);
+        var largeZip = Path.Combine(folder, "large.zip");
+        using (var archive = ZipFile.Open(largeZip, ZipArchiveMode.Create))
+        using (var entry = archive.CreateEntry("large.gb").Open())
+        {
+            entry.Write(large);
+        }
+
+        Assert.True(Hasher.HashFile("4", largeZip, out var largeHash));
+        Assert.Equal(Md5(large), largeHash);
+
         // Arcade games hash their name.
         Assert.True(Hasher.HashFile("27", Path.Combine(folder, "game.nes"), out var arcadeHash));
         Assert.Equal(Md5(Encoding.UTF8.GetBytes("game")), arcadeHash);
@@ -103,5 +116,25 @@ public sealed class HasherTests : IDisposable
 
         Assert.True(Hasher.HashFile("12", iso, out var hash));
         Assert.Equal(Md5(Encoding.UTF8.GetBytes("SLUS_000.01").Concat(executable.ToArray()).ToArray()), hash);
+    }
+
+    /// <summary>
+    /// A cue sheet with LF line ends: a FILE line right after an INDEX line still starts the next
+    /// track's file, and a third track in one bin starts after both tracks before it.
+    /// </summary>
+    [Fact]
+    public void CueSheetsGiveEachTrackItsFileAndOffset()
+    {
+        // Rooted bin paths: a relative one would make the reader change the process's directory.
+        var (data, audio) = (Path.Combine(folder, "data.bin"), Path.Combine(folder, "audio.bin"));
+        File.WriteAllText(data, "data");
+        File.WriteAllText(audio, "audio");
+        var files = Path.Combine(folder, "files.cue");
+        File.WriteAllText(files, $"FILE \"{data}\" BINARY\n  TRACK 01 MODE1/2352\n    INDEX 01 00:00:00\nFILE \"{audio}\" BINARY\n  TRACK 02 AUDIO\n    INDEX 01 00:00:00\n");
+        var oneBin = Path.Combine(folder, "onebin.cue");
+        File.WriteAllText(oneBin, $"FILE \"{data}\" BINARY\n  TRACK 01 MODE1/2352\n    INDEX 01 00:00:00\n  TRACK 02 AUDIO\n    INDEX 01 00:01:00\n  TRACK 03 AUDIO\n    INDEX 01 00:02:00\n");
+
+        Assert.Equal(audio, CdReader.OpenTrack(files, 2).FileName);
+        Assert.Equal(150 * 2352, CdReader.OpenTrack(oneBin, 3).FileTrackOffset);
     }
 }

@@ -583,7 +583,13 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements
                             {
                                 buffer = new byte[MaxBufferSize];
 
-                                var count = stream.Read(buffer, 0, buffer.Length);
+                                var count = 0;
+                                int read;
+
+                                while (count < buffer.Length && (read = stream.Read(buffer, count, buffer.Length - count)) > 0)
+                                {
+                                    count += read;
+                                }
 
                                 if (count < MaxBufferSize)
                                 {
