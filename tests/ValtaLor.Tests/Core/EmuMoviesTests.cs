@@ -24,6 +24,7 @@ public class EmuMoviesTests
             "NES/Video_Platforms_MP4/Nintendo NES.mp4",
             "Sega_Genesis/Box/Sonic The Hedgehog (USA, Europe).png",
             "Sega_Genesis/Snap/Sonic The Hedgehog (USA, Europe).png",
+            "Arcade/Box/pacman.png",
         })
         {
             var path = Path.Combine(folder, file);
@@ -59,6 +60,10 @@ public class EmuMoviesTests
         // The game's own file name wins over its title and region.
         var byFile = Search("user", "password", "Nintendo Entertainment System", "Other Title", "/games/Super Mario Bros. (USA).nes", "Japan", out _);
         Assert.Contains("%28USA%29", byFile.Single(r => r.MediaType.Name == "Box").DownloadUrl);
+
+        // An arcade title with its extension finds the ROM's media, named without the extension.
+        var arcade = Search("user", "password", "Arcade", "pacman.zip", "/roms/pacman.zip", null, out _);
+        Assert.Equal("https://media.emumovies.com/Arcade/Box/pacman.png", Assert.Single(arcade).DownloadUrl);
     }
 
     [Fact]

@@ -139,6 +139,7 @@ namespace Unbroken.ValtaLor.Search.EmuMovies
             // failed.
             lastUserId = userId;
             lastPassword = password;
+            lastLoginTime = DateTime.MinValue;
 
             if (string.IsNullOrEmpty(userId) || string.IsNullOrEmpty(password))
             {
@@ -168,6 +169,12 @@ namespace Unbroken.ValtaLor.Search.EmuMovies
             }
 
             var platforms = GetAllSystems();
+            if (platforms == null)
+            {
+                error = EmuMoviesError.ParsingError;
+                return null;
+            }
+
             var mediaTypes = new List<string>();
 
             foreach (var s in platforms)
@@ -268,7 +275,7 @@ namespace Unbroken.ValtaLor.Search.EmuMovies
                             results.Add(new EmuMoviesSearchResult
                             {
                                 Crc = media.Crc.ToString(),
-                                DownloadUrl = BuildMediaUrl(platform, media.MediaType, title, media.FileExtension),
+                                DownloadUrl = BuildMediaUrl(platform, media.MediaType, Path.GetFileNameWithoutExtension(title), media.FileExtension),
                                 MediaType = mediaType,
                                 SearchParameter = searchValue
                             });
@@ -824,6 +831,11 @@ namespace Unbroken.ValtaLor.Search.EmuMovies
             }
 
             var allSystems = GetAllSystems();
+            if (allSystems == null)
+            {
+                systems = Array.Empty<Platform>();
+                return false;
+            }
 
             // The switch uses the locally normalised name. The MegaDrive rewrite and the first
             // exact match below use the raw platform string instead.
