@@ -10,7 +10,7 @@ using GamesDb = LocalDbLib::Unbroken.ValtaLor.LocalDb.GamesDb;
 namespace Unbroken.ValtaLor.Search
 {
     /// <summary>
-    /// The core's synchronous view of the local games database (009), the file the start opens,
+    /// The core's synchronous view of the local games database, the file the start opens,
     /// with the lookups its EF model doesn't map: MAME's game list and the emulators' scripts.
     /// </summary>
     public static class LocalDb

@@ -36,7 +36,7 @@ namespace Unbroken.ValtaLor
 
         /// <summary>
         /// The root folder and current directory, the one log, this installation's id and version,
-        /// and the local games database (made from 009's schema and seed when missing) with the
+        /// and the local games database (made from its shipped schema and seed when missing) with the
         /// helpers it asks of its host. Runs again harmlessly. Then the library, loaded from
         /// &lt;root&gt;/Data, and the bundled plug-ins.
         /// </summary>
