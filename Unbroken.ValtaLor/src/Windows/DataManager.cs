@@ -37,7 +37,7 @@ public class DataManager : DataManagerBase, IDataManager
     public List<PlatformFolder> PlatformFolders { get; } = new List<PlatformFolder>();
 
     /// <summary>
-    /// Start-up step 4: the program's one data manager, loaded from &lt;root&gt;/Data, set where the
+    /// The program's one data manager, loaded from &lt;root&gt;/Data, set where the
     /// core and the plug-ins reach it.
     /// </summary>
     public static DataManager Start(string rootFolder)
