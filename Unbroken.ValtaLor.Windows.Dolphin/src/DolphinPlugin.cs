@@ -543,9 +543,9 @@ namespace Unbroken.ValtaLor.Windows.Dolphin
 
                         if (game.AdditionalApplications != null)
                         {
-                            foreach (var add in game.AdditionalApplications.Where(a => a.EmulatorId?.Equals(Guid.Empty.ToString()) ?? false))
+                            foreach (var additionalApplication in game.AdditionalApplications.Where(a => a.EmulatorId?.Equals(Guid.Empty.ToString()) ?? false))
                             {
-                                add.EmulatorId = createdEmulator.Id;
+                                additionalApplication.EmulatorId = createdEmulator.Id;
                             }
                         }
                     }
@@ -1200,10 +1200,10 @@ namespace Unbroken.ValtaLor.Windows.Dolphin
                     continue;
                 }
 
-                var isWadTemplate = string.Equals(System.IO.Path.GetExtension(romPath), ".wad", StringComparison.OrdinalIgnoreCase);
+                var isWad = string.Equals(System.IO.Path.GetExtension(romPath), ".wad", StringComparison.OrdinalIgnoreCase);
                 string discId = null;
 
-                if (isWadTemplate)
+                if (isWad)
                 {
                     // A null cache key (missing ROM) skips the cache but still reads the WAD.
                     var wadCacheKey = GetDiscCacheKey(romPath, emulator);

@@ -15,12 +15,12 @@ public static class WadReader
             using var br = new BinaryReader(fs);
 
             fs.Seek(8, SeekOrigin.Begin);
-            int headerSize = ReadBigEndianInt32(br);
+            int certificateChainSize = ReadBigEndianInt32(br);
             int dataSize = ReadBigEndianInt32(br);
 
             // Content starts after the 64-byte header, with the certificate chain and ticket
             // padded to 64-byte boundaries; 476 bytes past them is the title ID.
-            long titleBlockOffset = AlignTo64(AlignTo64(64 + headerSize) + dataSize) + 476;
+            long titleBlockOffset = AlignTo64(AlignTo64(64 + certificateChainSize) + dataSize) + 476;
             // Truncated or malformed sizes point past the end, so this yields null instead of
             // reading short.
             if (fs.Length < titleBlockOffset + 8)

@@ -227,7 +227,7 @@ namespace Unbroken.ValtaLor.Windows.Mame
             // Tags are taken in the order the feed returns them, and the first entry is treated as
             // the latest.
             JArray json = JArray.Parse(content);
-            if (((JContainer)json).Count == 0)
+            if (json.Count == 0)
                 throw new InvalidOperationException(Strings.ErrorParseGitHubForMameVersion);
 
             // Each tag object is expected to carry a string "name" field.
@@ -264,20 +264,19 @@ namespace Unbroken.ValtaLor.Windows.Mame
                 // (1)" and then "MAME 0.264 (2)".
                 if (Directory.Exists(installationFolderPath))
                 {
-                    var fn = $"{installationFolderPath} ({append++})";
+                    var numberedFolderPath = $"{installationFolderPath} ({append++})";
 
-                    while (Directory.Exists(fn))
+                    while (Directory.Exists(numberedFolderPath))
                     {
-                        fn = $"{installationFolderPath} ({append++})";
+                        numberedFolderPath = $"{installationFolderPath} ({append++})";
                     }
 
-                    installationFolderPath = fn;
+                    installationFolderPath = numberedFolderPath;
                 }
             }
 
             try
             {
-                string folderPath = installationFolderPath;
                 string folderPathToMoveFrom = string.Empty;
                 // An existing emulator's whole folder is moved to the new install location, and
                 // its ApplicationPath is repointed, before downloading. Failures here are
@@ -286,10 +285,10 @@ namespace Unbroken.ValtaLor.Windows.Mame
                 {
                     folderPathToMoveFrom = Path.GetDirectoryName(FileHelper.GetFullPath(args!.ExistingEmulator.ApplicationPath));
 
-                    if (Path.GetFullPath(folderPathToMoveFrom).Equals(Path.GetFullPath(folderPath), StringComparison.OrdinalIgnoreCase) is false)
+                    if (Path.GetFullPath(folderPathToMoveFrom).Equals(Path.GetFullPath(installationFolderPath), StringComparison.OrdinalIgnoreCase) is false)
                     {
-                        Directory.Move(folderPathToMoveFrom, folderPath);
-                        args.ExistingEmulator.ApplicationPath = Path.Combine(folderPath, Path.GetFileName(args.ExistingEmulator.ApplicationPath));
+                        Directory.Move(folderPathToMoveFrom, installationFolderPath);
+                        args.ExistingEmulator.ApplicationPath = Path.Combine(installationFolderPath, Path.GetFileName(args.ExistingEmulator.ApplicationPath));
                     }
                 }
             }
@@ -297,7 +296,7 @@ namespace Unbroken.ValtaLor.Windows.Mame
 
             var tempFilePath = Download(versionNumber,
                 (progressBytes, fileLength) => args?.ReportProgressAction?.Invoke(
-                    Strings.LabelInstallingMameEllipsis, null, (double)progressBytes / (double)fileLength),
+                    Strings.LabelInstallingMameEllipsis, null, (double)progressBytes / fileLength),
                 args?.ShouldCancelFunc);
 
             // Cancellation returns an empty response before any extraction, so the install folder
@@ -397,18 +396,18 @@ namespace Unbroken.ValtaLor.Windows.Mame
                 foreach (var localPlatform in Root.DataManager.Platforms.Values.Where(p =>
                     p.ScrapeAs?.Equals(dbPlatform.Platform) is true || p.Name?.Equals(dbPlatform.Platform) is true))
                 {
-                    foreach (var gb in Root.DataManager.Games.Values.Where(g =>
+                    foreach (var game in Root.DataManager.Games.Values.Where(g =>
                         g.Platform.Equals(localPlatform.Name)))
                     {
                         // Only games and additional applications whose emulator id is the empty
                         // Guid string are claimed, so games already tied to another emulator keep
                         // it.
-                        if (gb.EmulatorId?.Equals(Guid.Empty.ToString()) is true)
-                            gb.EmulatorId = emulator.Id;
-                        if (gb.AdditionalApplications is null)
+                        if (game.EmulatorId?.Equals(Guid.Empty.ToString()) is true)
+                            game.EmulatorId = emulator.Id;
+                        if (game.AdditionalApplications is null)
                             continue;
 
-                        foreach (var ad in gb.AdditionalApplications.Where(ad =>
+                        foreach (var ad in game.AdditionalApplications.Where(ad =>
                             ad.EmulatorId?.Equals(Guid.Empty.ToString()) is true))
                             ad.EmulatorId = emulator.Id;
                     }

@@ -27,11 +27,11 @@ public class ProviderPlugin : PlaylistProviderPlugin
 
         try
         {
-            var jsonStream = client.GetStringAsync(pluginApiUrl).GetAwaiter().GetResult();
+            var json = client.GetStringAsync(pluginApiUrl).GetAwaiter().GetResult();
             // Matching is case-insensitive, so JSON keys such as "data" or "priorityRank" bind to
             // the record parameters whatever their casing.
-            var deserializer = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-            var result = JsonSerializer.Deserialize<ResponseArray>(jsonStream, deserializer);
+            var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
+            var result = JsonSerializer.Deserialize<ResponseArray>(json, options);
             responses = result?.data?.ToList();
             return null;
         }

@@ -516,19 +516,19 @@ namespace Unbroken.ValtaLor.Windows.RetroArch
                 WindowStyle = ProcessWindowStyle.Hidden
             };
 
-            using (var useCoresProcess = new Process())
+            using (var versionProcess = new Process())
             {
-                useCoresProcess.StartInfo = emulatorProcessStartInfo;
-                useCoresProcess.EnableRaisingEvents = true;
-                useCoresProcess.OutputDataReceived += Process_GetVersionDataReceived;
-                useCoresProcess.ErrorDataReceived += Process_GetVersionDataReceived;
+                versionProcess.StartInfo = emulatorProcessStartInfo;
+                versionProcess.EnableRaisingEvents = true;
+                versionProcess.OutputDataReceived += Process_GetVersionDataReceived;
+                versionProcess.ErrorDataReceived += Process_GetVersionDataReceived;
 
                 try
                 {
-                    useCoresProcess.Start();
-                    useCoresProcess.BeginErrorReadLine();
-                    useCoresProcess.BeginOutputReadLine();
-                    useCoresProcess.WaitForExit();
+                    versionProcess.Start();
+                    versionProcess.BeginErrorReadLine();
+                    versionProcess.BeginOutputReadLine();
+                    versionProcess.WaitForExit();
                 }
                 catch
                 {
@@ -736,13 +736,13 @@ namespace Unbroken.ValtaLor.Windows.RetroArch
                     {
                         foreach (var stateFile in Directory.GetFiles(saveStateDir, fileName + ".state*"))
                         {
-                            var fileNameAndExtension = Path.GetExtension(stateFile).Replace(".state", string.Empty).Trim();
+                            var slotSuffix = Path.GetExtension(stateFile).Replace(".state", string.Empty).Trim();
                             int slotNumber;
-                            if (string.IsNullOrWhiteSpace(fileNameAndExtension))
+                            if (string.IsNullOrWhiteSpace(slotSuffix))
                                 slotNumber = 0;
-                            else if (string.Equals(fileNameAndExtension, ".auto", StringComparison.OrdinalIgnoreCase) || string.Equals(fileNameAndExtension, "auto", StringComparison.OrdinalIgnoreCase))
+                            else if (string.Equals(slotSuffix, ".auto", StringComparison.OrdinalIgnoreCase) || string.Equals(slotSuffix, "auto", StringComparison.OrdinalIgnoreCase))
                                 slotNumber = -1;
-                            else if (!int.TryParse(fileNameAndExtension, out slotNumber))
+                            else if (!int.TryParse(slotSuffix, out slotNumber))
                                 continue;
 
                             saves.Add(new GameSaveState
@@ -846,13 +846,13 @@ namespace Unbroken.ValtaLor.Windows.RetroArch
                     {
                         foreach (var stateFile in Directory.GetFiles(saveStateDir, fileName + ".state*"))
                         {
-                            var fileNameAndExtension = Path.GetExtension(stateFile).Replace(".state", string.Empty).Trim();
+                            var slotSuffix = Path.GetExtension(stateFile).Replace(".state", string.Empty).Trim();
                             int slotNumber;
-                            if (string.IsNullOrWhiteSpace(fileNameAndExtension))
+                            if (string.IsNullOrWhiteSpace(slotSuffix))
                                 slotNumber = 0;
-                            else if (string.Equals(fileNameAndExtension, ".auto", StringComparison.OrdinalIgnoreCase) || string.Equals(fileNameAndExtension, "auto", StringComparison.OrdinalIgnoreCase))
+                            else if (string.Equals(slotSuffix, ".auto", StringComparison.OrdinalIgnoreCase) || string.Equals(slotSuffix, "auto", StringComparison.OrdinalIgnoreCase))
                                 slotNumber = -1;
-                            else if (!int.TryParse(fileNameAndExtension, out slotNumber))
+                            else if (!int.TryParse(slotSuffix, out slotNumber))
                                 continue;
 
                             saves.Add(new GameSaveState
@@ -1467,23 +1467,23 @@ namespace Unbroken.ValtaLor.Windows.RetroArch
             {
                 if (configFilePath != null && File.Exists(configFilePath))
                 {
-                    var changed = false;
+                    var isEnabled = false;
                     var hardcore = false;
                     string username = null;
-                    string password = null;
+                    string token = null;
                     var lines = File.ReadAllLines(configFilePath);
                     foreach (var line in lines)
                     {
                         if (line.StartsWith("cheevos_enable"))
-                            changed = line.Contains("true");
+                            isEnabled = line.Contains("true");
                         else if (line.StartsWith("cheevos_hardcore_mode_enable"))
                             hardcore = line.Contains("true");
                         else if (line.StartsWith("cheevos_token"))
-                            password = line.Replace("cheevos_token", string.Empty).Replace("=", string.Empty).Replace("\"", string.Empty).Trim();
+                            token = line.Replace("cheevos_token", string.Empty).Replace("=", string.Empty).Replace("\"", string.Empty).Trim();
                         else if (line.StartsWith("cheevos_username"))
                             username = line.Replace("cheevos_username", string.Empty).Replace("=", string.Empty).Replace("\"", string.Empty).Trim();
                     }
-                    return new RetroAchievementSupportResponse(true, changed, hardcore, username, password);
+                    return new RetroAchievementSupportResponse(true, isEnabled, hardcore, username, token);
                 }
             }
             catch (Exception)

@@ -425,7 +425,7 @@ namespace Unbroken.ValtaLor.Windows.Xemu
         /// three folders relative to emulatorFolder, e.g. "C:\Emu\Xemu\bios" against "C:\Emu\Xemu"
         /// gives "bios".
         /// </summary>
-        private static (string hddPath, string flashRomPath, string bootRomPath) PopulateConfigFile(string emulatorFolder, string iniFile)
+        private static (string hddPath, string flashRomPath, string bootRomPath) PopulateConfigFile(string emulatorFolder, string configFile)
         {
             var hddPath = Path.Combine(emulatorFolder, "saves");
 
@@ -435,12 +435,12 @@ namespace Unbroken.ValtaLor.Windows.Xemu
             Directory.CreateDirectory(bootRomPath);
             Directory.CreateDirectory(hddPath);
 
-            if (!File.Exists(iniFile))
+            if (!File.Exists(configFile))
             {
                 // From here on the file is always emulatorFolder\xemu.toml, even when the caller
                 // passed a path under application data.
-                iniFile = Path.Combine(emulatorFolder, "xemu.toml");
-                File.Create(iniFile).Dispose();
+                configFile = Path.Combine(emulatorFolder, "xemu.toml");
+                File.Create(configFile).Dispose();
                 try
                 {
                     using var remoteStream = httpClient.GetStreamAsync("https://github.com/xemu-project/xemu-dashboard/releases/latest/download/xbox_hdd.qcow2").GetAwaiter().GetResult();
@@ -459,11 +459,11 @@ namespace Unbroken.ValtaLor.Windows.Xemu
                 // This block runs only when no config file existed at the given path. It writes
                 // just the welcome switch and the disk image and EEPROM paths. Boot ROM and BIOS
                 // keys are added by the passes below, once those files are present.
-                File.AppendAllLines(iniFile, ["[general]", "show_welcome = false", "", "[sys.files]", @"hdd_path = '" + Path.Combine(Path.GetFullPath(hddPath), "xbox_hdd.qcow2") + "'", @"eeprom_path = '" + Path.Combine(Path.GetFullPath(emulatorFolder), "eeprom.bin") + "'"]);
+                File.AppendAllLines(configFile, ["[general]", "show_welcome = false", "", "[sys.files]", @"hdd_path = '" + Path.Combine(Path.GetFullPath(hddPath), "xbox_hdd.qcow2") + "'", @"eeprom_path = '" + Path.Combine(Path.GetFullPath(emulatorFolder), "eeprom.bin") + "'"]);
 
             }
 
-            var optionList = File.ReadAllLines(iniFile).ToList();
+            var optionList = File.ReadAllLines(configFile).ToList();
             bool listChanged = false;
 
             // Only a line that starts with the key counts, so a commented-out or indented
@@ -503,7 +503,7 @@ namespace Unbroken.ValtaLor.Windows.Xemu
             // same in-memory list, so indexes stay valid.
             if (listChanged)
             {
-                File.WriteAllLines(iniFile, optionList);
+                File.WriteAllLines(configFile, optionList);
                 listChanged = false;
             }
 
@@ -538,7 +538,7 @@ namespace Unbroken.ValtaLor.Windows.Xemu
 
             if (listChanged)
             {
-                File.WriteAllLines(iniFile, optionList);
+                File.WriteAllLines(configFile, optionList);
                 listChanged = false;
             }
 
@@ -596,7 +596,7 @@ namespace Unbroken.ValtaLor.Windows.Xemu
 
             if (listChanged)
             {
-                File.WriteAllLines(iniFile, optionList);
+                File.WriteAllLines(configFile, optionList);
             }
 
             // The returned paths are relative to the emulator folder, which is the form
