@@ -102,9 +102,8 @@ public static partial class GamesDb
 
             // Batches of 20000 keep each IN list bounded; 45000 ids run as three queries of 20000,
             // 20000 and 5000. An empty list runs no query and returns an empty map.
-            var chunkList = ids.Chunk(20000);
 
-            foreach (var idChunk in chunkList)
+            foreach (var idChunk in ids.Chunk(20000))
             {
                 var processed = await ctx.Games.Where(g => idChunk.Contains(g.DatabaseID))
                     .Select(g => new { g.DatabaseID, g.CommunityRating, g.CommunityRatingCount })
@@ -135,9 +134,8 @@ public static partial class GamesDb
         {
             var result = new Dictionary<int, DbGame?>();
             CancellationToken token = cancelToken ?? CancellationToken.None;
-            var chunkList = ids.Chunk(20000);
 
-            foreach (var idChunk in chunkList)
+            foreach (var idChunk in ids.Chunk(20000))
             {
                 var gameList = await ctx.Games.Where(g => idChunk.Contains(g.DatabaseID)).ToListAsync(token);
 

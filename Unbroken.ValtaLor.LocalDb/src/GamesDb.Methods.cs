@@ -63,8 +63,7 @@ public static partial class GamesDb
                 // platform result with fallback allowed falls through to the all-games search.
                 if (matchedGames.Count > 0 || !includeOtherPlatforms)
                 {
-                    DbExactSearchResults ret0 = new DbExactSearchResults(matchedGames, false);
-                    return ret0;
+                    return new DbExactSearchResults(matchedGames, false);
                 }
             }
             finally
@@ -87,8 +86,7 @@ public static partial class GamesDb
             allGamesDb.GameAlternateNames.AsNoTracking(),
             query, applicationPath, ct);
         // True tells callers the platform filter was dropped.
-        DbExactSearchResults ret = new(allMatchedGames, true);
-        return ret;
+        return new DbExactSearchResults(allMatchedGames, true);
     }
 
     #endregion
@@ -200,8 +198,7 @@ public static partial class GamesDb
         // Pass 1: If no fuzzy results and platform.HasValue, search this time without a platform
         matchedGames = await SearchCautiousPass(db.Games.Where(g => !disregardSteam || g.SteamAppId == null),
             queryCompareValue, queryWords, applicationPath, null, ct);
-        DbSearchResults results = new DbSearchResults(matchedGames, true);
-        return results;
+        return new DbSearchResults(matchedGames, true);
     }
 
     /// <summary>
@@ -268,8 +265,7 @@ public static partial class GamesDb
             .Where(g => !disregardSteam || g.SteamAppId == null)
             .OrderBy(g => g.CompareName).ThenBy(g=>g.Name).ThenBy(g=>g.DatabaseID).AsNoTracking()
             .ToListAsync(cancellationToken: ct);
-        DbSearchResults allGamesResult = MapSearchResultsWithRules(queryText, queryText.Split(' '), allGames, applicationPath, usedAllGamesSearch: true);
-        return allGamesResult;
+        return MapSearchResultsWithRules(queryText, queryText.Split(' '), allGames, applicationPath, usedAllGamesSearch: true);
     }
 
     #endregion
@@ -314,8 +310,7 @@ public static partial class GamesDb
             }
         }
 
-        double result = (double)intersection / union;
-        return result;
+        return (double)intersection / union;
     }
 
     #endregion

@@ -60,28 +60,28 @@ namespace Unbroken.ValtaLor.LocalDb
 				return true;
 
 			string p1ValidName;
-			string p2ScrapeName;
+			string p2ValidName;
 			// Without conversion, the resolved names are just the trimmed inputs, so only the
 			// direct comparison applies.
 			if (convertScrapeAs) {
 				p1ValidName = await GetValidPlatformNameAsync(platform1);
-				p2ScrapeName = await GetValidPlatformNameAsync(platform2);
+				p2ValidName = await GetValidPlatformNameAsync(platform2);
 			}
 			else {
 				p1ValidName = platform1;
-				p2ScrapeName = platform2;
+				p2ValidName = platform2;
 			}
 
 			// Each raw name is compared with the other's resolved name, then the two resolved
 			// names are compared. An empty resolved name means the lookup found nothing, so it
 			// must not take part in a comparison.
-			if (!string.IsNullOrWhiteSpace(p2ScrapeName) && platform1.Equals(p2ScrapeName, StringComparison.OrdinalIgnoreCase))
+			if (!string.IsNullOrWhiteSpace(p2ValidName) && platform1.Equals(p2ValidName, StringComparison.OrdinalIgnoreCase))
 				return true;
 
 			if (!string.IsNullOrWhiteSpace(p1ValidName) && platform2.Equals(p1ValidName, StringComparison.OrdinalIgnoreCase))
 				return true;
 
-			if (!string.IsNullOrWhiteSpace(p1ValidName) && !string.IsNullOrWhiteSpace(p2ScrapeName) && p1ValidName.Equals(p2ScrapeName, StringComparison.OrdinalIgnoreCase))
+			if (!string.IsNullOrWhiteSpace(p1ValidName) && !string.IsNullOrWhiteSpace(p2ValidName) && p1ValidName.Equals(p2ValidName, StringComparison.OrdinalIgnoreCase))
 				return true;
 
 			return false;

@@ -93,8 +93,7 @@ public class DbGame
     public DateTime? GetReleaseDateWithYearFallback()
     {
         // If release date is set, use it.
-        var releaseDate = ReleaseDate;
-        if (releaseDate is not null)
+        if (ReleaseDate is not null)
             return ReleaseDate;
 
         // Otherwise, if release year is set, use that, with month/day set to January 1st.
