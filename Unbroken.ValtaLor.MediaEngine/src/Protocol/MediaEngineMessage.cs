@@ -13,7 +13,7 @@ internal sealed partial class MediaEngineMessage
     /// </summary>
     partial void OnConstruction()
     {
-        ProtocolVersion = 3;
+        ProtocolVersion = MediaEngineProtocolConstants.ProtocolVersion;
     }
 }
 
@@ -45,10 +45,10 @@ internal static class MediaEnginePipeProtocol
         var payload = message.ToByteArray();
         // The writer enforces the same 1 MiB cap the reader checks, so a message that would be
         // rejected on receipt fails at the sender.
-        if (payload.Length > 1048576)
+        if (payload.Length > MediaEngineProtocolConstants.MaxMessageLength)
         {
             throw new InvalidOperationException(
-                $"Message length {payload.Length} exceeds maximum {1048576}.");
+                $"Message length {payload.Length} exceeds maximum {MediaEngineProtocolConstants.MaxMessageLength}.");
         }
 
         // Frame is a 4-byte little-endian length followed by the protobuf payload; the reader
@@ -85,7 +85,7 @@ internal static class MediaEnginePipeProtocol
         var length = BinaryPrimitives.ReadInt32LittleEndian(lengthPrefix);
         // Rejects zero, negative and oversized lengths before allocating, so a corrupt prefix
         // cannot request a huge buffer.
-        if (length is <= 0 or > 1048576)
+        if (length is <= 0 or > MediaEngineProtocolConstants.MaxMessageLength)
         {
             throw new InvalidDataException($"Invalid media engine message length: {length}.");
         }
@@ -120,7 +120,7 @@ internal static class MediaEnginePipeProtocol
         }
 
         var length = BinaryPrimitives.ReadInt32LittleEndian(lengthPrefix);
-        if (length is <= 0 or > 1048576)
+        if (length is <= 0 or > MediaEngineProtocolConstants.MaxMessageLength)
         {
             throw new InvalidDataException($"Invalid media engine message length: {length}.");
         }
@@ -139,7 +139,7 @@ internal static class MediaEnginePipeProtocol
         var message = MediaEngineMessage.Parser.ParseFrom(payload);
         // Any version other than 3 is rejected even if the payload parsed, so mismatched client
         // and engine builds fail loudly.
-        if (message.ProtocolVersion != 3)
+        if (message.ProtocolVersion != MediaEngineProtocolConstants.ProtocolVersion)
         {
             throw new InvalidDataException(
                 $"Unsupported media engine protocol version: {message.ProtocolVersion}.");

@@ -24,9 +24,9 @@ internal sealed class SharedMemoryFrameMirror : IDisposable
     /// The metadata view covers 24 bytes; only the sequence at offset 0 and the frame sequence at
     /// offset 8 are read here.
     /// </summary>
-    private const long MetadataLength = 24;
-    private const long SequenceOffset = 0;
-    private const long FrameSequenceOffset = 8;
+    private const long MetadataLength = FrameMetadataLayout.Size;
+    private const long SequenceOffset = FrameMetadataLayout.VersionOffset;
+    private const long FrameSequenceOffset = FrameMetadataLayout.FrameSequenceOffset;
 
     private readonly Dispatcher _dispatcher;
     private readonly MemoryMappedFile _mapping;

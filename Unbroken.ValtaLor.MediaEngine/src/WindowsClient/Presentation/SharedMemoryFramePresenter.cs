@@ -126,7 +126,7 @@ internal sealed class SharedMemoryFramePresenter : IDisposable
             // publish timestamp at 16, which is why the view is 24 bytes.
             _metadataAccessor = metadataMapping.CreateViewAccessor(
                 0,
-                24,
+                FrameMetadataLayout.Size,
                 MemoryMappedFileAccess.Read);
             _metadataMapping = metadataMapping;
         }
@@ -367,7 +367,7 @@ internal sealed class SharedMemoryFramePresenter : IDisposable
 
         // A writer holds the header word at 0 odd while it rewrites the slot; zero means nothing
         // published yet, so either case is skipped until a later poll.
-        var firstSequence = accessor.ReadInt64(0);
+        var firstSequence = accessor.ReadInt64(FrameMetadataLayout.VersionOffset);
         if (firstSequence <= 0 || (firstSequence & 1L) != 0)
         {
             Interlocked.Increment(ref _pollSkipped);
@@ -377,10 +377,10 @@ internal sealed class SharedMemoryFramePresenter : IDisposable
         // The barriers keep the sequence and timestamp reads between the two reads of the header
         // word; moving them outside would let a torn frame pass the check.
         Thread.MemoryBarrier();
-        var sequence = accessor.ReadInt64(8);
-        var publishedTicks = accessor.ReadInt64(16);
+        var sequence = accessor.ReadInt64(FrameMetadataLayout.FrameSequenceOffset);
+        var publishedTicks = accessor.ReadInt64(FrameMetadataLayout.FrameClockTicksOffset);
         Thread.MemoryBarrier();
-        var secondSequence = accessor.ReadInt64(0);
+        var secondSequence = accessor.ReadInt64(FrameMetadataLayout.VersionOffset);
         // Rejects the read if the header word changed or went odd meanwhile, and also ignores a
         // frame already seen, so repeated signals or timer ticks never present the same sequence
         // twice.

@@ -519,7 +519,7 @@ internal sealed class ThreadSeparatedImage : FrameworkElement, IDisposable
 
         InvalidateHostLayout();
 
-        if (_deferredLayoutRetryCount < 2)
+        if (_deferredLayoutRetryCount < MaxDeferredLayoutRetries)
         {
             _deferredLayoutRetryCount++;
             ScheduleDeferredSourceReveal();
@@ -559,7 +559,7 @@ internal sealed class ThreadSeparatedImage : FrameworkElement, IDisposable
             return _lastUsableArrangeSize;
         }
 
-        return new Size(Math.Max(1, width), Math.Max(1, height));
+        return new Size(Math.Max(DeferredPlaceholderLength, width), Math.Max(DeferredPlaceholderLength, height));
     }
 
     /// <summary>
