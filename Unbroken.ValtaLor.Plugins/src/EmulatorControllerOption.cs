@@ -34,7 +34,7 @@ public class EmulatorControllerOption
         // The possible values are copied into a new list, so later changes to the caller's
         // sequence do not show here. A null argument becomes an empty list, never null.
         PossibleValues = possibleValues is not null
-            ? new List<object>(possibleValues) as IReadOnlyList<object>
+            ? new List<object>(possibleValues)
             : new List<object>();
     }
 

@@ -75,15 +75,14 @@ public sealed class RemovalPlan
         ArgumentException.ThrowIfNullOrWhiteSpace(installDirectory);
         ArgumentNullException.ThrowIfNull(relativeInstalledFilePaths);
         ActionContractGuard.ThrowIfNullOrWhiteSpaceWhenNotNull(receiptDirectory, nameof(receiptDirectory));
-        // A null receipt list is treated as empty.
-        var receiptReferences = relativeReceiptFilePaths ?? [];
         var installedReferences = ActionContractGuard.CopyStringCollection(
             relativeInstalledFilePaths,
             nameof(relativeInstalledFilePaths),
             MaximumFileCount
         );
+        // A null receipt list is treated as empty.
         var receiptFileReferences = ActionContractGuard.CopyStringCollection(
-            receiptReferences,
+            relativeReceiptFilePaths ?? [],
             nameof(relativeReceiptFilePaths),
             MaximumFileCount
         );

@@ -38,7 +38,7 @@ public sealed record PlayActivityContext
 }
 
 /// <summary>
-/// The non-throwing result of <see cref="IPlayActivityPlugin.CreateContextAsync"/>.
+/// The non-throwing result of <see cref="IPlayActivitySource.GetActivityContextAsync"/>.
 /// </summary>
 public sealed class PlayActivityContextResult(PlayActivityContext context, bool isComplete = true, IReadOnlyCollection<PlayActivityDiagnostic>? diagnostics = null)
 {

@@ -22,7 +22,7 @@ public sealed class EmulatorLaunchPreparationResult(bool success, string? messag
     /// Gets or sets the new command line arguments to use for the emulator.
     /// </summary>
     /// <returns>
-    ///     The new command line arguments to use for the emulator if <see cref="IEmulatorPreparationPlugin.PrepareForEmulatorLaunchAsync"/>
+    ///     The new command line arguments to use for the emulator if <see cref="IEmulatorLaunchPreparationCapability.PrepareEmulatorForLaunch"/>
     ///     was handled and needs to modify the command line. If this value is <see langword="null" />, the command line arguments
     ///     remain what was originally specified.
     /// </returns>

@@ -3,7 +3,7 @@ using Unbroken.ValtaLor.Plugins.Data;
 namespace Unbroken.ValtaLor.Plugins.Components.Emulators;
 
 /// <summary>
-/// A request supplied to an <see cref="ISaveDiscoveryPlugin"/>.
+/// A request supplied to an <see cref="IEmulatorSaveCapability"/>.
 /// </summary>
 public sealed class EmulatorSaveDiscoveryRequest
 {

@@ -10,7 +10,7 @@ public sealed class EmulatorSaveDiscoveryResult : PluginResponse
     /// <summary>
     /// Initializes a new instance of the <see cref="EmulatorSaveDiscoveryResult"/> class representing a success.
     /// </summary>
-    /// <param name="saves">The <see cref="IGameSave"/> objects found in the search.</param>
+    /// <param name="saves">The <see cref="GameSaveBase"/> objects found in the search.</param>
     public EmulatorSaveDiscoveryResult(IEnumerable<GameSaveBase>? saves) : base(saves is not null)
     {
         // A null sequence means failure (base gets false) and leaves FoundSaves null; an empty
@@ -33,7 +33,7 @@ public sealed class EmulatorSaveDiscoveryResult : PluginResponse
     }
 
     /// <summary>
-    /// Gets the zero to several instances of <see cref="IGameSave"/> found by the save search.
+    /// Gets the zero to several instances of <see cref="GameSaveBase"/> found by the save search.
     /// </summary>
     public IReadOnlyCollection<GameSaveBase> FoundSaves { get; }
 }

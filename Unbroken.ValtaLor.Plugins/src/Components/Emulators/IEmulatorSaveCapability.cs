@@ -194,8 +194,8 @@ public interface IEmulatorSaveCapability
     /// Gets save games that match the given parameters.
     /// </summary>
     /// <param name="request">Pertinent parameters.</param>
-    /// <returns>An <see cref="EmulatorSaveDiscoveryResult"/> whose <see cref="EmulatorSaveDiscoveryResult.Saves"/> are the
-    /// matching save games, if any, or whose <see cref="EmulatorSaveDiscoveryResult.Error"/> indicates a failure.</returns>
+    /// <returns>An <see cref="EmulatorSaveDiscoveryResult"/> whose <see cref="EmulatorSaveDiscoveryResult.FoundSaves"/> are the
+    /// matching save games, if any, or whose <see cref="PluginResponse.Message"/> indicates a failure.</returns>
     EmulatorSaveDiscoveryResult GetSaves(EmulatorSaveDiscoveryRequest request);
 
     /// <summary>

@@ -23,7 +23,7 @@ public sealed class Diagnostic
             ArgumentException.ThrowIfNullOrWhiteSpace(gameId);
         }
 
-        // Casting an integer to the enum can produce a value outside Info, Warning and Error, so
+        // Casting an integer to the enum can produce a value outside Information, Warning and Error, so
         // undefined values are refused here.
         if (!Enum.IsDefined(severity))
         {
