@@ -120,10 +120,10 @@ public abstract class BundledComponentCheck : IInstallableDependencyCheck
       : null;
     // The legacy copy is only worth migrating when it is strictly newer than the bundled payload;
     // otherwise installing the bundle gives an equal or better result.
-    var legacyIsNewerThanInstalled = legacyComponent is not null
+    var legacyIsNewerThanBundled = legacyComponent is not null
       && CompareVersions(legacyComponent.Manifest.InstalledVersion,
         payload.Manifest.InstalledVersion) > 0;
-    var legacyComponentToMigrate = legacyIsNewerThanInstalled
+    var legacyComponentToMigrate = legacyIsNewerThanBundled
       ? legacyComponent
       : null;
     // Migration also needs the legacy copy to beat a ready installed copy. Example: bundled 1.2,
@@ -542,11 +542,11 @@ public abstract class BundledComponentCheck : IInstallableDependencyCheck
       _ => throw new InvalidOperationException($"Unsupported bundled component install location: {InstallLocation}")
     };
 
-    var productRoot = Path.GetFullPath(rootDirectory);
-    var componentDirectory = Path.GetFullPath(Path.Combine(productRoot, componentName));
+    var componentRoot = Path.GetFullPath(rootDirectory);
+    var componentDirectory = Path.GetFullPath(Path.Combine(componentRoot, componentName));
     // After normalising, the folder's parent must be exactly the component root; any name that
     // resolves elsewhere is rejected.
-    if (!string.Equals(Path.GetDirectoryName(componentDirectory), productRoot, StringComparison.OrdinalIgnoreCase))
+    if (!string.Equals(Path.GetDirectoryName(componentDirectory), componentRoot, StringComparison.OrdinalIgnoreCase))
       throw new InvalidDataException($"{Name} manifest resolves outside its component root.");
 
     return componentDirectory;

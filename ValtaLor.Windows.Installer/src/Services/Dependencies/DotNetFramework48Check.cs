@@ -8,7 +8,7 @@ namespace ValtaLor.Windows.Installer.Services.Dependencies;
 /// </summary>
 public class DotNetFramework48Check : IInstallableDependencyCheck
 {
-    private const string DownloadFile = "ndp48-web.exe";
+    private const string DownloadFileName = "ndp48-web.exe";
     private const string DownloadUrl = "https://download.visualstudio.microsoft.com/download/pr/7afca223-55d2-470a-8edc-6a1739ae3252/abd170b4b0ec15ad0222a809b761a036/ndp48-web.exe";
 
     public string Name => ".NET Framework 4.8";
@@ -28,7 +28,7 @@ public class DotNetFramework48Check : IInstallableDependencyCheck
     public async Task<InstallResult> InstallAsync(IProgress<string> progress)
     {
         progress.ReportDownloading(this);
-        var installerPath = await DownloadHelper.DownloadFile(DownloadFile, DownloadUrl);
+        var installerPath = await DownloadHelper.DownloadFile(DownloadFileName, DownloadUrl);
         // The downloaded installer is never started unless its Authenticode signature verifies as
         // Microsoft's.
         if (!AuthenticodeVerifier.IsSignedByMicrosoft(installerPath, out var signatureSubject))
