@@ -13,7 +13,7 @@ internal sealed class Pcsx2ChdReader : IDisposable
     private const uint ChdCodecCdLzma = 0x63646C7A; // cdlz
     private const uint ChdCodecCdFlac = 0x6364666C; // cdfl
     private const int ChdV5HeaderSize = 124;
-    private const int CdFrameSize = 2352 + 96;
+    private const int CdFrameSize = CdMaxSectorData + 96;
     private const int CdMaxSectorData = 2352;
     private const int CompressionType0 = 0;
     private const int CompressionType3 = 3;
@@ -327,7 +327,7 @@ internal sealed class Pcsx2ChdReader : IDisposable
             var offset = ReadUInt32BigEndian(rawMap, mapEntry) * hunkBytes;
             if (offset == 0)
                 return new byte[hunkBytes];
-            return ReadUncompressedHunk(checked((long)offset), hunkBytes);
+            return ReadUncompressedHunk(offset, hunkBytes);
         }
 
         var entry = hunkIndex * CompressionParent0;
@@ -350,7 +350,7 @@ internal sealed class Pcsx2ChdReader : IDisposable
 
         var length = ReadUInt24BigEndian(rawMap, entry + 1);
         var block = checked((long)ReadUInt48BigEndian(rawMap, entry + 4));
-        if (type is >= 0 and <= 3)
+        if (type is >= CompressionType0 and <= CompressionType3)
         {
             var codec = compressors[type];
             if (codec == ChdCodecZlib)
@@ -423,26 +423,26 @@ internal sealed class Pcsx2ChdReader : IDisposable
         // example, 8 frames make 19584 bytes, so the header is 1 + 2 = 3 bytes.
         var sectorCount = hunkBytes / CdFrameSize;
         var eccBytes = (sectorCount + 7) / 8;
-        var completeLengthBytes = hunkBytes < 65536 ? 2 : 3;
-        var headerBytes = eccBytes + completeLengthBytes;
+        var compressedLengthBytes = hunkBytes < 65536 ? 2 : 3;
+        var headerBytes = eccBytes + compressedLengthBytes;
         if (compressedBytes.Length < headerBytes)
             return null;
 
-        var complete = (compressedBytes[eccBytes] << 8) | compressedBytes[eccBytes + 1];
-        if (completeLengthBytes > 2)
-            complete = (complete << 8) | compressedBytes[eccBytes + 2];
-        if (complete <= 0 || headerBytes + complete > compressedBytes.Length)
+        var compressedLength = (compressedBytes[eccBytes] << 8) | compressedBytes[eccBytes + 1];
+        if (compressedLengthBytes > 2)
+            compressedLength = (compressedLength << 8) | compressedBytes[eccBytes + 2];
+        if (compressedLength <= 0 || headerBytes + compressedLength > compressedBytes.Length)
             return null;
 
-        var completeData = new byte[complete];
-        Buffer.BlockCopy(compressedBytes, headerBytes, completeData, 0, complete);
+        var compressedSectorData = new byte[compressedLength];
+        Buffer.BlockCopy(compressedBytes, headerBytes, compressedSectorData, 0, compressedLength);
         // Only 2352 data bytes per frame are decompressed. Each lands at the start of its
         // 2448-byte frame, the trailing 96 bytes stay zero, and bytes after the sector block are
         // not read.
         var frames = new byte[sectorCount * CdMaxSectorData];
         var decompressed = useLzma
-            ? TryDecompressLzma(completeData, frames)
-            : TryDecompressZlib(completeData, frames) || TryDecompressDeflate(completeData, frames);
+            ? TryDecompressLzma(compressedSectorData, frames)
+            : TryDecompressZlib(compressedSectorData, frames) || TryDecompressDeflate(compressedSectorData, frames);
         if (!decompressed)
             return null;
 

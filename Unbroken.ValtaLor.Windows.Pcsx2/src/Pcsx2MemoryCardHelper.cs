@@ -458,13 +458,13 @@ public static class Pcsx2MemoryCardHelper
                         ? header.RawClusterSize
                         : header.ClusterSize];
                     WriteAllocCluster(stream, header, extraCluster, blank, useRawSize);
-                    int entriesPerCluster2 = header.ClusterSize / DirentLength;
-                    for (int i = 0; i < entriesPerCluster2; i++)
+                    int direntsPerCluster = header.ClusterSize / DirentLength;
+                    for (int i = 0; i < direntsPerCluster; i++)
                     {
                         rootEntries.Add(new Dirent { Mode = 0x0000, Name = string.Empty });
                     }
 
-                    slotIndex = rootEntries.Count - entriesPerCluster2;
+                    slotIndex = rootEntries.Count - direntsPerCluster;
                 }
             }
 
@@ -492,8 +492,7 @@ public static class Pcsx2MemoryCardHelper
 
             WriteDirent(stream, header, GetDirentOffset(header, fat, header.RootDirCluster, 0, useRawSize), rootEntry,
                 useRawSize);
-            long offset = GetDirentOffset(header, fat, header.RootDirCluster, slotIndex, useRawSize);
-            WriteDirent(stream, header, offset, saveEntry, useRawSize);
+            WriteDirent(stream, header, GetDirentOffset(header, fat, header.RootDirCluster, slotIndex, useRawSize), saveEntry, useRawSize);
             WriteFat(stream, header, fat, useRawSize);
             stream.Flush(true);
             Root.Logging?.PublishInfo("PCSX2 ImportSave complete. Card=" + cardPath + " Dir=" + directoryName);
@@ -878,7 +877,7 @@ public static class Pcsx2MemoryCardHelper
         {
             // File is larger than header likely expectation.
             // Estimate RawClusterSize
-            int estimatedRawCluster = (int)(fileSize / (long)clustersPerCard);
+            int estimatedRawCluster = (int)(fileSize / clustersPerCard);
             if (estimatedRawCluster > clusterSize && estimatedRawCluster % pagesPerCluster == 0)
             {
                 rawClusterSize = estimatedRawCluster;
@@ -945,7 +944,7 @@ public static class Pcsx2MemoryCardHelper
         return fat;
     }
 
-    private static (List<Dirent> entries, uint[] fat, bool rawUsed, uint dirEntries) ReadRootDirectory(Stream stream,
+    private static (List<Dirent> entries, uint[] fat, bool rawUsed, uint rootEntryCount) ReadRootDirectory(Stream stream,
         MemoryCardHeader header, bool useRawClusterSizePreferred = false)
     {
         bool[] attempts = useRawClusterSizePreferred
@@ -955,31 +954,31 @@ public static class Pcsx2MemoryCardHelper
         foreach (var raw in attempts.Distinct())
         {
             var fat = ReadFat(stream, header, raw);
-            var dirEntries = GetRootEntryCount(stream, header, raw);
-            var rootEntries = ReadDirectory(stream, header, fat, (uint)header.RootDirCluster, dirEntries, raw).ToList();
+            var rootEntryCount = GetRootEntryCount(stream, header, raw);
+            var rootEntries = ReadDirectory(stream, header, fat, (uint)header.RootDirCluster, rootEntryCount, raw).ToList();
             if (rootEntries.Any(e => e.Mode != 0xFFFF && e.Mode != 0x0000))
             {
-                return (rootEntries, fat, raw, dirEntries);
+                return (rootEntries, fat, raw, rootEntryCount);
             }
         }
 
         foreach (var raw in attempts.Distinct())
         {
             var fat = ReadFat(stream, header, raw);
-            var dirEntries = GetRootEntryCount(stream, header, raw);
+            var rootEntryCount = GetRootEntryCount(stream, header, raw);
             var clusterOne = ReadClusterRaw(stream, header, 0, raw);
-            var rootEntries = ReadDirectoryFromBuffer(clusterOne, dirEntries).ToList();
+            var rootEntries = ReadDirectoryFromBuffer(clusterOne, rootEntryCount).ToList();
             if (rootEntries.Any(e => e.Mode != 0xFFFF && e.Mode != 0x0000))
             {
-                return (rootEntries, fat, raw, dirEntries);
+                return (rootEntries, fat, raw, rootEntryCount);
             }
         }
 
         bool useRaw = useRawClusterSizePreferred;
         var fallbackFat = ReadFat(stream, header, useRaw);
-        var fallbackDirEntries = GetRootEntryCount(stream, header, useRaw);
-        var fallback = ReadDirectory(stream, header, fallbackFat, (uint)header.RootDirCluster, fallbackDirEntries, useRaw).ToList();
-        return (fallback, fallbackFat, useRaw, fallbackDirEntries);
+        var fallbackRootEntryCount = GetRootEntryCount(stream, header, useRaw);
+        var fallback = ReadDirectory(stream, header, fallbackFat, (uint)header.RootDirCluster, fallbackRootEntryCount, useRaw).ToList();
+        return (fallback, fallbackFat, useRaw, fallbackRootEntryCount);
     }
 
     private static void WriteFat(Stream stream, MemoryCardHeader header, uint[] fatEntries, bool useRawClusterSize)
@@ -1105,7 +1104,7 @@ public static class Pcsx2MemoryCardHelper
         {
             if (clusterIndex < 0 || clusterIndex >= fat.Length)
                 throw new InvalidOperationException("Directory entry index out of bounds (end of chain).");
-            clusterIndex = (int)fat[clusterIndex] & 0x7FFFFFFF;
+            clusterIndex = (int)(fat[clusterIndex] & FatClusterMask);
         }
 
         long baseOffset = GetAllocatableOffset(header, clusterIndex, useRawClusterSize);
@@ -1378,13 +1377,13 @@ public static class Pcsx2MemoryCardHelper
         var rootEntryBytes = ReadAllocCluster(stream, header, header.RootDirCluster, useRawClusterSize).Take(DirentLength)
             .ToArray();
         var rootDirInfo = ParseDirent(rootEntryBytes);
-        uint entries = rootDirInfo.Length == 0 ? 1u : rootDirInfo.Length;
-        if (entries < 2 || entries > 4096)
+        uint entryCount = rootDirInfo.Length == 0 ? 1u : rootDirInfo.Length;
+        if (entryCount < 2 || entryCount > 4096)
         {
-            entries = (uint)(header.ClusterSize / DirentLength);
+            entryCount = (uint)(header.ClusterSize / DirentLength);
         }
 
-        return entries;
+        return entryCount;
     }
 
     public static bool CopyFullCard(string sourceCardPath, string destinationPath, out string? error)
