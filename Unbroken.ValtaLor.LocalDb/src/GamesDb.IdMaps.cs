@@ -102,7 +102,6 @@ public static partial class GamesDb
 
             // Batches of 20000 keep each IN list bounded; 45000 ids run as three queries of 20000,
             // 20000 and 5000. An empty list runs no query and returns an empty map.
-
             foreach (var idChunk in ids.Chunk(20000))
             {
                 var processed = await ctx.Games.Where(g => idChunk.Contains(g.DatabaseID))

@@ -61,11 +61,11 @@ namespace Unbroken.ValtaLor
             // Output is the input rounded up to the next whole 32-byte block, with a full extra
             // block when the input is already aligned. For example, 10 bytes give 32, and 32 bytes
             // give 64, which is 88 Base64 characters.
-            byte[] builder = new byte[cipher.GetOutputSize(value.Length)];
-            int length = cipher.ProcessBytes(value, builder, 0);
-            cipher.DoFinal(builder, length);
+            byte[] output = new byte[cipher.GetOutputSize(value.Length)];
+            int length = cipher.ProcessBytes(value, output, 0);
+            cipher.DoFinal(output, length);
 
-            return builder;
+            return output;
         }
 
         public static string Decrypt(string value, Guid key, Guid seed)
@@ -109,11 +109,11 @@ namespace Unbroken.ValtaLor
             // The buffer is sized before the padding is known. DoFinal strips the padding without
             // shrinking the array, so the result ends in zero bytes, which the string overload
             // trims.
-            byte[] builder = new byte[cipher.GetOutputSize(value.Length)];
-            int length = cipher.ProcessBytes(value, builder, 0);
-            cipher.DoFinal(builder, length);
+            byte[] output = new byte[cipher.GetOutputSize(value.Length)];
+            int length = cipher.ProcessBytes(value, output, 0);
+            cipher.DoFinal(output, length);
 
-            return builder;
+            return output;
         }
 
         public static string GenerateKey()

@@ -255,10 +255,10 @@ namespace Unbroken.ValtaLor.Plugins
                         DateAdded = DateTime.Parse(row["DateAdded"].ToString(), CultureInfo.InvariantCulture),
                         DateApproved = versionTable.Columns.Contains("DateApproved") ?
                             !string.IsNullOrEmpty(row["DateApproved"]?.ToString()) ?
-                            (DateTime?) DateTime.Parse(row["DateApproved"].ToString(), CultureInfo.InvariantCulture) : null : (DateTime?) null,
+                            DateTime.Parse(row["DateApproved"].ToString(), CultureInfo.InvariantCulture) : null : null,
                         DateRejected = versionTable.Columns.Contains("DateRejected") ?
                             !string.IsNullOrEmpty(row["DateRejected"]?.ToString()) ?
-                            (DateTime?) DateTime.Parse(row["DateRejected"].ToString(), CultureInfo.InvariantCulture) : null : (DateTime?)null,
+                            DateTime.Parse(row["DateRejected"].ToString(), CultureInfo.InvariantCulture) : null : null,
                         RejectionReason = versionTable.Columns.Contains("RejectionReason") ? row["RejectionReason"]?.ToString() : null,
                         RequiredAppVersion = versionTable.Columns.Contains("AppVersionRequired") ? row["AppVersionRequired"]?.ToString() : null
                     };
@@ -421,8 +421,7 @@ namespace Unbroken.ValtaLor.Plugins
         {
             try
             {
-                string manifestJson = GetManifest();
-                File.WriteAllText(filePath, manifestJson);
+                File.WriteAllText(filePath, GetManifest());
             }
             catch (Exception ex)
             {

@@ -264,9 +264,7 @@ namespace Unbroken.ValtaLor.Themes
         {
             string themesXml;
 
-            var productVersion = State.Version;
-
-            string requestUri = $"https://www.themecatalog.example/Handlers/AndroidThemesXml.ashx?i={State.Id}&av={productVersion}";
+            string requestUri = $"https://www.themecatalog.example/Handlers/AndroidThemesXml.ashx?i={State.Id}&av={State.Version}";
 
             try
             {
@@ -310,34 +308,34 @@ namespace Unbroken.ValtaLor.Themes
 
                 // Themes are keyed by the raw ThemeId text, and a repeated ID makes Add throw and
                 // aborts the whole load.
-                foreach (DataRow du in themeTable.Rows)
+                foreach (DataRow row in themeTable.Rows)
                 {
                     // An empty cell reads as DBNull rather than null, so these fields get "". That
                     // is why the dates below are tested with IsNullOrEmpty.
-                    themes.Add(du["ThemeId"].ToString(), new Theme
+                    themes.Add(row["ThemeId"].ToString(), new Theme
                     {
-                        ThemeId = new Guid(du["ThemeId"].ToString()),
-                        UserId = int.Parse(du["UserId"].ToString(), CultureInfo.InvariantCulture),
-                        ThemeTypeId = new Guid(du["ThemeTypeId"].ToString()),
-                        Name = du["Name"].ToString(),
-                        Developer = du["Developer"].ToString(),
-                        Description = du["Description"].ToString(),
-                        Requirements = du["Requirements"]?.ToString(),
-                        Credits = themeTable.Columns.Contains("Credits") ? du["Credits"]?.ToString() : null,
-                        SixteenByNineOnly = bool.Parse(du["SixteenByNineOnly"].ToString()),
-                        FourByThreeOnly = bool.Parse(du["FourByThreeOnly"].ToString()),
-                        TwentyOneByNineOnly = bool.Parse(du["TwentyOneByNineOnly"].ToString()),
-                        NineBySixteenOnly = bool.Parse(du["NineBySixteenOnly"].ToString()),
-                        PreviewVideoFileName = themeTable.Columns.Contains("PreviewVideoFileName") ? du["PreviewVideoFileName"]?.ToString() : null,
-                        DateAdded = DateTime.Parse(du["DateAdded"].ToString(), CultureInfo.InvariantCulture),
-                        SupportUrl = du["SupportUrl"].ToString(),
-                        Popularity = int.Parse(du["Popularity"].ToString(), CultureInfo.InvariantCulture),
+                        ThemeId = new Guid(row["ThemeId"].ToString()),
+                        UserId = int.Parse(row["UserId"].ToString(), CultureInfo.InvariantCulture),
+                        ThemeTypeId = new Guid(row["ThemeTypeId"].ToString()),
+                        Name = row["Name"].ToString(),
+                        Developer = row["Developer"].ToString(),
+                        Description = row["Description"].ToString(),
+                        Requirements = row["Requirements"]?.ToString(),
+                        Credits = themeTable.Columns.Contains("Credits") ? row["Credits"]?.ToString() : null,
+                        SixteenByNineOnly = bool.Parse(row["SixteenByNineOnly"].ToString()),
+                        FourByThreeOnly = bool.Parse(row["FourByThreeOnly"].ToString()),
+                        TwentyOneByNineOnly = bool.Parse(row["TwentyOneByNineOnly"].ToString()),
+                        NineBySixteenOnly = bool.Parse(row["NineBySixteenOnly"].ToString()),
+                        PreviewVideoFileName = themeTable.Columns.Contains("PreviewVideoFileName") ? row["PreviewVideoFileName"]?.ToString() : null,
+                        DateAdded = DateTime.Parse(row["DateAdded"].ToString(), CultureInfo.InvariantCulture),
+                        SupportUrl = row["SupportUrl"].ToString(),
+                        Popularity = int.Parse(row["Popularity"].ToString(), CultureInfo.InvariantCulture),
 
                         Screenshots = new List<ThemeScreenshot>(),
                         Versions = new List<ThemeVersion>(),
 
                         Identified = true,
-                        Liked = themeTable.Columns.Contains("Liked") && bool.Parse(du["Liked"].ToString()),
+                        Liked = themeTable.Columns.Contains("Liked") && bool.Parse(row["Liked"].ToString()),
                     });
                 }
 
@@ -346,24 +344,24 @@ namespace Unbroken.ValtaLor.Themes
                 // no version is ever marked as needing a newer app.
                 var currentVersionNumbers = GetVersionNumbers(State.Version);
 
-                foreach (DataRow du in themeVersionTable.Rows)
+                foreach (DataRow row in themeVersionTable.Rows)
                 {
                     // Numbers and dates parse with the invariant culture, so "1.5" means one and a
                     // half whatever the user's locale.
                     var newVersion = new ThemeVersion
                     {
-                        ThemeVersionId = new Guid(du["ThemeVersionId"].ToString()),
-                        ThemeId = new Guid(du["ThemeId"].ToString()),
-                        Version = float.Parse(du["Version"].ToString(), CultureInfo.InvariantCulture),
-                        Changes = du["Changes"]?.ToString(),
-                        DownloadFileName = du["DownloadFileName"].ToString(),
-                        DateAdded = DateTime.Parse(du["DateAdded"].ToString(), CultureInfo.InvariantCulture),
+                        ThemeVersionId = new Guid(row["ThemeVersionId"].ToString()),
+                        ThemeId = new Guid(row["ThemeId"].ToString()),
+                        Version = float.Parse(row["Version"].ToString(), CultureInfo.InvariantCulture),
+                        Changes = row["Changes"]?.ToString(),
+                        DownloadFileName = row["DownloadFileName"].ToString(),
+                        DateAdded = DateTime.Parse(row["DateAdded"].ToString(), CultureInfo.InvariantCulture),
                         DateApproved = !themeVersionTable.Columns.Contains("DateApproved") ? null :
-                            string.IsNullOrEmpty(du["DateApproved"]?.ToString()) ? null : DateTime.Parse(du["DateApproved"].ToString(), CultureInfo.InvariantCulture),
+                            string.IsNullOrEmpty(row["DateApproved"]?.ToString()) ? null : DateTime.Parse(row["DateApproved"].ToString(), CultureInfo.InvariantCulture),
                         DateRejected = !themeVersionTable.Columns.Contains("DateRejected") ? null :
-                            string.IsNullOrEmpty(du["DateRejected"]?.ToString()) ? null : DateTime.Parse(du["DateRejected"].ToString(), CultureInfo.InvariantCulture),
-                        RejectionReason = themeVersionTable.Columns.Contains("RejectionReason") ? du["RejectionReason"]?.ToString() : null,
-                        RequiredAppVersion = themeVersionTable.Columns.Contains("AppVersionRequired") ? du["AppVersionRequired"]?.ToString() : null
+                            string.IsNullOrEmpty(row["DateRejected"]?.ToString()) ? null : DateTime.Parse(row["DateRejected"].ToString(), CultureInfo.InvariantCulture),
+                        RejectionReason = themeVersionTable.Columns.Contains("RejectionReason") ? row["RejectionReason"]?.ToString() : null,
+                        RequiredAppVersion = themeVersionTable.Columns.Contains("AppVersionRequired") ? row["AppVersionRequired"]?.ToString() : null
                     };
 
                     if (!string.IsNullOrWhiteSpace(newVersion.RequiredAppVersion))
@@ -405,19 +403,19 @@ namespace Unbroken.ValtaLor.Themes
                     // Lookup uses the row's ThemeId text, not the parsed Guid, so it must match
                     // the Theme row character for character. A version for an unlisted theme
                     // throws KeyNotFoundException.
-                    themes[du["ThemeId"].ToString()].Versions.Add(newVersion);
+                    themes[row["ThemeId"].ToString()].Versions.Add(newVersion);
                 }
 
                 // Screenshots attach to their theme the same way, so an orphan row also fails the
                 // whole load.
-                foreach (DataRow du in dsThemes.Tables["ThemeScreenshot"].Rows)
+                foreach (DataRow row in dsThemes.Tables["ThemeScreenshot"].Rows)
                 {
-                    themes[du["ThemeId"].ToString()].Screenshots.Add(new ThemeScreenshot
+                    themes[row["ThemeId"].ToString()].Screenshots.Add(new ThemeScreenshot
                     {
-                        ThemeScreenshotId = new Guid(du["ThemeScreenshotId"].ToString()),
-                        ThemeId = new Guid(du["ThemeId"].ToString()),
-                        ViewName = du["ViewName"].ToString(),
-                        DownloadFileName = du["DownloadFileName"].ToString()
+                        ThemeScreenshotId = new Guid(row["ThemeScreenshotId"].ToString()),
+                        ThemeId = new Guid(row["ThemeId"].ToString()),
+                        ViewName = row["ViewName"].ToString(),
+                        DownloadFileName = row["DownloadFileName"].ToString()
                     });
                 }
 
@@ -433,9 +431,7 @@ namespace Unbroken.ValtaLor.Themes
         {
             string themesXml;
 
-            var productVersion = State.Version;
-
-            string requestUri = $"https://www.themecatalog.example/Handlers/ThemesXml.ashx?i={State.Id}&av={productVersion}";
+            string requestUri = $"https://www.themecatalog.example/Handlers/ThemesXml.ashx?i={State.Id}&av={State.Version}";
 
             try
             {
@@ -466,54 +462,54 @@ namespace Unbroken.ValtaLor.Themes
                 }
 
                 var themeTable = dsThemes.Tables["Theme"];
-                foreach (DataRow du in themeTable.Rows)
+                foreach (DataRow row in themeTable.Rows)
                 {
-                    themes.Add(du["ThemeId"].ToString(), new Theme
+                    themes.Add(row["ThemeId"].ToString(), new Theme
                     {
-                        ThemeId = new Guid(du["ThemeId"].ToString()),
-                        UserId = int.Parse(du["UserId"].ToString(), CultureInfo.InvariantCulture),
-                        ThemeTypeId = new Guid(du["ThemeTypeId"].ToString()),
-                        Name = du["Name"].ToString(),
-                        Developer = du["Developer"].ToString(),
-                        Description = du["Description"].ToString(),
-                        Requirements = du["Requirements"]?.ToString(),
-                        Credits = du["Credits"]?.ToString(),
-                        SixteenByNineOnly = bool.Parse(du["SixteenByNineOnly"].ToString()),
-                        FourByThreeOnly = bool.Parse(du["FourByThreeOnly"].ToString()),
-                        TwentyOneByNineOnly = bool.Parse(du["TwentyOneByNineOnly"].ToString()),
-                        NineBySixteenOnly = bool.Parse(du["NineBySixteenOnly"].ToString()),
-                        PreviewVideoFileName = themeTable.Columns.Contains("PreviewVideoFileName") ? du["PreviewVideoFileName"]?.ToString() : null,
-                        DateAdded = DateTime.Parse(du["DateAdded"].ToString(), CultureInfo.InvariantCulture),
-                        SupportUrl = du["SupportUrl"].ToString(),
-                        Popularity = int.Parse(du["Popularity"].ToString(), CultureInfo.InvariantCulture),
+                        ThemeId = new Guid(row["ThemeId"].ToString()),
+                        UserId = int.Parse(row["UserId"].ToString(), CultureInfo.InvariantCulture),
+                        ThemeTypeId = new Guid(row["ThemeTypeId"].ToString()),
+                        Name = row["Name"].ToString(),
+                        Developer = row["Developer"].ToString(),
+                        Description = row["Description"].ToString(),
+                        Requirements = row["Requirements"]?.ToString(),
+                        Credits = row["Credits"]?.ToString(),
+                        SixteenByNineOnly = bool.Parse(row["SixteenByNineOnly"].ToString()),
+                        FourByThreeOnly = bool.Parse(row["FourByThreeOnly"].ToString()),
+                        TwentyOneByNineOnly = bool.Parse(row["TwentyOneByNineOnly"].ToString()),
+                        NineBySixteenOnly = bool.Parse(row["NineBySixteenOnly"].ToString()),
+                        PreviewVideoFileName = themeTable.Columns.Contains("PreviewVideoFileName") ? row["PreviewVideoFileName"]?.ToString() : null,
+                        DateAdded = DateTime.Parse(row["DateAdded"].ToString(), CultureInfo.InvariantCulture),
+                        SupportUrl = row["SupportUrl"].ToString(),
+                        Popularity = int.Parse(row["Popularity"].ToString(), CultureInfo.InvariantCulture),
 
                         Screenshots = new List<ThemeScreenshot>(),
                         Versions = new List<ThemeVersion>(),
 
                         Identified = true,
-                        Liked = themeTable.Columns.Contains("Liked") && bool.Parse(du["Liked"].ToString()),
+                        Liked = themeTable.Columns.Contains("Liked") && bool.Parse(row["Liked"].ToString()),
                     });
                 }
 
                 var themeVersionTable = dsThemes.Tables["ThemeVersion"];
                 var currentVersionNumbers = GetVersionNumbers(State.Version);
 
-                foreach (DataRow du in themeVersionTable.Rows)
+                foreach (DataRow row in themeVersionTable.Rows)
                 {
                     var newVersion = new ThemeVersion
                     {
-                        ThemeVersionId = new Guid(du["ThemeVersionId"].ToString()),
-                        ThemeId = new Guid(du["ThemeId"].ToString()),
-                        Version = float.Parse(du["Version"].ToString(), CultureInfo.InvariantCulture),
-                        Changes = du["Changes"]?.ToString(),
-                        DownloadFileName = du["DownloadFileName"].ToString(),
-                        DateAdded = DateTime.Parse(du["DateAdded"].ToString(), CultureInfo.InvariantCulture),
+                        ThemeVersionId = new Guid(row["ThemeVersionId"].ToString()),
+                        ThemeId = new Guid(row["ThemeId"].ToString()),
+                        Version = float.Parse(row["Version"].ToString(), CultureInfo.InvariantCulture),
+                        Changes = row["Changes"]?.ToString(),
+                        DownloadFileName = row["DownloadFileName"].ToString(),
+                        DateAdded = DateTime.Parse(row["DateAdded"].ToString(), CultureInfo.InvariantCulture),
                         DateApproved = !themeVersionTable.Columns.Contains("DateApproved") ? null :
-                            string.IsNullOrEmpty(du["DateApproved"]?.ToString()) ? null : DateTime.Parse(du["DateApproved"].ToString(), CultureInfo.InvariantCulture),
+                            string.IsNullOrEmpty(row["DateApproved"]?.ToString()) ? null : DateTime.Parse(row["DateApproved"].ToString(), CultureInfo.InvariantCulture),
                         DateRejected = !themeVersionTable.Columns.Contains("DateRejected") ? null :
-                            string.IsNullOrEmpty(du["DateRejected"]?.ToString()) ? null : DateTime.Parse(du["DateRejected"].ToString(), CultureInfo.InvariantCulture),
-                        RejectionReason = themeVersionTable.Columns.Contains("RejectionReason") ? du["RejectionReason"]?.ToString() : null,
-                        RequiredAppVersion = themeVersionTable.Columns.Contains("AppVersionRequired") ? du["AppVersionRequired"]?.ToString() : null
+                            string.IsNullOrEmpty(row["DateRejected"]?.ToString()) ? null : DateTime.Parse(row["DateRejected"].ToString(), CultureInfo.InvariantCulture),
+                        RejectionReason = themeVersionTable.Columns.Contains("RejectionReason") ? row["RejectionReason"]?.ToString() : null,
+                        RequiredAppVersion = themeVersionTable.Columns.Contains("AppVersionRequired") ? row["AppVersionRequired"]?.ToString() : null
                     };
 
                     if (!string.IsNullOrWhiteSpace(newVersion.RequiredAppVersion))
@@ -546,17 +542,17 @@ namespace Unbroken.ValtaLor.Themes
                         }
                     }
 
-                    themes[du["ThemeId"].ToString()].Versions.Add(newVersion);
+                    themes[row["ThemeId"].ToString()].Versions.Add(newVersion);
                 }
 
-                foreach (DataRow du in dsThemes.Tables["ThemeScreenshot"].Rows)
+                foreach (DataRow row in dsThemes.Tables["ThemeScreenshot"].Rows)
                 {
-                    themes[du["ThemeId"].ToString()].Screenshots.Add(new ThemeScreenshot
+                    themes[row["ThemeId"].ToString()].Screenshots.Add(new ThemeScreenshot
                     {
-                        ThemeScreenshotId = new Guid(du["ThemeScreenshotId"].ToString()),
-                        ThemeId = new Guid(du["ThemeId"].ToString()),
-                        ViewName = du["ViewName"].ToString(),
-                        DownloadFileName = du["DownloadFileName"].ToString()
+                        ThemeScreenshotId = new Guid(row["ThemeScreenshotId"].ToString()),
+                        ThemeId = new Guid(row["ThemeId"].ToString()),
+                        ViewName = row["ViewName"].ToString(),
+                        DownloadFileName = row["DownloadFileName"].ToString()
                     });
                 }
 

@@ -83,14 +83,14 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements {
         Directory.SetCurrentDirectory(currentFolder);
       }
 
-      using (var vcdFile = File.OpenRead(filename)) {
+      using (var binFile = File.OpenRead(filename)) {
         var buffer = new byte[32];
 
-        vcdFile.Seek(sectorOffset * 2352 + track.FileTrackOffset, SeekOrigin.Begin);
+        binFile.Seek(sectorOffset * 2352 + track.FileTrackOffset, SeekOrigin.Begin);
 
         // A file too short to probe returns with SectorSize 0, which leaves the choice to the
         // caller's fallback.
-        if (vcdFile.Read(buffer, 0, 32) < 32) {
+        if (binFile.Read(buffer, 0, 32) < 32) {
           return track;
         }
 
@@ -113,8 +113,8 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements {
           return track;
         }
 
-        vcdFile.Seek(sectorOffset * 2336 + track.FileTrackOffset, SeekOrigin.Begin);
-        if (vcdFile.Read(buffer, 0, 32) <= 0) {
+        binFile.Seek(sectorOffset * 2336 + track.FileTrackOffset, SeekOrigin.Begin);
+        if (binFile.Read(buffer, 0, 32) <= 0) {
           return track;
         }
 
@@ -131,8 +131,8 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements {
           return track;
         }
 
-        vcdFile.Seek(sectorOffset * 2048 + track.FileTrackOffset, SeekOrigin.Begin);
-        if (vcdFile.Read(buffer, 0, 32) <= 0) {
+        binFile.Seek(sectorOffset * 2048 + track.FileTrackOffset, SeekOrigin.Begin);
+        if (binFile.Read(buffer, 0, 32) <= 0) {
           return track;
         }
 
@@ -190,22 +190,22 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements {
       readTrack = DetermineSectorSize(null, readTrack);
 
       if (readTrack.SectorSize == 0) {
-        var kbin = new FileInfo(filePath);
+        var binFileInfo = new FileInfo(filePath);
         // When no header was recognised, size is guessed from file length, trying 2352 first. A
         // file of 301056 bytes divides by both and is taken as 2352.
-        if (kbin.Length % 2352 == 0) {
+        if (binFileInfo.Length % 2352 == 0) {
           readTrack.SectorSize = 2352;
           readTrack.SectorHeaderSize = 24;
           return readTrack;
         }
 
-        if (kbin.Length % 2048 == 0) {
+        if (binFileInfo.Length % 2048 == 0) {
           readTrack.SectorSize = 2048;
           readTrack.SectorHeaderSize = 0;
           return readTrack;
         }
 
-        if (kbin.Length % 2336 == 0) {
+        if (binFileInfo.Length % 2336 == 0) {
           readTrack.SectorSize = 2336;
           readTrack.SectorHeaderSize = 8;
           return readTrack;
@@ -226,7 +226,7 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements {
       var requiredSession = 1;
 
       for (var i = 0; i < length; ++i) {
-        if (content[i] == (byte)' ')
+        if (content[i] == ' ')
           continue;
 
         if (length - i < 6)
@@ -296,11 +296,11 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements {
         }
         else if (System.Text.Encoding.UTF8.GetString(content, i, 6) == "INDEX ") {
           i += 6;
-          var tmpStr = new System.Text.StringBuilder();
+          var indexDigits = new System.Text.StringBuilder();
           while (i < length && content[i] != ' ' && content[i] != '\n' && content[i] != '\r')
-            tmpStr.Append((char)content[i++]);
+            indexDigits.Append((char)content[i++]);
 
-          if (!int.TryParse(tmpStr.ToString(), out var indexNumber))
+          if (!int.TryParse(indexDigits.ToString(), out var indexNumber))
             return null;
 
           i++;
@@ -426,10 +426,10 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements {
 
       /// <summary>
       /// Gets the readable sector that contains the file with the given name.
-      /// Populates <paramref name="sectorSize"/> with the file's size in bytes.
+      /// Populates <paramref name="fileSize"/> with the file's size in bytes.
       /// </summary>
-      public int FindFileSector(string filename, out int sectorSize) {
-        sectorSize = 0;
+      public int FindFileSector(string filename, out int fileSize) {
+        fileSize = 0;
 
         if (filename == null) {
           return -1;
@@ -446,7 +446,7 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements {
           var directoryName = filename.Substring(0, filename.LastIndexOf('\\'));
           name = filename.Substring(filename.LastIndexOf('\\') + 1);
           // A subdirectory leaves directorySectorCount at 0, so only its first sector is searched.
-          directorySector = FindFileSector(directoryName, out sectorSize);
+          directorySector = FindFileSector(directoryName, out fileSize);
         }
         else {
           // find file in root directory, using the primary volume descriptor
@@ -491,7 +491,7 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements {
             if (buffer[offset + 32] == name.Length || buffer[offset + 33 + name.Length] == ';') {
               if (System.Text.Encoding.UTF8.GetString(buffer, offset + 33, name.Length) == name) {
                 directorySector = buffer[offset + 2] | (buffer[offset + 3] << 8) | (buffer[offset + 4] << 16);
-                sectorSize = buffer[offset + 10] | (buffer[offset + 11] << 8) | (buffer[offset + 12] << 16) | (buffer[offset + 13] << 24);
+                fileSize = buffer[offset + 10] | (buffer[offset + 11] << 8) | (buffer[offset + 12] << 16) | (buffer[offset + 13] << 24);
                 return directorySector;
               }
             }
@@ -509,17 +509,17 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements {
         return -1;
       }
 
-      public int FindPlaystationExecutable(string bootKey, string prefix, out string executableName, out int sectorSize) {
+      public int FindPlaystationExecutable(string bootKey, string prefix, out string executableName, out int fileSize) {
         executableName = string.Empty;
-        sectorSize = 0;
+        fileSize = 0;
 
-        var currentDirectorySector = FindFileSector("SYSTEM.CNF", out var _);
-        if (currentDirectorySector < 0) {
+        var fileSector = FindFileSector("SYSTEM.CNF", out var _);
+        if (fileSector < 0) {
           return -1;
         }
 
         // Only the first sector of SYSTEM.CNF is scanned.
-        var buffer = ReadSector(currentDirectorySector, 2047);
+        var buffer = ReadSector(fileSector, 2047);
         try {
           for (var offset = 0; offset < buffer.Length; ++offset) {
             // The for loop's increment steps past '\n', so bootKey only matches at the start of a
@@ -556,9 +556,9 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements {
               ++offset;
 
             executableName = System.Text.Encoding.UTF8.GetString(buffer, start, offset - start);
-            currentDirectorySector = FindFileSector(executableName, out sectorSize);
+            fileSector = FindFileSector(executableName, out fileSize);
 
-            return currentDirectorySector;
+            return fileSector;
           }
         }
         catch {

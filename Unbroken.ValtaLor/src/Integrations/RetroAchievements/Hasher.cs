@@ -284,9 +284,9 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements
             {
                 // Files whose bytes 1-9 read "ATARI7800" have a 128-byte header, which is left out
                 // of the hash.
-                var nitrodBuffer = new byte[buffer.Length - 128];
-                Array.Copy(buffer, 128, nitrodBuffer, 0, nitrodBuffer.Length);
-                buffer = nitrodBuffer;
+                var withoutHeader = new byte[buffer.Length - 128];
+                Array.Copy(buffer, 128, withoutHeader, 0, withoutHeader.Length);
+                buffer = withoutHeader;
             }
 
             return HashBuffer(buffer, out output);
@@ -294,7 +294,7 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements
 
         private static bool HashAtariJaguarCdRom(string filePath, out String output)
         {
-            var track = CdReader.OpenTrack(filePath, -4);
+            var track = CdReader.OpenTrack(filePath, CdReader.FirstOfSecondSessionCdTrack);
 
             if (track == null)
             {
@@ -404,9 +404,9 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements
             // "LYNX" followed by a 0 byte marks a 64-byte header, which is dropped before hashing.
             if (System.Text.Encoding.UTF8.GetString(buffer, 0, 4) == "LYNX" && buffer[4] == 0x00)
             {
-                var nitrodBuffer = new byte[buffer.Length - 64];
-                Array.Copy(buffer, 64, nitrodBuffer, 0, nitrodBuffer.Length);
-                buffer = nitrodBuffer;
+                var withoutHeader = new byte[buffer.Length - 64];
+                Array.Copy(buffer, 64, withoutHeader, 0, withoutHeader.Length);
+                buffer = withoutHeader;
             }
 
             return HashBuffer(buffer, out output);
@@ -452,11 +452,11 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements
                 return false;
             }
 
-            // The header is tried on track 3 first, then on the track opened with -1. Both must
+            // The header is tried on track 3 first, then on the first data track. Both must
             // start with "SEGA SEGAKATANA ".
             if (System.Text.Encoding.UTF8.GetString(buffer, 0, 16) != "SEGA SEGAKATANA ")
             {
-                track = CdReader.OpenTrack(filePath, -1);
+                track = CdReader.OpenTrack(filePath, CdReader.FirstDataCdTrack);
 
                 if (track == null)
                 {
@@ -507,12 +507,12 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements
             lba = track.FindFileSector(file, out size);
 
             // A one-sector read at the file's sector checks whether the file lies on this track.
-            // If it does not, the track is reopened with -2 before the executable is read.
-            var newTrack = track.ReadSector(lba, 1); //Test to verify we have the correct track opened
+            // If it does not, the last track is opened before the executable is read.
+            var probe = track.ReadSector(lba, 1); //Test to verify we have the correct track opened
 
-            if (newTrack == null)
+            if (probe == null)
             {
-                track = CdReader.OpenTrack(filePath, -2);
+                track = CdReader.OpenTrack(filePath, CdReader.LastCdTrack);
 
                 if(track == null)
                 {
@@ -926,9 +926,9 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements
             // dumps hash alike.
             if (System.Text.Encoding.UTF8.GetString(buffer, 0, 3) == "NES" && buffer[3] == 0x1A)
             {
-                var nitrodBuffer = new byte[buffer.Length - 16];
-                Array.Copy(buffer, 16, nitrodBuffer, 0, nitrodBuffer.Length);
-                buffer = nitrodBuffer;
+                var withoutHeader = new byte[buffer.Length - 16];
+                Array.Copy(buffer, 16, withoutHeader, 0, withoutHeader.Length);
+                buffer = withoutHeader;
             }
 
             return HashBuffer(buffer, out output);
@@ -943,7 +943,7 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements
             }
 
             var byteswapped = false;
-            var bigendian = false;
+            var littleEndian = false;
 
             if (buffer[0] == 0x37)
             {
@@ -951,7 +951,7 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements
             }
             else if (buffer[0] == 0x40)
             {
-                bigendian = true; //Little endian
+                littleEndian = true; //Little endian
             }
             else if (buffer[0] != 0x80)
             {
@@ -976,7 +976,7 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements
                 {
                     ByteSwap16(n64Buffer, 65536);
                 }
-                else if (bigendian)
+                else if (littleEndian)
                 {
                     ByteSwap32(n64Buffer, 65536);
                 }
@@ -996,7 +996,7 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements
                 {
                     ByteSwap16(n64Buffer, length);
                 }
-                else if (bigendian)
+                else if (littleEndian)
                 {
                     ByteSwap32(n64Buffer, length);
                 }
@@ -1098,9 +1098,9 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements
 
             if ((buffer.Length - size) == 512)
             {
-                var nitrodBuffer = new byte[buffer.Length - 512];
-                Array.Copy(buffer, 512, nitrodBuffer, 0, nitrodBuffer.Length);
-                buffer = nitrodBuffer;
+                var withoutHeader = new byte[buffer.Length - 512];
+                Array.Copy(buffer, 512, withoutHeader, 0, withoutHeader.Length);
+                buffer = withoutHeader;
             }
 
             return HashBuffer(buffer, out output);
@@ -1109,7 +1109,7 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements
         private static bool HashPcFxCd(string filePath, out String output)
         {
             //Data track
-            var track = CdReader.OpenTrack(filePath, -3);
+            var track = CdReader.OpenTrack(filePath, CdReader.LargestCdTrack);
 
             if (track == null)
             {
@@ -1168,7 +1168,7 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements
 
         private static bool HashPcEngineCdRom(string filePath, out String output)
         {
-            var track = CdReader.OpenTrack(filePath, -1);
+            var track = CdReader.OpenTrack(filePath, CdReader.FirstDataCdTrack);
 
             if (track == null)
             {
@@ -1227,7 +1227,7 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements
                 // below 64 MiB, and the last partial sector is read with its exact length.
                 lba = track.FindFileSector("BOOT.BIN", out file_size);
 
-                if (lba == -1 || file_size >= 64 * 1024 * 1024)
+                if (lba == -1 || file_size >= MaxBufferSize)
                 {
                     output = "Not a PC Engine CD rom!";
                     return false;
@@ -1439,9 +1439,9 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements
 
             if ((buffer.Length - size) == 512)
             {
-                var nitrodBuffer = new byte[buffer.Length - 512];
-                Array.Copy(buffer, 512, nitrodBuffer, 0, nitrodBuffer.Length);
-                buffer = nitrodBuffer;
+                var withoutHeader = new byte[buffer.Length - 512];
+                Array.Copy(buffer, 512, withoutHeader, 0, withoutHeader.Length);
+                buffer = withoutHeader;
             }
 
             return HashBuffer(buffer, out output);
@@ -1449,7 +1449,7 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements
 
         private static bool HashTextFile(byte[] buffer, out String output)
         {
-            var hashBytes = new StringBuilder();
+            var text = new StringBuilder();
 
             for (int i = 0; i < buffer.Length; ++i)
             {
@@ -1459,16 +1459,16 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements
 
                 if (c == '\n' || c == '\r')
                 {
-                    hashBytes.Append("\n");
+                    text.Append("\n");
                 }
                 else
                 {
-                    hashBytes.Append(c);
+                    text.Append(c);
                 }
             }
 
             var md5 = MD5.Create();
-            var hash = md5.ComputeHash(Encoding.UTF8.GetBytes(hashBytes.ToString()));
+            var hash = md5.ComputeHash(Encoding.UTF8.GetBytes(text.ToString()));
             output = HashToHexString(hash);
             return true;
         }

@@ -240,8 +240,7 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements
                 throw new WebException();
             }
             using var reader = new StreamReader(responseStream);
-            var responseText = reader.ReadToEnd();
-            var games = JsonConvert.DeserializeObject<List<Game>>(responseText);
+            var games = JsonConvert.DeserializeObject<List<Game>>(reader.ReadToEnd());
             // A null result is not cached, so the next call for this console fetches again.
             if (games == null)
             {
@@ -372,9 +371,9 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements
                     }
                 }
 
-                var consoleGames = GetGamesForConsole(username, apiKey, consoleId ?? consoleUnit.ID);
+                var gamesForConsole = GetGamesForConsole(username, apiKey, consoleId ?? consoleUnit.ID);
                 // An empty game list clears the stored hash as well as the ID.
-                if (!consoleGames.Any())
+                if (!gamesForConsole.Any())
                 {
                     game.RetroAchievementsId = null;
                     game.RetroAchievementsHash = null;
