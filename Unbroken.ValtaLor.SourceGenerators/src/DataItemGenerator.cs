@@ -54,10 +54,9 @@ namespace Unbroken.ValtaLor.SourceGenerators
                 }
 
                 var partialSource = GeneratePartial(classType);
-                // The hint name uses only the simple class name, so two marked classes with the
-                // same name in different namespaces produce duplicate hint names and AddSource
-                // throws.
-                context.AddSource("DataItemGenerator." + classType.Name + ".g.cs", partialSource);
+                // The hint name uses the full class name, so marked classes of one name in different
+                // namespaces or types each get their own file.
+                context.AddSource("DataItemGenerator." + classType.ToDisplayString() + ".g.cs", partialSource);
             }
         }
 
@@ -94,7 +93,20 @@ namespace Unbroken.ValtaLor.SourceGenerators
             source.AppendLine($"namespace {namespaceName}");
             source.AppendLine("{");
 
-            source.AppendLine($"    public partial class {className}");
+            // A nested class is declared inside its containing types, outermost first. No
+            // accessibility is given, so each part takes the one its class is declared with.
+            var containingTypes = new Stack<INamedTypeSymbol>();
+            for (var containingType = classType.ContainingType; containingType is not null; containingType = containingType.ContainingType)
+            {
+                containingTypes.Push(containingType);
+            }
+            foreach (var containingType in containingTypes)
+            {
+                source.AppendLine($"    partial {(containingType.TypeKind is TypeKind.Struct ? "struct" : "class")} {containingType.Name}");
+                source.AppendLine("    {");
+            }
+
+            source.AppendLine($"    partial class {className}");
             source.AppendLine("    {");
 
             GenerateLoadFromReader(source, properties);
@@ -117,6 +129,10 @@ namespace Unbroken.ValtaLor.SourceGenerators
             GenerateCreateTable(source, className, properties, HasDataItemAncestor(classType.BaseType));
 
             source.AppendLine("    }");
+            foreach (var _ in containingTypes)
+            {
+                source.AppendLine("    }");
+            }
             source.AppendLine("}");
 
             return source.ToString();
@@ -299,16 +315,16 @@ namespace Unbroken.ValtaLor.SourceGenerators
         {
             sb.AppendLine("        public override Unbroken.ValtaLor.Data.DataItem Clone()");
             sb.AppendLine("        {");
-            // Cloning needs a public or accessible parameterless constructor. Other classes get a
-            // method that throws at run time.
-            if (classType.Constructors.Any(c => c.Parameters.Length == 0) && !classType.IsStatic)
+            // Cloning needs a parameterless constructor on a class that can be created. Other
+            // classes, such as abstract ones, get a method that throws at run time.
+            if (classType.Constructors.Any(c => c.Parameters.Length == 0) && !classType.IsStatic && !classType.IsAbstract)
             {
                 sb.AppendLine($"            var result = new {className}();");
                 // PreClone runs before any property is copied and PostClone after all of them, so
                 // hooks can rely on that order. The copy is shallow: reference values such as Font
-                // are shared, not duplicated.
+                // are shared, not duplicated. Get-only properties can't be set and are left out.
                 sb.AppendLine($"            result.PreClone();");
-                foreach (var prop in properties)
+                foreach (var prop in properties.Where(prop => prop.SetMethod is not null))
                 {
                     sb.AppendLine($"            result.{prop.Name} = this.{prop.Name};");
                 }
@@ -344,7 +360,7 @@ namespace Unbroken.ValtaLor.SourceGenerators
                     string parseString;
                     if (prop.Name == "ReleaseDate")
                     {
-                        parseString = $"System.DateTime.Parse(row[\"{outputName}\"].ToString(), " +
+                        parseString = $"System.Convert.ToDateTime(row[\"{outputName}\"], " +
                             "System.Globalization.CultureInfo.InvariantCulture).Date";
                     }
                     else if (prop.Type.TypeKind is TypeKind.Enum)
@@ -358,16 +374,16 @@ namespace Unbroken.ValtaLor.SourceGenerators
                         {
                             "bool" or "bool?" => $"bool.Parse(row[\"{outputName}\"].ToString())",
                             "char" => $"row[\"{outputName}\"].ToString()[0]",
-                            "double" => $"double.Parse(row[\"{outputName}\"].ToString()," +
+                            "double" => $"System.Convert.ToDouble(row[\"{outputName}\"]," +
                                 $" System.Globalization.CultureInfo.InvariantCulture)",
                             "int" or "int?" => $"int.Parse(row[\"{outputName}\"].ToString()" +
                                 $", System.Globalization.CultureInfo.InvariantCulture)",
-                            "float" or "float?" => $"float.Parse(row[\"{outputName}\"].ToString()" +
+                            "float" or "float?" => $"System.Convert.ToSingle(row[\"{outputName}\"]" +
                                 $", System.Globalization.CultureInfo.InvariantCulture)",
                             "string" => $"row[\"{outputName}\"].ToString()",
                             "string?" => $"row.IsNull(\"{outputName}\") ? null : row[\"{outputName}\"].ToString()",
-                            "System.DateTime" or "System.DateTime?" => $"System.DateTime" +
-                                $".Parse(row[\"{outputName}\"].ToString()" +
+                            "System.DateTime" or "System.DateTime?" => $"System.Convert" +
+                                $".ToDateTime(row[\"{outputName}\"]" +
                                 $", System.Globalization.CultureInfo.InvariantCulture)",
                             "System.Drawing.Color" or "System.Drawing.Color?"
                                 => $"System.Drawing.Color.FromArgb(int" +
@@ -415,7 +431,14 @@ namespace Unbroken.ValtaLor.SourceGenerators
                     : prop.Name;
                 string comparisonString;
                 string valueString;
-                if (prop.Type.TypeKind is TypeKind.Enum)
+                if (prop.Name == "ReleaseDate")
+                {
+                    // Written as AddToTable writes it, "yyyy-MM-dd" text for its string column.
+                    comparisonString = "value1 != value2";
+                    valueString = "value1.HasValue ? (object)value1.Value.ToString(\"yyyy-MM-dd\", " +
+                        "System.Globalization.CultureInfo.InvariantCulture) : System.DBNull.Value";
+                }
+                else if (prop.Type.TypeKind is TypeKind.Enum)
                 {
                     // Enums compare by value and are stored as the enum value itself. AddToTable,
                     // by contrast, stores the name through ToString.

@@ -925,7 +925,7 @@ namespace Unbroken.ValtaLor.Windows.Dolphin
 
         /// <summary>
         /// A portable install keeps its config under its own User\Config folder; otherwise it is
-        /// read from the Documents folder.
+        /// read from the user's Documents folder, wherever that is, as the save scan does.
         /// </summary>
         private static string GetRetroAchievementsConfigPath(string rootFolder)
         {
@@ -935,8 +935,7 @@ namespace Unbroken.ValtaLor.Windows.Dolphin
             }
 
             return System.IO.Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
-                "Documents",
+                Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
                 "Dolphin Emulator",
                 "Config",
                 "RetroAchievements.ini");
@@ -2624,8 +2623,8 @@ namespace Unbroken.ValtaLor.Windows.Dolphin
         }
 
         /// <summary>
-        /// Tries each target in order. The existing data folder is wiped before the copy, and the
-        /// first target that succeeds wins. A temp extraction folder is always deleted.
+        /// Tries each target in order. The existing data folder is replaced only after the copy, and
+        /// the first target that succeeds wins. A temp extraction folder is always deleted.
         /// </summary>
         private static AddSaveResponse RestoreWiiSave(GameSaveBase save, IEmulator emulator, string romPath, DolphinUserDataRoots roots)
         {
@@ -2647,18 +2646,23 @@ namespace Unbroken.ValtaLor.Windows.Dolphin
                     var wiiPath = System.IO.Path.Combine(target.WiiRoot, target.HighId);
                     var titlePath = System.IO.Path.Combine(wiiPath, target.LowId);
                     var destinationFolder = System.IO.Path.Combine(titlePath, "data");
+                    var restoringFolder = destinationFolder + ".restoring";
+                    var replacedFolder = destinationFolder + ".replaced";
 
                     try
                     {
+                        // The save is copied beside the old data and swapped in once whole, so a
+                        // failed copy leaves the old save as it was. The old data is then removed,
+                        // which keeps its stale files from mixing with the restored save.
+                        System.IO.Directory.CreateDirectory(titlePath);
+                        Paths.CopyFolder(folderPath, restoringFolder);
                         if (System.IO.Directory.Exists(destinationFolder))
                         {
-                            // Deleting first keeps stale files from the old save from mixing with
-                            // the restored one.
-                            System.IO.Directory.Delete(destinationFolder, true);
+                            System.IO.Directory.Move(destinationFolder, replacedFolder);
                         }
 
-                        System.IO.Directory.CreateDirectory(titlePath);
-                        Paths.CopyFolder(folderPath, destinationFolder);
+                        System.IO.Directory.Move(restoringFolder, destinationFolder);
+                        TryDeleteDirectory(replacedFolder);
 
                         return new AddSaveResponse(new GameSaveGame
                         {
@@ -2677,7 +2681,13 @@ namespace Unbroken.ValtaLor.Windows.Dolphin
                     }
                     catch
                     {
-                        // Try next target.
+                        // The old save goes back if it was moved aside, then the next target is tried.
+                        if (!System.IO.Directory.Exists(destinationFolder) && System.IO.Directory.Exists(replacedFolder))
+                        {
+                            System.IO.Directory.Move(replacedFolder, destinationFolder);
+                        }
+
+                        TryDeleteDirectory(restoringFolder);
                     }
                 }
             }

@@ -74,8 +74,9 @@ public abstract class DataItem
     }
 
     /// <summary>
-    /// A column that is missing or holds DBNull leaves its property unchanged. Values are parsed
-    /// from the cell's text, so unparsable text throws.
+    /// A column that is missing or holds DBNull leaves its property unchanged. Typed number and date
+    /// cells are taken as they are; other values are parsed from the cell's text, so unparsable text
+    /// throws.
     /// </summary>
     public virtual void LoadFromDataRow(DataRow row)
     {
@@ -103,7 +104,19 @@ public abstract class DataItem
 
             if (item.PropertyInfo.PropertyType == typeof(float) || item.PropertyInfo.PropertyType == typeof(float?))
             {
-                item.SetterDelegate(this, float.Parse(row[columnName].ToString(), CultureInfo.InvariantCulture));
+                item.SetterDelegate(this, Convert.ToSingle(row[columnName], CultureInfo.InvariantCulture));
+                continue;
+            }
+
+            if (item.PropertyInfo.PropertyType == typeof(double) || item.PropertyInfo.PropertyType == typeof(double?))
+            {
+                item.SetterDelegate(this, Convert.ToDouble(row[columnName], CultureInfo.InvariantCulture));
+                continue;
+            }
+
+            if (item.PropertyInfo.PropertyType == typeof(uint) || item.PropertyInfo.PropertyType == typeof(uint?))
+            {
+                item.SetterDelegate(this, Convert.ToUInt32(row[columnName], CultureInfo.InvariantCulture));
                 continue;
             }
 
@@ -116,11 +129,11 @@ public abstract class DataItem
 
             if (item.PropertyInfo.PropertyType == typeof(DateTime) || item.PropertyInfo.PropertyType == typeof(DateTime?))
             {
-                item.SetterDelegate(this, DateTime.Parse(row[columnName].ToString(), CultureInfo.InvariantCulture));
+                item.SetterDelegate(this, Convert.ToDateTime(row[columnName], CultureInfo.InvariantCulture));
                 continue;
             }
 
-            if (item.PropertyInfo.PropertyType == typeof(System.Drawing.Color))
+            if (item.PropertyInfo.PropertyType == typeof(System.Drawing.Color) || item.PropertyInfo.PropertyType == typeof(System.Drawing.Color?))
             {
                 // Colours are kept as packed ARGB ints with alpha in the high byte, e.g. -16777216
                 // (0xFF000000) is opaque black.
@@ -314,6 +327,15 @@ public abstract class DataItem
                 {
                     // Written as ARGB int to match the int column CreateTable makes for Color.
                     row[columnName] = value.ToArgb();
+                }
+            }
+            else if (detail.PropertyInfo.PropertyType == typeof(System.Drawing.Color?))
+            {
+                System.Drawing.Color? value = detail.GetterDelegate(this) as System.Drawing.Color?;
+                System.Drawing.Color? valueOriginal = detail.GetterDelegate(original) as System.Drawing.Color?;
+                if (value != valueOriginal)
+                {
+                    row[columnName] = value.HasValue ? value.Value.ToArgb() : DBNull.Value;
                 }
             }
             else if (detail.PropertyInfo.PropertyType == typeof(Guid))

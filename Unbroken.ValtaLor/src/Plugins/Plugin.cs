@@ -371,7 +371,7 @@ namespace Unbroken.ValtaLor.Plugins
 
         /// <summary>
         /// Returns [major, minor, patch], or null. "-beta-" counts as a separator, so "12.3-beta-4"
-        /// gives [12,3,4], while "1.2.3-beta-4" has four parts and gives null.
+        /// gives [12,3,4], while "1.2.3-beta-4" has four parts and "12" has one, and both give null.
         /// </summary>
         private static int[] GetVersionNumbers(string versionString)
         {
@@ -381,7 +381,7 @@ namespace Unbroken.ValtaLor.Plugins
             }
 
             string[] parts = versionString.Replace("-beta-", ".").Split('.');
-            if (parts.Length > 3)
+            if (parts.Length < 2 || parts.Length > 3)
             {
                 return null;
             }

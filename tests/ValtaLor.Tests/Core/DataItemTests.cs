@@ -1,6 +1,9 @@
 using System.Data;
+using System.Drawing;
+using System.Globalization;
 using System.Xml;
 using Unbroken.ValtaLor.Data;
+using Unbroken.ValtaLor.Windows.Data;
 
 namespace ValtaLor.Tests.Core;
 
@@ -17,6 +20,10 @@ public class DataItemTests
         [DataTableExport] public Kind Kind { get; set; }
         [DataTableExport] public Guid Key { get; set; }
         [DataTableExport] public string Text { get; set; }
+        [DataTableExport] public float Rating { get; set; }
+        [DataTableExport] public double Share { get; set; }
+        [DataTableExport] public uint Plays { get; set; }
+        [DataTableExport] public Color? Tint { get; set; }
         public string NotStored { get; set; }
     }
 
@@ -77,5 +84,45 @@ public class DataItemTests
         loaded.AddToTable(table);
         fromRow.LoadFromDataRow(table.Rows[1]);
         Assert.Equal((12, true, loaded.Date, Kind.Second, key), (fromRow.Count, fromRow.Flag, fromRow.Date, fromRow.Kind, fromRow.Key));
+    }
+
+    /// <summary>
+    /// Table cells hold typed numbers and dates, so a culture with a decimal comma and the day first
+    /// reads back what was written, through the base class and through a generated record.
+    /// </summary>
+    [Fact]
+    public void RowsReadBackTheSameUnderADecimalCommaDayFirstCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var record = new TypedRecord { Date = new DateTime(2024, 5, 6, 7, 8, 9), Rating = 1.5f, Share = 0.25, Plays = 3, Tint = Color.Red, Text = "t" };
+            var table = DataItem.CreateTable(typeof(TypedRecord));
+            record.AddToTable(table);
+            var fromRow = new TypedRecord();
+            fromRow.LoadFromDataRow(table.Rows[0]);
+            Assert.Equal((record.Date, 1.5f, 0.25, 3u, Color.Red.ToArgb()), (fromRow.Date, fromRow.Rating, fromRow.Share, fromRow.Plays, fromRow.Tint?.ToArgb()));
+
+            var tinted = (TypedRecord)record.Clone();
+            tinted.Tint = Color.Blue;
+            tinted.AddChangedToTable(table, record);
+            Assert.Equal(Color.Blue.ToArgb(), table.Rows[1]["Tint"]);
+
+            var game = new Game { DateAdded = new DateTime(2024, 5, 6), StarRatingFloat = 4.5f, ReleaseDate = new DateTime(2001, 2, 3) };
+            var games = Game.CreateTable();
+            game.AddToTable(games);
+            var changed = (Game)game.Clone();
+            changed.ReleaseDate = new DateTime(2002, 11, 4);
+            changed.AddChangedToTable(games, game);
+            Assert.Equal("2002-11-04", games.Rows[1]["ReleaseDate"]);
+            var gameFromRow = new Game();
+            gameFromRow.LoadFromDataRow(games.Rows[0]);
+            Assert.Equal((game.DateAdded, 4.5f, game.ReleaseDate), (gameFromRow.DateAdded, gameFromRow.StarRatingFloat, gameFromRow.ReleaseDate));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 }

@@ -47,6 +47,12 @@ public sealed class HasherTests : IDisposable
         Assert.True(Hasher.HashFile("4", largeZip, out var largeHash));
         Assert.Equal(Md5(large), largeHash);
 
+        // Arduboy text hashes with CRLF as LF and each byte as it is.
+        var arduboy = Path.Combine(folder, "game.hex");
+        File.WriteAllBytes(arduboy, [(byte)':', 0x0D, 0x0A, 0xE9]);
+        Assert.True(Hasher.HashFile("71", arduboy, out var textHash));
+        Assert.Equal(Md5([(byte)':', 0x0A, 0xE9]), textHash);
+
         // Arcade games hash their name.
         Assert.True(Hasher.HashFile("27", Path.Combine(folder, "game.nes"), out var arcadeHash));
         Assert.Equal(Md5(Encoding.UTF8.GetBytes("game")), arcadeHash);
@@ -113,6 +119,7 @@ public sealed class HasherTests : IDisposable
         Assert.Equal(20, track.FindPlaystationExecutable("BOOT", "cdrom:", out var name, out _));
         Assert.Equal("SLUS_000.01", name);
         Assert.Null(CdReader.OpenTrack(iso, 2));
+        Assert.Equal(2048u, CdReader.OpenTrack(iso, CdReader.FirstDataCdTrack).SectorSize);
 
         Assert.True(Hasher.HashFile("12", iso, out var hash));
         Assert.Equal(Md5(Encoding.UTF8.GetBytes("SLUS_000.01").Concat(executable.ToArray()).ToArray()), hash);

@@ -31,6 +31,7 @@ public class PluginCatalogTests
             VersionRow(installed, "1.1", "2024-02-01", approved: "2024-02-02", required: "2.0") +
             VersionRow(installed, "1.2", "2024-03-01", rejected: "2024-03-02") +
             VersionRow(other, "3.0", "2024-01-01", approved: "2024-01-02", required: "1.0.5") +
+            VersionRow(other, "2.0", "2023-01-01", rejected: "2023-01-02", required: "2") +
             "</Plugins>");
 
         var manifestFolder = Path.Combine(NamingHelper.RootFolder, "Plugins", "Test-" + installed);
@@ -57,7 +58,9 @@ public class PluginCatalogTests
             var otherPlugin = plugins[other];
             Assert.False(otherPlugin.Installed);
             Assert.False(otherPlugin.HasUpdates);
-            Assert.False(otherPlugin.Versions.Single().RequiresNewerVersion);
+            Assert.False(otherPlugin.Versions.Single(v => v.Version == "3.0").RequiresNewerVersion);
+            // A requirement with only a major number can't be compared, so it isn't flagged.
+            Assert.False(otherPlugin.Versions.Single(v => v.Version == "2.0").RequiresNewerVersion);
         }
         finally
         {

@@ -105,4 +105,57 @@ public class DolphinTests
         Assert.Contains("Username = bob", File.ReadAllLines(settings));
         Assert.Contains("ApiToken = token2", File.ReadAllLines(settings));
     }
+
+    /// <summary>
+    /// Without portable.txt the settings are in the user's Documents folder, wherever that folder is
+    /// redirected: here through the user's XDG settings.
+    /// </summary>
+    [Fact]
+    public void AchievementsWriteANonPortableInstallsSettingsIntoTheRedirectedDocumentsFolder()
+    {
+        var emulator = PluginRun.AddEmulator("Dolphin.exe", "Dolphin", "5.0-21264", "Nintendo GameCube", "-b -e");
+        var home = Directory.CreateTempSubdirectory("valtalor-home-").FullName;
+        var documents = Directory.CreateDirectory(Path.Combine(home, "Files")).FullName;
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(home, ".config")).FullName, "user-dirs.dirs"), "XDG_DOCUMENTS_DIR=\"$HOME/Files\"\n");
+        var variables = new[] { "HOME", "XDG_CONFIG_HOME" }.ToDictionary(name => name, Environment.GetEnvironmentVariable);
+        Environment.SetEnvironmentVariable("HOME", home);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+        try
+        {
+            Assert.Contains("RetroAchievements enabled, user alice", PluginRun.Run("achievements", emulator, "alice", "token1").Output);
+            Assert.Contains("Username = alice", File.ReadAllLines(Path.Combine(documents, "Dolphin Emulator", "Config", "RetroAchievements.ini")));
+        }
+        finally
+        {
+            foreach (var (name, value) in variables)
+                Environment.SetEnvironmentVariable(name, value);
+            Directory.Delete(home, true);
+        }
+    }
+
+    /// <summary>
+    /// A Wii disc's save takes the place of its title's data folder; a copy that fails partway
+    /// leaves the save that was there.
+    /// </summary>
+    [Fact]
+    public void WiiSaveRestoreReplacesTheDataFolderAndKeepsItWhenTheCopyFails()
+    {
+        var emulator = PluginRun.AddEmulator("Dolphin.exe", "Dolphin", "5.0-21264", "Nintendo Wii", "-b -e");
+        var data = Path.Combine(PluginRun.EmulatorFolder("Dolphin"), "User", "Wii", "title", "00010000", "52535045", "data");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(data).FullName, "stale.bin"), "stale");
+        var game = PluginRun.AddGame("Sports.iso", "Nintendo Wii", emulator, "RSPE01 disc image");
+        var save = Directory.CreateTempSubdirectory("valtalor-save-").FullName;
+        File.WriteAllText(Path.Combine(save, "banner.bin"), "saved");
+
+        Assert.Equal(0, PluginRun.Run("restore-save", game, save).Code);
+        Assert.Equal(["banner.bin"], Directory.GetFiles(data).Select(Path.GetFileName));
+
+        // A link to a missing file can't be copied.
+        var broken = Directory.CreateTempSubdirectory("valtalor-save-").FullName;
+        File.WriteAllText(Path.Combine(broken, "other.bin"), "other");
+        File.CreateSymbolicLink(Path.Combine(broken, "gone.bin"), Path.Combine(broken, "missing"));
+        Assert.Equal(1, PluginRun.Run("restore-save", game, broken).Code);
+        Assert.Equal(["banner.bin"], Directory.GetFiles(data).Select(Path.GetFileName));
+        Assert.Equal("saved", File.ReadAllText(Path.Combine(data, "banner.bin")));
+    }
 }

@@ -182,8 +182,9 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements {
     }
 
     private static CdTrack OpenBinTrack(string filePath, int track) {
-      // A bare bin holds only track 1, so the negative selectors return null here.
-      if (track != 1)
+      // A bare bin holds only track 1, which is also its first data, last and largest track; it has
+      // no second session.
+      if (track > 1 || track == FirstOfSecondSessionCdTrack)
         return null;
 
       var readTrack = new CdTrack { FileName = filePath, TrackNumber = track };

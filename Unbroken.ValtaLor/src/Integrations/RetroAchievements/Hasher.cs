@@ -1453,9 +1453,14 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements
 
             for (int i = 0; i < buffer.Length; ++i)
             {
-                // Each byte becomes one char, so bytes of 0x80 or above encode as two UTF-8 bytes.
-                // CR and LF are each turned into "\n", so "a\r\nb" hashes as "a\n\nb".
+                // Each byte becomes one char and is hashed back as that one byte. CR LF, and CR
+                // or LF alone, each become "\n", so "a\r\nb" hashes as "a\nb".
                 var c = (char)buffer[i];
+
+                if (c == '\r' && i + 1 < buffer.Length && buffer[i + 1] == '\n')
+                {
+                    continue;
+                }
 
                 if (c == '\n' || c == '\r')
                 {
@@ -1468,7 +1473,7 @@ namespace Unbroken.ValtaLor.Integrations.RetroAchievements
             }
 
             var md5 = MD5.Create();
-            var hash = md5.ComputeHash(Encoding.UTF8.GetBytes(text.ToString()));
+            var hash = md5.ComputeHash(Encoding.Latin1.GetBytes(text.ToString()));
             output = HashToHexString(hash);
             return true;
         }
