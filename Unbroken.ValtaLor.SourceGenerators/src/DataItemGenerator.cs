@@ -376,7 +376,7 @@ namespace Unbroken.ValtaLor.SourceGenerators
                             "char" => $"row[\"{outputName}\"].ToString()[0]",
                             "double" => $"System.Convert.ToDouble(row[\"{outputName}\"]," +
                                 $" System.Globalization.CultureInfo.InvariantCulture)",
-                            "int" or "int?" => $"int.Parse(row[\"{outputName}\"].ToString()" +
+                            "int" or "int?" => $"System.Convert.ToInt32(row[\"{outputName}\"]" +
                                 $", System.Globalization.CultureInfo.InvariantCulture)",
                             "float" or "float?" => $"System.Convert.ToSingle(row[\"{outputName}\"]" +
                                 $", System.Globalization.CultureInfo.InvariantCulture)",
@@ -386,8 +386,8 @@ namespace Unbroken.ValtaLor.SourceGenerators
                                 $".ToDateTime(row[\"{outputName}\"]" +
                                 $", System.Globalization.CultureInfo.InvariantCulture)",
                             "System.Drawing.Color" or "System.Drawing.Color?"
-                                => $"System.Drawing.Color.FromArgb(int" +
-                                $".Parse(row[\"{outputName}\"].ToString()" +
+                                => $"System.Drawing.Color.FromArgb(System.Convert" +
+                                $".ToInt32(row[\"{outputName}\"]" +
                                 $", System.Globalization.CultureInfo.InvariantCulture))",
                             "System.Drawing.Font" => $"(System.Drawing.Font)new System.Drawing.FontConverter()" +
                                 $".ConvertFromInvariantString(row[\"{outputName}\"].ToString())",

@@ -98,7 +98,7 @@ public abstract class DataItem
 
             if (item.PropertyInfo.PropertyType == typeof(int) || item.PropertyInfo.PropertyType == typeof(int?))
             {
-                item.SetterDelegate(this, int.Parse(row[columnName].ToString(), CultureInfo.InvariantCulture));
+                item.SetterDelegate(this, Convert.ToInt32(row[columnName], CultureInfo.InvariantCulture));
                 continue;
             }
 
@@ -137,7 +137,7 @@ public abstract class DataItem
             {
                 // Colours are kept as packed ARGB ints with alpha in the high byte, e.g. -16777216
                 // (0xFF000000) is opaque black.
-                item.SetterDelegate(this, System.Drawing.Color.FromArgb(int.Parse(row[columnName].ToString(), CultureInfo.InvariantCulture)));
+                item.SetterDelegate(this, System.Drawing.Color.FromArgb(Convert.ToInt32(row[columnName], CultureInfo.InvariantCulture)));
                 continue;
             }
 

@@ -87,22 +87,22 @@ public class DataItemTests
     }
 
     /// <summary>
-    /// Table cells hold typed numbers and dates, so a culture with a decimal comma and the day first
-    /// reads back what was written, through the base class and through a generated record.
+    /// Table cells hold typed numbers and dates, so a culture with a decimal comma, the day first and
+    /// its own minus sign reads back what was written, through the base class and a generated record.
     /// </summary>
     [Fact]
-    public void RowsReadBackTheSameUnderADecimalCommaDayFirstCulture()
+    public void RowsReadBackTheSameUnderADecimalCommaDayFirstMinusSignCulture()
     {
         var culture = CultureInfo.CurrentCulture;
-        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        CultureInfo.CurrentCulture = new CultureInfo("nb-NO");
         try
         {
-            var record = new TypedRecord { Date = new DateTime(2024, 5, 6, 7, 8, 9), Rating = 1.5f, Share = 0.25, Plays = 3, Tint = Color.Red, Text = "t" };
+            var record = new TypedRecord { Count = -2, Date = new DateTime(2024, 5, 6, 7, 8, 9), Rating = 1.5f, Share = 0.25, Plays = 3, Tint = Color.Red, Text = "t" };
             var table = DataItem.CreateTable(typeof(TypedRecord));
             record.AddToTable(table);
             var fromRow = new TypedRecord();
             fromRow.LoadFromDataRow(table.Rows[0]);
-            Assert.Equal((record.Date, 1.5f, 0.25, 3u, Color.Red.ToArgb()), (fromRow.Date, fromRow.Rating, fromRow.Share, fromRow.Plays, fromRow.Tint?.ToArgb()));
+            Assert.Equal((-2, record.Date, 1.5f, 0.25, 3u, Color.Red.ToArgb()), (fromRow.Count, fromRow.Date, fromRow.Rating, fromRow.Share, fromRow.Plays, fromRow.Tint?.ToArgb()));
 
             var tinted = (TypedRecord)record.Clone();
             tinted.Tint = Color.Blue;
